@@ -1,0 +1,9 @@
+namespace obsaLin.ITSMPortal.Areas.EndUser.Models
+{
+    public enum ServiceCatalogModeEnum
+    {
+        OneClick,
+        Browser,
+        BrowserWithOverview
+    }
+}

@@ -1,0 +1,13 @@
+namespace obsaLin.ITSMPortal.Helpers.API
+{
+    public enum LDAP_LOGON_TYPE
+    {
+        LOGON32_LOGON_BATCH = 4,
+        LOGON32_LOGON_INTERACTIVE = 2,
+        LOGON32_LOGON_NETWORK = 3,
+        LOGON32_LOGON_NETWORK_CLEARTEXT = 8,
+        LOGON32_LOGON_NEW_CREDENTIALS = 9,
+        LOGON32_LOGON_SERVICE = 5,
+        LOGON32_LOGON_UNLOCK = 7
+    }
+}

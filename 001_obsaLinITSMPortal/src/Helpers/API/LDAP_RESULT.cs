@@ -1,0 +1,16 @@
+namespace obsaLin.ITSMPortal.Helpers.API
+{
+    public enum LDAP_RESULT
+    {
+        OK = 0,
+        ERROR_NO_SUCH_USER = 1317,
+        ERROR_LOGON_FAILURE = 1326,
+        ERROR_INVALID_LOGON_HOURS = 1328,
+        ERROR_INVALID_WORKSTATION = 1329,
+        ERROR_PASSWORD_EXPIRED = 1330,
+        ERROR_ACCOUNT_DISABLED = 1331,
+        ERROR_ACCOUNT_EXPIRED = 1793,
+        ERROR_PASSWORD_MUST_CHANGE = 1907,
+        ERROR_ACCOUNT_LOCKED_OUT = 1909
+    }
+}

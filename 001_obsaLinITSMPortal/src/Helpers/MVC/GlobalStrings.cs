@@ -1,0 +1,9 @@
+namespace obsaLin.ITSMPortal.Helpers.MVC
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    public class GlobalStrings
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace obsaLin.ITSMPortal.Helpers.Security
+{
+    public enum AuthenticationMethodEnum
+    {
+        WindowsAuthentication = 0,
+        FormsAuthentication = 1
+    }
+}

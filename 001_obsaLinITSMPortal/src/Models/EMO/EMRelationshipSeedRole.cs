@@ -1,0 +1,8 @@
+namespace obsaLin.ITSMPortal.Models.EMO
+{
+    public enum EMRelationshipSeedRole
+    {
+        Source,
+        Target
+    }
+}
