@@ -1,0 +1,2 @@
+# Default value of the cost centre question.
+'CC-1000'
