@@ -1,0 +1,29 @@
+// Stands in for the SCSM SDK's element id rule (fn_MPObjectId / fn_MPId): SHA-1 of the UTF-16LE text
+// "MPName={mp},KeyToken={token},ObjectId={element}[,SubObjectId={sub}]" (no KeyToken part for an
+// unsealed pack), first 16 bytes packed little-endian into a Guid, as the portal's IdUtils packs it.
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Microsoft.EnterpriseManagement
+{
+    internal static class IdRule
+    {
+        public static Guid Pack(string mp, string keyToken) => Hash(PackText(mp, keyToken));
+
+        public static Guid Element(string mp, string keyToken, string element, string subElement = null) =>
+            Hash(PackText(mp, keyToken) + ",ObjectId=" + element + (subElement == null ? "" : ",SubObjectId=" + subElement));
+
+        static string PackText(string mp, string keyToken) =>
+            "MPName=" + mp + (string.IsNullOrEmpty(keyToken) ? "" : ",KeyToken=" + keyToken);
+
+        public static Guid Hash(string text)
+        {
+            byte[] b;
+            using (var sha = SHA1.Create()) b = sha.ComputeHash(Encoding.Unicode.GetBytes(text));
+            var g = new byte[16];
+            Array.Copy(b, g, 16);
+            return new Guid(g);
+        }
+    }
+}
