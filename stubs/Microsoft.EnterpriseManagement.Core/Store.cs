@@ -183,6 +183,7 @@ namespace Microsoft.EnterpriseManagement
         Dictionary<Guid, ManagementPackElement> byId = new Dictionary<Guid, ManagementPackElement>();
         Dictionary<Guid, ManagementPack> packById = new Dictionary<Guid, ManagementPack>();
         List<ManagementPackElement> elements = new List<ManagementPackElement>();
+        ILookup<Guid, ManagementPackClass> subclasses = Enumerable.Empty<ManagementPackClass>().ToLookup(c => c.Id);
 
         public GroupModel(EnterpriseManagementGroup group) { this.group = group; }
 
@@ -205,6 +206,7 @@ namespace Microsoft.EnterpriseManagement
                 byId = ids;
                 packById = all.ToDictionary(p => p.Id);
                 elements = all.SelectMany(p => p.Elements).ToList();
+                subclasses = elements.OfType<ManagementPackClass>().Where(c => c.Base != null).ToLookup(c => c.Base.Id);
                 seen = store.Version;
                 foreach (var action in deferred)
                     try { action(); }
@@ -227,6 +229,9 @@ namespace Microsoft.EnterpriseManagement
         public IEnumerable<ManagementPackElement> Elements => elements;
         public ManagementPack Pack(Guid id) => packById.TryGetValue(id, out var mp) ? mp : null;
         public ManagementPackElement Find(Guid id) => byId.TryGetValue(id, out var e) ? e : null;
+
+        /// <summary>The classes whose Base is the given class (extension classes included).</summary>
+        public IEnumerable<ManagementPackClass> Subclasses(Guid id) => subclasses[id];
 
         public T Get<T>(Guid id) where T : ManagementPackElement => Find(id) as T ?? throw new ObjectNotFoundException(typeof(T), id);
 

@@ -42,20 +42,19 @@ namespace Microsoft.EnterpriseManagement.Configuration
         /// <summary>The classes whose base is this class (extension classes included); a new list each call.</summary>
         public IList<ManagementPackClass> GetDerivedTypes(TraversalDepth traversalDepth)
         {
-            var all = ManagementGroup.Model.Elements.OfType<ManagementPackClass>().ToList();
+            var model = ManagementGroup.Model;
             var result = new List<ManagementPackClass>();
             var level = new List<ManagementPackClass> { this };
             while (level.Count > 0)
             {
-                level = all.Where(c => c.Base != null && level.Any(l => l.Id == c.Base.Id)).ToList();
+                level = level.SelectMany(l => model.Subclasses(l.Id)).ToList();
                 result.AddRange(level);
                 if (traversalDepth == TraversalDepth.OneLevel) break;
             }
             return result;
         }
 
-        IEnumerable<ManagementPackClass> ExtensionClasses() =>
-            ManagementGroup.Model.Elements.OfType<ManagementPackClass>().Where(c => c.Extension && c.Base != null && c.Base.Id == Id);
+        IEnumerable<ManagementPackClass> ExtensionClasses() => ManagementGroup.Model.Subclasses(Id).Where(c => c.Extension);
 
         public IList<ManagementPackProperty> GetProperties() => GetProperties(BaseClassTraversalDepth.None, PropertyExtensionMode.All);
         public IList<ManagementPackProperty> GetProperties(BaseClassTraversalDepth baseTraversalDepth) => GetProperties(baseTraversalDepth, PropertyExtensionMode.All);
