@@ -262,6 +262,7 @@ namespace Microsoft.EnterpriseManagement
                     ?? throw new InvalidOperationException("The extension type " + ext.GetType().FullName + " is not registered.");
                 var x = ExtensionReader.Write(ext, registration.ElementName);
                 Group.Store.ApplyExtension(mp, (string)x.Attribute("ID"), x);
+                mp.Pending.Remove(ext as ManagementPackElement);
             }
             foreach (var ext in changelist.Deletes.OfType<ManagementPackElement>()) Group.Store.ApplyExtension(ext.GetManagementPack(), ext.Name, null);
         }
