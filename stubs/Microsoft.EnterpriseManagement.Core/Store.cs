@@ -127,7 +127,7 @@ namespace Microsoft.EnterpriseManagement
             }
         }
 
-        /// <summary>Stores (or with null removes) the extension element of a pack that has the given ID.</summary>
+        /// <summary>Stores an extension element of a pack (replacing the one with the given ID).</summary>
         public void ApplyExtension(ManagementPack mp, string id, XElement element)
         {
             lock (Sync)
@@ -135,7 +135,7 @@ namespace Microsoft.EnterpriseManagement
                 var source = Packs.First(p => p.Id == mp.Id);
                 var section = Section(source.Xml, "Extensions");
                 section.Elements().Where(x => (string)x.Attribute("ID") == id).Remove();
-                if (element != null) section.Add(element);
+                section.Add(element);
                 Touch(source, DateTime.UtcNow);
             }
         }

@@ -90,7 +90,7 @@ namespace Microsoft.EnterpriseManagement.Security
     {
         internal UserRole(Guid id, string name, string displayName, string description) { Id = id; Name = name; DisplayName = displayName; Description = description; }
         public Guid Id { get; }
-        public string Name { get; }
+        internal string Name { get; }
         public string DisplayName { get; }
         public string Description { get; }
     }

@@ -5,7 +5,6 @@
 // RelationshipPathElement(string, bool) and ResolvePath(ManagementPack, IManagementPackStore).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;

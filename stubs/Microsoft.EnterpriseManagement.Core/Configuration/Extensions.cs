@@ -84,8 +84,8 @@ namespace Microsoft.EnterpriseManagement.Configuration
         }
 
         public ExtensionIdentifier TypeIdentifier { get; }
-        public string Path { get; }
-        public string Schema { get; }
+        internal string Path { get; }
+        internal string Schema { get; }
         public Type ExtensionType { get; }
         public string AssemblyQualifiedName => ExtensionType?.AssemblyQualifiedName;
         internal string ElementName => Path.Split('/').Last();
@@ -95,7 +95,6 @@ namespace Microsoft.EnterpriseManagement.Configuration
     {
         public ExtensionChangelist() { }
         public IList<T> Updates { get; } = new List<T>();
-        public IList<T> Deletes { get; } = new List<T>();
     }
 
     /// <summary>Reads and writes extension elements by the [FieldMapping] names of their CLR types.</summary>
@@ -264,7 +263,6 @@ namespace Microsoft.EnterpriseManagement
                 Group.Store.ApplyExtension(mp, (string)x.Attribute("ID"), x);
                 mp.Pending.Remove(ext as ManagementPackElement);
             }
-            foreach (var ext in changelist.Deletes.OfType<ManagementPackElement>()) Group.Store.ApplyExtension(ext.GetManagementPack(), ext.Name, null);
         }
     }
 }

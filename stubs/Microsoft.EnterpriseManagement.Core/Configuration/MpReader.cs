@@ -138,7 +138,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
                     {
                         Target = mp.OptionalReference<ManagementPackClass>((string)e.Attribute("Target")),
                         Enabled = Flag(e, "Enabled", true), Comment = (string)e.Attribute("Comment"), Criteria = (string)e.Element("Criteria"),
-                        Assembly = (string)e.Element("Assembly"), Handler = (string)e.Element("Handler"),
+                        Handler = (string)e.Element("Handler"),
                     });
                     foreach (var a in All(e, "Parameters", "Argument")) t.ArgumentCollection.Add(new ManagementPackConsoleTaskParameter((string)a.Attribute("Name"), a.Value));
                 }

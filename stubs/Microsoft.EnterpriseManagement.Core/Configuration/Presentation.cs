@@ -75,7 +75,6 @@ namespace Microsoft.EnterpriseManagement.Configuration
         public bool Enabled { get; internal set; }
         public string Comment { get; internal set; }
         public string Criteria { get; internal set; }
-        public string Assembly { get; internal set; }
         public string Handler { get; internal set; }
         public IList<ManagementPackConsoleTaskParameter> ArgumentCollection { get; } = new List<ManagementPackConsoleTaskParameter>();
     }

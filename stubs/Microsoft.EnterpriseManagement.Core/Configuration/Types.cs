@@ -56,7 +56,6 @@ namespace Microsoft.EnterpriseManagement.Configuration
 
         IEnumerable<ManagementPackClass> ExtensionClasses() => ManagementGroup.Model.Subclasses(Id).Where(c => c.Extension);
 
-        public IList<ManagementPackProperty> GetProperties() => GetProperties(BaseClassTraversalDepth.None, PropertyExtensionMode.All);
         public IList<ManagementPackProperty> GetProperties(BaseClassTraversalDepth baseTraversalDepth) => GetProperties(baseTraversalDepth, PropertyExtensionMode.All);
 
         /// <summary>
@@ -154,7 +153,6 @@ namespace Microsoft.EnterpriseManagement.Configuration
         public ManagementPackElementReference<ManagementPackRelationship> Base { get; internal set; }
         public ManagementPackRelationshipEndpoint Source { get; internal set; }
         public ManagementPackRelationshipEndpoint Target { get; internal set; }
-        public IList<ManagementPackProperty> GetProperties() => Own.ToList();
 
         internal bool IsSubtypeOrSelf(Guid relationshipId)
         {
