@@ -72,7 +72,9 @@ namespace obsaLin.ITSMPortal
                 // This registers the section for IOptions injection. It is also bound into a local
                 // instance below, because the registration choices here need the values now.
                 services.Configure<ITSMPortalSettings>(settingsConfiguration);
-                services.AddLogging();
+                // Console and debug logging from the "Logging" section (Microsoft.Extensions.Logging 3.0+ takes them
+                // here, no longer from the ILoggerFactory in Configure).
+                services.AddLogging(logging => logging.AddConfiguration(Configuration.GetSection("Logging")).AddConsole().AddDebug());
 
                 var itsmPortalSettings = new ITSMPortalSettings();
 
@@ -193,8 +195,6 @@ namespace obsaLin.ITSMPortal
             var sdkService = app.ApplicationServices.GetService<ISdkService>();
 
 
-            loggerFactory.AddConsole(Configuration.GetSection("Logging"));
-            loggerFactory.AddDebug();
 
             // Registered first so it wraps every later middleware and sees their exceptions.
             app.UseMiddleware<ExceptionGeneralMiddleware>();

@@ -1,10 +1,8 @@
 using System;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.EnterpriseManagement.Core;
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Common;
 using az = Microsoft.EnterpriseManagement.Configuration;
-using Microsoft.EnterpriseManagement.Subscriptions;
 using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using System.Management.Automation;
@@ -12,7 +10,6 @@ using obsaLin.ITSMPortal.Helpers;
 using Microsoft.AspNetCore.Http;
 using obsaLin.ITSMPortal.Models.SDK;
 using obsaLin.ITSMPortal.Models.MVC;
-using obsaLin.ITSMPortal.Extensions;
 using Microsoft.AspNetCore.Authorization;
 
 namespace obsaLin.ITSMPortal.Controllers;

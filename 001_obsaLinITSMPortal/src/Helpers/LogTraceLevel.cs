@@ -5,6 +5,12 @@ namespace obsaLin.ITSMPortal.Helpers
     /// </summary>
     public enum LogTraceLevel
     {
+        // No level is enabled on the logger (Tracer.TraceLevel).
+        Unknown = 0,
+
+        // log4net has no level below Debug, so verbose traces are written at Debug.
+        Verbose = Debug,
+
         Debug =5,
 
         Info = 4,

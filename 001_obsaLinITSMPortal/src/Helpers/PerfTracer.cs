@@ -40,6 +40,10 @@ namespace obsaLin.ITSMPortal.Helpers
             this.perfWatch = Stopwatch.StartNew();
         }
 
+        // A named method measured for a value (an id).
+        public PerfTracer(string member, object memberParameters, [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0)
+            : this(member, sourceFilePath, sourceLineNumber, memberParameters) { }
+
         public void WriteMark(string markName)
         {
             if (PerfTracer.logTracer.IsDebugEnabled)

@@ -7,16 +7,6 @@ using System.Web;
 
 namespace obsaLin.ITSMPortal.Helpers
 {
-    public enum LogTraceLevel
-    {
-        Unknown = 0x00,
-        Debug = 0x01,
-        Info = 0x02,
-        Warn = 0x04,
-        Error = 0x08,
-        Fatal = 0x10
-    }
-
     public class Tracer : IDisposable
     {
         private DateTime startTime;
@@ -65,6 +55,21 @@ namespace obsaLin.ITSMPortal.Helpers
             }
             startTime = DateTime.Now;
         }
+
+        // The other forms the callers use: the calling method traced for a value (an id, a type), a
+        // named method traced for a value, at a level, and the calling method traced at a level into
+        // a named logger.
+        public Tracer(object memberParameters, [CallerMemberName] string functionName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0)
+            : this(functionName, sourceFilePath, sourceLineNumber, true, LogTraceLevel.Debug, memberParameters) { }
+
+        public Tracer(string member, object memberParameters, [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0)
+            : this(member, sourceFilePath, sourceLineNumber, true, LogTraceLevel.Debug, memberParameters) { }
+
+        public Tracer(string member, LogTraceLevel methodNameLevel, object memberParameters, [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0)
+            : this(member, sourceFilePath, sourceLineNumber, true, methodNameLevel, memberParameters) { }
+
+        public Tracer(LogTraceLevel methodNameLevel, string logger = "", [CallerMemberName] string functionName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0)
+            : this(functionName, sourceFilePath, sourceLineNumber, true, methodNameLevel, null, logger) { }
 
         public LogTraceLevel TraceLevel
         {
@@ -130,6 +135,12 @@ namespace obsaLin.ITSMPortal.Helpers
         public void WriteTrace(LogTraceLevel traceLevel, string message, params object[] formatParam)
         {
             this.WriteTraceInternal(traceLevel, message, formatParam, "", -1);
+        }
+
+        // A message without a level is a debug trace.
+        public void WriteTrace(string message, params object[] formatParam)
+        {
+            this.WriteTraceInternal(LogTraceLevel.Debug, message, formatParam, "", -1);
         }
 
         public void WriteExceptionTrace(Exception er, string message = "", params object[] formatParam)

@@ -1,5 +1,3 @@
-using obsaLin.ITSMPortal.Helpers.SDK.Directory;
-using obsaLin.ITSMPortal.Shared.Directory;
 using obsaLin.ITSMPortal.Shared.EMO;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
-using obsaLin.ITSMPortal.Infrastructure.Utils;
 using obsaLin.ITSMPortal.Models.EMO;
 using obsaLin.ITSMPortal.Shared.EMO;
 using obsaLin.ITSMPortal.Shared.Helpers;

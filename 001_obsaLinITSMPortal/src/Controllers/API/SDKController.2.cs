@@ -1,6 +1,4 @@
 using obsaLin.ITSMPortal.Helpers;
-using obsaLin.ITSMPortal.Helpers.ES;
-using obsaLin.ITSMPortal.Helpers.MP;
 using obsaLin.ITSMPortal.Helpers.SDK;
 using obsaLin.ITSMPortal.Helpers.Security;
 using obsaLin.ITSMPortal.Models.SDK;

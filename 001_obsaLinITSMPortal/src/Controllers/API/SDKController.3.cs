@@ -1,7 +1,6 @@
 #region Imports
 
 using obsaLin.ITSMPortal.Helpers;
-using obsaLin.ITSMPortal.Helpers.ExtensionMethods;
 using obsaLin.ITSMPortal.Helpers.MVC;
 using obsaLin.ITSMPortal.Helpers.Security;
 using obsaLin.ITSMPortal.Models.EMO;
@@ -13,7 +12,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
-using Microsoft.EnterpriseManagement.Mom.Common;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -26,11 +24,10 @@ using System.Security.Principal;
 namespace obsaLin.ITSMPortal.Controllers.API
 {
     [RunImpersonatedForAnonymous]
-    public class SDKController : Controller
+    public partial class SDKController : Controller
     {
         #region Properties
 
-        private ISdkService sdkService;
 
         #endregion
 
@@ -337,7 +334,7 @@ namespace obsaLin.ITSMPortal.Controllers.API
 
                     // Members come from the global users group. The reader yields projections, so
                     // each one is reduced to its root object below.
-                    IObjectProjectionReader<EnterpriseManagementObject> emop = odata.GetEMOFromGroup(Shared.Helpers.Constants.Class_Microsoft_EnterpriseManagement_ServiceManager_UI_GlobalUsersInstanceGroup, queryParams, objectOptions);
+                    IObjectProjectionReader<EnterpriseManagementObject> emop = odata.GetEMOFromGroup(obsaLin.ITSMPortal.Shared.Helpers.Constants.Class_Microsoft_EnterpriseManagement_ServiceManager_UI_GlobalUsersInstanceGroup, queryParams, objectOptions);
 
                     EMOWraper wraper = new EMOWraperPortal(sdkService, true);
                     List<EMObject> retVal = new List<EMObject>();

@@ -5,17 +5,12 @@ using Microsoft.EnterpriseManagement.Configuration;
 using System.Linq;
 using System;
 using obsaLin.ITSMPortal.Shared.EMO;
-using Microsoft.EnterpriseManagement.Monitoring;
 using Jaldania.SCSM.Licensing;
 using obsaLin.ITSMPortal.Models.EMO;
-using obsaLin.ITSMPortal.Shared.Languages;
-using Microsoft.EnterpriseManagement.Common.Serialization;
 using obsaLin.ITSMPortal.Shared.Helpers;
-using obsaLin.ITSMPortal.Extensions;
 using System.Resources;
 using Microsoft.Extensions.Localization;
 using obsaLin.ITSMPortal.Models.SDK;
-using obsaLin.ITSMPortal.Shared.Authorization;
 
 namespace obsaLin.ITSMPortal.Controllers.API
 {

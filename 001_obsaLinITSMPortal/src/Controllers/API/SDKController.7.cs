@@ -1,15 +1,13 @@
-using iTSMPortalLib.Global;
 using obsaLin.ITSMPortal.Helpers;
 using obsaLin.ITSMPortal.Helpers.dotnet;
 using obsaLin.ITSMPortal.Helpers.SDK;
-using obsaLin.ITSMPortal.Models.Extensions;
 using obsaLin.ITSMPortal.Models.EMO;
 using obsaLin.ITSMPortal.Models.OData;
 using obsaLin.ITSMPortal.Models.SDK;
 using obsaLin.ITSMPortal.Models.Security;using obsaLin.ITSMPortal.Helpers.Security;
 using obsaLin.ITSMPortal.Shared.EMO;
 using obsaLin.ITSMPortal.Shared.Helpers;
-using obsaLin.SupportGroupAssigment.Helpers.ADHelper;
+using obsaLin.SupportGroupAssigment.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -235,7 +233,7 @@ namespace obsaLin.ITSMPortal.Controllers.API
             {
                 ManagementPackTypeProjection typeProjection = sdkService.MG.EntityTypes.GetTypeProjection(tpId);
                 // Returns the component path for the given alias within the type projection.
-                return EMOWraper.ComponentPath(typeProjection[alias]);
+                return EMOWraper.ComponentPath(typeProjection[alias] as ManagementPackTypeProjectionComponent);
             });
 
         }

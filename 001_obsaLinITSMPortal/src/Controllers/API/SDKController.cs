@@ -24,7 +24,7 @@ using System.Linq;
 namespace obsaLin.ITSMPortal.Controllers.API
 {
     [RunImpersonatedForAnonymous]
-    public class SDKController : Controller
+    public partial class SDKController : Controller
     {
         private ISdkService sdkService;
         private ICacheHelper cacheHelper;
@@ -140,7 +140,7 @@ namespace obsaLin.ITSMPortal.Controllers.API
             {
                 ManagementPackTypeProjection userAddressProjection = sdkService.EmgCache.MPCache.TypeProjectionCache[Constants.TP_obsaLin_ITSMPortal_Analyst_UserWithAddress_Projection];
                 ObjectQueryOptions options = new ObjectQueryOptions(ObjectPropertyRetrievalBehavior.None);
-                ManagementPackProperty mpP = userAddressProjection["NotificationAddress"];
+                var mpP = userAddressProjection["NotificationAddress"];
                 ManagementPackClass notificationAddressClass = mpP.TargetConstraint;
                 options.AddPropertyToRetrieve(notificationAddressClass, notificationAddressClass["ChannelName"]);
                 options.AddPropertyToRetrieve(notificationAddressClass, notificationAddressClass["TargetAddress"]);

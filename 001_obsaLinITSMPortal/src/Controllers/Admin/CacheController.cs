@@ -8,7 +8,6 @@ using obsaLin.ITSMPortal.Models.Forms;
 using obsaLin.ITSMPortal.Models.Navigation;
 using obsaLin.ITSMPortal.Models.SDK;
 using obsaLin.ITSMPortal.Helpers.CacheManagement;
-using obsaLin.ITSMPortal.Models.EMO.Creation;
 using obsaLin.ITSMPortal.Areas.EndUser.Models;
 using obsaLin.ITSMPortal.Models.Settings;
 

@@ -97,7 +97,7 @@ namespace obsaLin.ITSMPortal.Controllers.Shared
             {
                 // With exchange cookies the browser's credentials cannot be dropped server-side,
                 // so sign-out runs as a two-request handshake keyed on the itxSingOutUser cookie.
-                if (sdkService.PortalSettings.AuthenticationMethod == AuthenticationMethod.ExchangeCookies)
+                if (sdkService.PortalSettings.AuthenticationMethod == obsaLin.ITSMPortal.Helpers.Security.AuthenticationMethodEnum.ExchangeCookies)
                 {
                     tracer.WriteTrace(LogTraceLevel.Debug, "itxSingOutUser cookies: {0}", Request.Cookies.ContainsKey("itxSingOutUser") ? Request.Cookies["itxSingOutUser"] : "[none]");
                     tracer.WriteTrace(LogTraceLevel.Debug, "returnPath: {0}", returnPath);

@@ -1,23 +1,19 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Hosting;
 using obsaLin.ITSMPortal.Models.SDK;
-using obsaLin.ITSMPortal.Areas.Analyst.Models;
 using System;
 using obsaLin.ITSMPortal.Helpers;
 using obsaLin.ITSMPortal.Models.Forms;
 using obsaLin.ITSMPortal.Models.MVC;
 using obsaLin.ITSMPortal.Models.EMO;
-using obsaLin.ITSMPortal.Helpers.Location;
 using Microsoft.EnterpriseManagement.Common;
 using System.Collections.Generic;
 using obsaLin.ITSMPortal.Shared.EMO;
 using obsaLin.ITSMPortal.Shared.Helpers;
-using obsaLin.ITSMPortal.Models.Relationships;
 using System.Linq;
 using Microsoft.EnterpriseManagement.Configuration;
 using obsaLin.ITSMPortal.Helpers.SDK;
 using Microsoft.AspNetCore.Http;
-using Microsoft.EnterpriseManagement.Configuration.IO;
 using Microsoft.EnterpriseManagement.ConnectorFramework;
 using obsaLin.ITSMPortal.Models.Cache;
 

@@ -96,12 +96,12 @@ namespace obsaLin.ITSMPortal.Controllers.Shared
             return null;
         }
 
-        public List<Shared.EMO.EMObject> GetTemplates(Guid instanceId)
+        public List<obsaLin.ITSMPortal.Shared.EMO.EMObject> GetTemplates(Guid instanceId)
         {
             return norificationModel.GetNotificationTemplatesFor(instanceId);
         }
 
-        public List<Shared.EMO.EMObject> GetLanguages(Guid templateId)
+        public List<obsaLin.ITSMPortal.Shared.EMO.EMObject> GetLanguages(Guid templateId)
         {
             return norificationModel.GetCultureFromTemplate(templateId);
         }

@@ -8,9 +8,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using System.Security.Principal;
 using obsaLin.ITSMPortal.Helpers;
-using obsaLin.ITSMPortal.Helpers.ObsaLin;
 using obsaLin.ITSMPortal.Models.Cache;
-using obsaLin.ITSMPortal.Areas.Analyst.Models;
 using obsaLin.ITSMPortal.Shared.Helpers;
 using Microsoft.Extensions.Logging;
 

@@ -3,6 +3,7 @@ namespace obsaLin.ITSMPortal.Helpers.API
     public enum LDAP_RESULT
     {
         OK = 0,
+        LOGON32_SUCCESS = OK,
         ERROR_NO_SUCH_USER = 1317,
         ERROR_LOGON_FAILURE = 1326,
         ERROR_INVALID_LOGON_HOURS = 1328,

@@ -37,7 +37,10 @@ namespace obsaLin.ITSMPortal.Helpers.ExceptionMiddleware
             {
                 // Null when there is no SDK service; the branches below use this localizer only
                 // after checking the service for null.
-                var l = sdkService?.GlobalLocalizer.WithCulture(context.Features.Get<IRequestCultureFeature>().RequestCulture.UICulture);
+                // IStringLocalizer has no WithCulture since Microsoft.Extensions.Localization 3.0; the
+                // localizer reads the current UI culture, so that is set to the request's.
+                System.Globalization.CultureInfo.CurrentUICulture = context.Features.Get<IRequestCultureFeature>().RequestCulture.UICulture;
+                var l = sdkService?.GlobalLocalizer;
                 if (er is ObjectNotFoundException)
                 {
                     var eo = er as ObjectNotFoundException;

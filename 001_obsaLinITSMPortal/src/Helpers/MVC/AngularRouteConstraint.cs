@@ -21,10 +21,11 @@ namespace obsaLin.ITSMPortal.Helpers.MVC
         private bool checkIfPresent;
         protected ISdkService sdlService;
 
-        public AngularRouteConstraint(bool checkIfPresent, ISdkService service)
+        // withArea: the routes with an area take the AngularJS calls, so it is checkIfPresent.
+        public AngularRouteConstraint(bool withArea, ISdkService sdkService)
         {
-            this.checkIfPresent = checkIfPresent;
-            this.sdlService = service;
+            this.checkIfPresent = withArea;
+            this.sdlService = sdkService;
         }
 
         public virtual bool Match(HttpContext httpContext, IRouter route, string routeKey, RouteValueDictionary values, RouteDirection routeDirection)

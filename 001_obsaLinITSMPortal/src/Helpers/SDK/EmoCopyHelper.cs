@@ -9,14 +9,9 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 
 using obsaLin.ITSMPortal.Models.SDK;
-using obsaLin.ITSMPortal.Models.Solutions;
-using obsaLin.ITSMPortal.Models.Workspace;
-using obsaLin.ITSMPortal.Models.User;
 using obsaLin.ITSMPortal.Models.Cache;
-using obsaLin.ITSMPortal.Models.Config;
 using obsaLin.ITSMPortal.Models.MVC;
 using obsaLin.ITSMPortal.Models.Forms;
-using obsaLin.ITSMPortal.Models.Portal;
 
 using obsaLin.ITSMPortal.Helpers.dotnet;
 

@@ -13,7 +13,6 @@ using Microsoft.EnterpriseManagement.Configuration;
 using obsaLin.ITSMPortal.Shared.EMO;
 using obsaLin.ITSMPortal.Models.EMO;
 using Microsoft.EnterpriseManagement.Common;
-using Microsoft.EnterpriseManagement.EntitySchema;
 using System.Globalization;
 using obsaLin.ITSMPortal.Shared;
 

@@ -1,4 +1,3 @@
-using obsaLin.ITSMPortal.Models.Controllers;
 using obsaLin.ITSMPortal.Models.Settings;
 using obsaLin.ITSMPortal.Models.SDK;
 

@@ -19,7 +19,6 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
     using System.DirectoryServices;
     using System.Collections.Generic;
     using System.Linq;
-    using ExceptionLibrary.Base;
     using System.Xml.XPath;
     using System.Security;
     using System.Xml.Linq;

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc.Filters;
 using System.Reflection;
 using System.Security.Principal;
 using Microsoft.AspNetCore.Http;
-using Jaldania.ITSMPortal.Shared.Utilities;
 using obsaLin.ITSMPortal.Models.SDK;
 
 namespace obsaLin.ITSMPortal.Helpers.Security

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using System;
-using Jaldania.ITSMPortal.Shared.Utilities;
 using obsaLin.ITSMPortal.Helpers.SDK;
 using obsaLin.ITSMPortal.Models.SDK;
 

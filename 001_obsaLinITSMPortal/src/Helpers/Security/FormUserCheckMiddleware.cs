@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Jaldania.ITSMPortal.Shared.Utilities;
 
 namespace obsaLin.ITSMPortal.Helpers.Security
 {
@@ -26,7 +25,7 @@ namespace obsaLin.ITSMPortal.Helpers.Security
             using (var tracer = new Tracer())
             {
                 string user = context.Request.Cookies["itx.username"];
-                tracer.WriteTrace(Jaldania.ITSMPortal.Shared.Utilities.LogTraceLevel.Info, "User from cookies: '" + user + "'", new object[] { });
+                tracer.WriteTrace(LogTraceLevel.Info, "User from cookies: '" + user + "'", new object[] { });
 
                 // Only requests tagged by the AngularJS client are checked; plain page loads pass
                 // through.
@@ -34,7 +33,7 @@ namespace obsaLin.ITSMPortal.Helpers.Security
                     context.Request.Headers["X-RequestedBy"].Contains("angularjs"))
                 {
                     var thread = Thread.CurrentPrincipal;
-                    tracer.WriteTrace(Jaldania.ITSMPortal.Shared.Utilities.LogTraceLevel.Verbose, "User from thread: '{0}', authenticated: {1}", thread?.Identity?.Name, thread?.Identity?.IsAuthenticated);
+                    tracer.WriteTrace(LogTraceLevel.Verbose, "User from thread: '{0}', authenticated: {1}", thread?.Identity?.Name, thread?.Identity?.IsAuthenticated);
 
                     // A null thread identity is not treated as a change; the comparison ignores
                     // case.

@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
-using Jaldania.ITSMPortal.Shared.Utilities;
 using obsaLin.ITSMPortal.Models.Settings;
 using obsaLin.ITSMPortal.Models.SDK;
 
@@ -98,7 +97,7 @@ namespace obsaLin.ITSMPortal.Helpers.Security
             using(var tracer = new Tracer())
             {
                 var windowsIdentity = new WindowsIdentity(loggedOnUserPtr, "WindowsAuthentication", isAuthenticated ? WindowsAccountType.Normal : WindowsAccountType.Anonymous, isAuthenticated);
-                tracer.WriteTrace(Jaldania.ITSMPortal.Shared.Utilities.LogTraceLevel.Debug, "Set WindowsIdentity to current user and current thread, user: {0}", windowsIdentity.Name);
+                tracer.WriteTrace(LogTraceLevel.Debug, "Set WindowsIdentity to current user and current thread, user: {0}", windowsIdentity.Name);
                 Thread.CurrentPrincipal = new WindowsPrincipal(windowsIdentity);
 
                 if (isAuthenticated)
@@ -136,11 +135,11 @@ namespace obsaLin.ITSMPortal.Helpers.Security
                 // Get the the necessary services via DI
                 ISdkService sdkService = context.HttpContext.RequestServices.GetRequiredService<ISdkService>();
                 // Only cookie names are traced; values are masked.
-                tracer.WriteTrace(Jaldania.ITSMPortal.Shared.Utilities.LogTraceLevel.Debug, "Cookies data:\r\n{0}", string.Join(Environment.NewLine, context.HttpContext.Request.Cookies.Select(p => $"{p.Key}: (hidden)").ToArray()));
+                tracer.WriteTrace(LogTraceLevel.Debug, "Cookies data:\r\n{0}", string.Join(Environment.NewLine, context.HttpContext.Request.Cookies.Select(p => $"{p.Key}: (hidden)").ToArray()));
                 var userPtr = sdkService.CacheHelper.UserToken;
                 if (userPtr == IntPtr.Zero)
                 {
-                    tracer.WriteTrace(Jaldania.ITSMPortal.Shared.Utilities.LogTraceLevel.Info, "User Token is empty, logging out user", new object[] { });
+                    tracer.WriteTrace(LogTraceLevel.Info, "User Token is empty, logging out user", new object[] { });
                     // Reject the user if it wasn't in the cache
                     context.RejectPrincipal();
                     // Signs out the named scheme so the cookie is removed as well as rejected.
@@ -150,7 +149,7 @@ namespace obsaLin.ITSMPortal.Helpers.Security
 
                 sdkService.CacheHelper.UserToken = userPtr;
                 var wi = new WindowsIdentity(sdkService.CacheHelper.UserToken, "WindowsAuthentication");
-                tracer.WriteTrace(Jaldania.ITSMPortal.Shared.Utilities.LogTraceLevel.Verbose, "Re-logging in user {0}", wi.Name);
+                tracer.WriteTrace(LogTraceLevel.Verbose, "Re-logging in user {0}", wi.Name);
                 context.HttpContext.User = new ClaimsPrincipal(wi);
             }
         }

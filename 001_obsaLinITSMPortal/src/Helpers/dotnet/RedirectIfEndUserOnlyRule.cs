@@ -1,10 +1,5 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Rewrite;
-using useREST.SCSM.SDK;
-using useREST.SCSM.SDK.Cache;
-using useREST.SCSM.SDK.Configuration;
-using useREST.SCSM.SDK.Extensions;
-using obsaLin.ITSMPortal.Models.Config;
 using obsaLin.ITSMPortal.Models.SDK;
 using System.Linq;
 using System.Security;

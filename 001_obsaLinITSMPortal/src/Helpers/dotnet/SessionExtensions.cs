@@ -15,7 +15,7 @@ namespace obsaLin.ITSMPortal.Helpers.dotnet
 
         public static T GetSerialized<T>(this ISession session, string key)
         {
-            using (var tracer = new Tracer(memberName: key))
+            using (var tracer = new Tracer(memberParameters: key))
             {
                 tracer.WriteTrace(LogTraceLevel.Info, "Session Id: {0}", session.Id);
 
@@ -34,7 +34,7 @@ namespace obsaLin.ITSMPortal.Helpers.dotnet
 
         public static void SetSerialized<T>(this ISession session, string key, T value)
         {
-            using (var tracer = new Tracer(memberName: key))
+            using (var tracer = new Tracer(memberParameters: key))
             {
                 tracer.WriteTrace(LogTraceLevel.Info, "Session Id: {0}", session.Id);
 

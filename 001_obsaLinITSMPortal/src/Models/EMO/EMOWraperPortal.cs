@@ -5,8 +5,8 @@ namespace obsaLin.ITSMPortal.Models.EMO
     /// <summary>
     /// Класс-обертка для ManagementPackObject
     /// </summary>
-    public class EMOWraperPortal : Shared.EMO.EMOWraper
+    public class EMOWraperPortal : Shared.EMO.EMOWraper, Shared.EMO.ISdkEMOWrapper
     {
-        public EMOWraperPortal(ISdkService sdkService, bool returnStream = true, bool wrapperLightMode = false) : base(sdkService, sdkService.Localization.DefaultRequestCulture.UICulture, returnStream, wrapperLightMode ) { }        
+        public EMOWraperPortal(ISdkService sdkService, bool useFullData = true, bool lightmode = false) : base(sdkService, sdkService.Localization.DefaultRequestCulture.UICulture, useFullData, lightmode ) { }        
     }
 }

@@ -10,7 +10,6 @@ using obsaLin.ITSMPortal.Shared.Helpers;
 using obsaLin.ITSMPortal.Shared.EMO;
 using Newtonsoft.Json.Linq;
 using System.Security.Principal;
-using obsaLin.ITSMPortal.Extensions;
 using obsaLin.ITSMPortal.Helpers;
 using obsaLin.ITSMPortal.Models.SDK;
 
@@ -401,7 +400,7 @@ namespace obsaLin.ITSMPortal.Models.EMO
                      sdkService.MG.Templates.GetObjectTemplate(templateId);
                 tracer.WriteTrace(LogTraceLevel.Info, "Try to apply template '{0}'", objTemplate.DisplayName);
 
-                var w = new EMOWraperPortal(sdkService, applyTemplateValues: true, commitTemplateValues: false);
+                var w = new EMOWraperPortal(sdkService);
                 if (IsTypeProjection == true)
                 {
                     EnterpriseManagementObjectProjection emop = ProcessToEnterpriseObjectProjection(sdkService, false);

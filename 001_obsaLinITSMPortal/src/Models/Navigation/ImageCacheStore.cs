@@ -6,8 +6,6 @@ using obsaLin.ITSMPortal.Models.SDK;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Configuration;
-using Microsoft.EnterpriseManagement.Configuration.IO;
-using Microsoft.EnterpriseManagement.Presentation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
@@ -68,7 +66,7 @@ namespace obsaLin.ITSMPortal.Models.Navigation
             using (Tracer trace = new Tracer())
             {
                 // The connection is made on the calling thread and shared by both loader tasks.
-                EnterpriseManagementGroup mg = _emgConnectionManager.Connect();
+                EnterpriseManagementGroup mg = _emgConnectionManager.Connect(null);
                 CancellationToken token = default(CancellationToken);
                 return Task.Run(() =>
                 {

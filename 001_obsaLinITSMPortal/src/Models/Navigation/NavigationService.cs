@@ -4,7 +4,6 @@ using obsaLin.ITSMPortal.Models.SDK;
 using obsaLin.ITSMPortal.Shared.EMO;
 using Microsoft.EnterpriseManagement;
 using Newtonsoft.Json;
-using Jaldania.ITSMPortal.Shared.Navigation;
 using System;
 using System.Collections.Generic;
 

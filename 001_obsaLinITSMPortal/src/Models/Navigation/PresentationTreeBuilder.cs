@@ -83,8 +83,8 @@ namespace obsaLin.ITSMPortal.Models.Navigation
         /// </summary>
         public EMObject GetFolderContent(Guid parentFolderId, bool viewOnly)
         {
-            using (Tracer tracer = new Tracer(parentFolderId: $"parentFolderId: {parentFolderId}, viewOnly: {viewOnly}"))
-            using (new PerfTracer(parentFolderId: parentFolderId))
+            using (Tracer tracer = new Tracer(memberParameters: $"parentFolderId: {parentFolderId}, viewOnly: {viewOnly}"))
+            using (new PerfTracer(nameof(GetFolderContent), memberParameters: parentFolderId))
             {
                 EMObject retObject = new EMObject();
                 sdkService.RunImpersonated(() =>
@@ -94,7 +94,7 @@ namespace obsaLin.ITSMPortal.Models.Navigation
                     if (!viewOnly)
                     {
                         ParallelQuery<ManagementPackFolder> subFolders = null;
-                        using (PerfTracer perfTrace7 = new PerfTracer("_GetSubFolder", parentFolderId: parentFolderId))
+                        using (PerfTracer perfTrace7 = new PerfTracer("_GetSubFolder", memberParameters: parentFolderId))
                         {
                             subFolders = GetSubFoldersOrdered(parentFolderId).AsParallel();
                         }
@@ -109,7 +109,7 @@ namespace obsaLin.ITSMPortal.Models.Navigation
                             // from the source query is not kept.
                             subFolders.ForAll(subFolder =>
                             {
-                                using (PerfTracer perfTrace2 = new PerfTracer("_ProcessSubFolder", parentFolderId: subFolder.Name))
+                                using (PerfTracer perfTrace2 = new PerfTracer("_ProcessSubFolder", memberParameters: subFolder.Name))
                                 {
                                     EMObject subFolderObject = CreateFolderObject(subFolder, Constants.Enum_System_Internal_ManagementPack_Images_u16x16Icon);
                                     perfTrace2.WriteMark("_CreateFolderObject");
@@ -151,7 +151,7 @@ namespace obsaLin.ITSMPortal.Models.Navigation
 
         private IOrderedEnumerable<ManagementPackFolder> GetSubFoldersOrdered(Guid parentFolderId)
         {
-            using (Tracer tracer = new Tracer(parentFolderId: parentFolderId))
+            using (Tracer tracer = new Tracer(memberParameters: parentFolderId))
             {
                 IList<ManagementPackFolder> subFolders = null;
                 subFolders = sdkService.MG.Presentation.GetFolders(new ManagementPackFolderCriteria($"ParentFolder = '{parentFolderId}' and Category in ('{Constants.Enum_obsaLin_ITSMPortal_Analyst_PublishedView}')"));

@@ -1,4 +1,3 @@
-using obsaLin.ITSMPortal.Areas.Analyst.Models.DataTables;
 using obsaLin.ITSMPortal.Helpers;
 using obsaLin.ITSMPortal.OData;
 using obsaLin.ITSMPortal.Shared.Helpers;
@@ -48,7 +47,7 @@ namespace obsaLin.ITSMPortal.Models.OData
                 orderByValue = EdmEmoDataType.EscapePropertyName(orderByValue);
                 OrderByClause oc = ODataUriParser.ParseOrderBy(orderByValue, model, model.EdmType);
                 // Unlike the filter, the work item flag is not passed here.
-                string propName = GetFormattedString(oc.Expression);
+                string propName = GetFormattedString(oc.Expression, false);
                 direction = oc.Direction;
                 TR.WriteTrace(LogTraceLevel.Info, "propName: {0}", propName);
                 return propName;

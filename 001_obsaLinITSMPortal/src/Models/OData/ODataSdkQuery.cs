@@ -1,20 +1,15 @@
 using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
-using Microsoft.EnterpriseManagement.Extensions;
-using obsaLin.ITSMPortal.Extensions;
 using obsaLin.ITSMPortal.Helpers;
 using obsaLin.ITSMPortal.Helpers.SDK;
 using obsaLin.ITSMPortal.Models.EMO;
 using obsaLin.ITSMPortal.Models.SDK;
-using obsaLin.ITSMPortal.Models.SDK.SCSMViewParser;
+using static obsaLin.ITSMPortal.Models.SDK.SCSMViewParser;
 using obsaLin.ITSMPortal.OData;
 using obsaLin.ITSMPortal.Shared.EMO;
 using obsaLin.ITSMPortal.Shared.Helpers;
-using obsaLin.ITSMPortal.Shared.Models;
-using obsaLin.ITSMPortal.Shared.Models.OData;
 using Microsoft.Data.OData.Query;
 using Microsoft.EnterpriseManagement;
-using Microsoft.EnterpriseManagement.GenericOperators;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -292,7 +287,7 @@ namespace obsaLin.ITSMPortal.Models.OData
 
                 if (string.IsNullOrEmpty(queryParams.Filter) == false)
                 {
-                    strCriteria = helper.BuildFilterExpression(strCriteria, queryParams.Filter);
+                    strCriteria = helper.BuildFilterExpression(strCriteria, queryParams.Filter, false);
                 }
 
                 if (string.IsNullOrEmpty(strCriteria))

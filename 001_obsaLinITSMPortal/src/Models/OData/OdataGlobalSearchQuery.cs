@@ -67,7 +67,7 @@ namespace obsaLin.ITSMPortal.Models.OData
             // calling user's affected or created work items.
             return sdkService.RunImpersonated(()=>
             {
-                return GetMultiTargetViewObjects(queryParams);
+                return GetMultiTargetViewObjects(queryParams, null, null);
             });
         }
 
@@ -127,7 +127,7 @@ namespace obsaLin.ITSMPortal.Models.OData
             var criteriaKB = LanguageHelper.BuildExpressionWithLanguages(Constants.Criteria_GetKBWithLCIDFilter, "$Context/Property[Type='KB!System.Knowledge.Article']/PrimaryLocaleID$", sdkService);
             #endregion
 
-            var kbReader = GetEMOReader(mpKB, null, queryParams, criteriaKB);
+            var kbReader = GetEMOReader(mpKB, null, queryParams, criteriaKB, null);
 
             return GetODataObjectFromReader(queryParams, kbReader);
         }

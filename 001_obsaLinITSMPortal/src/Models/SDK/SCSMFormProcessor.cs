@@ -1,6 +1,5 @@
 using obsaLin.ITSMPortal.Helpers;
 using obsaLin.ITSMPortal.Helpers.API;
-using obsaLin.ITSMPortal.Models.CacheHelpers;
 using obsaLin.ITSMPortal.Models.Forms;
 using obsaLin.ITSMPortal.Models.MVC;
 using obsaLin.ITSMPortal.Shared.Helpers;

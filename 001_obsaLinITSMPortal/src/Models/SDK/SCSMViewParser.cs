@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
-using Microsoft.EnterpriseManagement.Configuration.IO;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

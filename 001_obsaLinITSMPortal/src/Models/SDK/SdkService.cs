@@ -1395,7 +1395,7 @@ namespace obsaLin.ITSMPortal.Models.SDK {
         /// <summary>
         /// Get attachment settings for particular type of work item
         /// </summary>
-        public RequestOfferingModel.AttachmentSettings GetAttachmentSettingsForClass(ManagementPackClass tragetClass) {
+        public obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.AttachmentSettings GetAttachmentSettingsForClass(ManagementPackClass tragetClass) {
             using (new Tracer("GetAttachmentSettingsForClass")) {
                 Guid settingsClassId = Guid.Empty;
                 if (tragetClass.IsSubtypeOf(_emgCache.Get().MPCache.ClassCache[projectionConstants.Class_System_WorkItem_Incident])) {
@@ -1416,10 +1416,10 @@ namespace obsaLin.ITSMPortal.Models.SDK {
         /// <summary>
         /// Get attachment settings from configured work item settings
         /// </summary>
-        public RequestOfferingModel.AttachmentSettings GetAttachmentSettings(Guid settingsClassId) {
+        public obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.AttachmentSettings GetAttachmentSettings(Guid settingsClassId) {
             using (new Tracer("GetAttachmentSettings")) {
                 var fileAttDescriptior = MG.EntityObjects.GetObject<EnterpriseManagementObject>(settingsClassId, ObjectQueryOptions.Default);
-                RequestOfferingModel.AttachmentSettings retVal = new RequestOfferingModel.AttachmentSettings();
+                obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.AttachmentSettings retVal = new obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.AttachmentSettings();
                 // Change and service-request settings use different property names from incident
                 // settings. Any other id returns the model with its defaults.
                 if (settingsClassId == projectionConstants.Class_System_GlobalSetting_ChangeSettings || settingsClassId == projectionConstants.Class_System_GlobalSetting_ServiceRequestSettings) {
@@ -2012,7 +2012,7 @@ namespace obsaLin.ITSMPortal.Models.SDK {
                     objectTemplate.PropertyCollection.Clear();
                     objectTemplate.ObjectCollection.Clear();
                 }
-                var templ = emo.ProcessToEnterpriseObjectProjection(this);
+                var templ = emo.ProcessToEnterpriseObjectProjection(this, false);
 
                 ObjectTemplateHelper.PopulatePropertyCollection(objectTemplate.PropertyCollection, templ.Object, currenMP);
                 ObjectTemplateHelper.PopulateObjectCollection(objectTemplate.ObjectCollection, templ, currenMP);

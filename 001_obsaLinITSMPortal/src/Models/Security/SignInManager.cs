@@ -92,7 +92,7 @@ namespace obsaLin.ITSMPortal.Models.Security
                 // cleared, but no cookie is issued here.
                 if (sdkService.PortalSettings.AuthenticationMethod == AuthenticationMethodEnum.FormsAuthentication)
                 {
-                    ClaimsPrincipal claimPrincipal = FormsAuthenticationExtensions.ProcessLoggedUser(userPtr, sdkService, httpContextAccessor, recache: true);
+                    ClaimsPrincipal claimPrincipal = FormsAuthenticationExtensions.ProcessLoggedUser(userPtr, sdkService, httpContextAccessor);
                     await httpContextAccessor.HttpContext.SignInAsync("Cookies", claimPrincipal);
                 }
             }

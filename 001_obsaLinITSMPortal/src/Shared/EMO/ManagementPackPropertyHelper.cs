@@ -26,7 +26,7 @@ namespace obsaLin.ITSMPortal.Shared.EMO
             prop.Required = property.Required;
             prop.Scale = property.Scale;
             prop.SystemType = property.SystemType;
-            prop.Type = property.Type;
+            prop.Type = (EMOPropertyTypeEnum)Enum.Parse(typeof(EMOPropertyTypeEnum), property.Type.ToString());
 
             return prop;
         }

@@ -91,6 +91,7 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
         public static readonly Guid Enum_System_Internal_ManagementPack_Images_u16x16Icon = new Guid("f12781d6-ee13-8a03-7aed-49580ebb290b");
         public static readonly Guid Enum_System_Internal_ManagementPack_Images_u32x32Icon = new Guid("dc29bc42-3f14-f8b2-1500-f84adb249b73");
         public static readonly Guid Enum_System_Knowledge_CategoryEnum = new Guid("c3dbcba8-0357-606b-0744-13c23f9a6af1");
+        public static readonly Guid Enum_System_Offering_StatusEnum_Draft = new Guid("f5b93d1f-1653-24c6-385e-994ed5e547a9");
         public static readonly Guid Enum_System_Offering_StatusEnum_Published = new Guid("9ca7e043-7b52-8cec-f5fb-67d56634d18f");
         public static readonly Guid Enum_System_WorkItem_ActionLogEnum_EmailSent = new Guid("15e86d4a-1b55-01be-c9fa-660a3cb3fc26");
         public static readonly Guid Enum_System_WorkItem_ActionLogEnum_FileAttached = new Guid("aa88cefa-1c40-c1d2-8d64-162f5cb25f2b");
@@ -155,6 +156,7 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
         public static readonly Guid TP_Jaldania_ITSMPortalSupporting_Objects_WorkItem_ProjectionType = new Guid("e2debffe-10a6-cacc-7b58-be6f0cb935c5");
         public static readonly Guid TP_Jaldania_ITSMPortalSupporting_WindowsComputer_ProjectionType = new Guid("4b044e4a-a6d0-e906-e62d-b33d2982caa6");
         public static readonly Guid TP_Microsoft_EnterpriseManagement_ServiceManager_UI_GlobalOperators_Projection = new Guid("5eb09dcf-c30b-53d0-35fb-481e0c9ceeb8");
+        public static readonly Guid TP_System_RequestOffering_ProjectionType = new Guid("4abf0112-51c5-f172-cf76-2146656354ea");
         public static readonly Guid TP_System_UserOwnedConfigItems_ProjectionType = new Guid("a9b45b67-0296-1d56-800d-2e21b418b3c1");
         public static readonly Guid TP_obsaLin_Announcement_ProjectionType = new Guid("514b3c65-82c1-670a-87bf-7db297b6ec15");
         public static readonly Guid TP_obsaLin_ITSMPortalSupporting_FavoriteOfferingConnection_ProjectionType = new Guid("6debd044-5d70-ad43-ea8c-0c1709e8acf1");
@@ -800,5 +802,18 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
         /// A Guid with or without braces, nothing else.
         /// </summary>
         public static readonly Regex GuidExpression = new Regex(@"^\{?[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}\}?$", RegexOptions.Compiled);
+
+        /// <summary>
+        /// Tokens in question prompts that the request offering model reads (the console writes the
+        /// same tokens, see the console's Constants).
+        /// </summary>
+        public const string Token_NoPreloadForQuery = "<%NoPreload%>";
+        public const string Token_ExpandResults = "<%ExpandResults%>";
+        public static readonly Regex Token_DefaultValueRegex = new Regex("<%DefaultValue\\s+Value=[\\\"'](?<value>.*)[\\\"']%>", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        public static readonly Regex Token_PageBreakRegex = new Regex("(<%PageBreak\\s+Title=\\\"(?<Title>.*)\\\"%>)|(<%PageBreak\\s*?%>)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        /// <summary>
+        /// The title of a titled page break, its only group.
+        /// </summary>
+        public static readonly Regex Token_PageBreakTitleRegex = new Regex("<%PageBreak\\s+Title=\\\"(?<Title>.*)\\\"%>", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     }
 }

@@ -3,7 +3,6 @@ using Microsoft.EnterpriseManagement;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Logging;
 using System.Security.Cryptography.X509Certificates;
-using Jaldania.ITSMPortal.Shared.Configuration;
 
 namespace obsaLin.ITSMPortal.Shared.Model
 {

@@ -121,7 +121,7 @@ public class ViewSettingsController : Controller
                 var projCriteria = new Microsoft.EnterpriseManagement.Common.ObjectProjectionCriteria(viewSettingsCriteria, tpPersistedProjections, this.sdkService.MG);
                 tracer.WriteTrace(LogTraceLevel.Debug, "TP:\r\n" + tpPersistedProjections.Name);
                 tracer.WriteTrace(LogTraceLevel.Debug, "Criteria:\r\n" + viewSettingsCriteria);
-                var settingsPersistedProjectionReader = this.sdkService.MG.EntityObjects.GetObjectProjectionReader(projCriteria, Microsoft.EnterpriseManagement.Common.ObjectQueryOptions.Default);
+                var settingsPersistedProjectionReader = this.sdkService.MG.EntityObjects.GetObjectProjectionReader<Microsoft.EnterpriseManagement.Common.EnterpriseManagementObject>(projCriteria, Microsoft.EnterpriseManagement.Common.ObjectQueryOptions.Default);
 
                 retList.AddRange(settingsPersistedProjectionReader.Select(viewSetting => PortalViewSettingsModel.FromEmo(viewSetting.Object)).OrderBy(s => s.DisplayName));
                 return retList;
@@ -178,7 +178,7 @@ public class ViewSettingsController : Controller
             var projCriteria = new Microsoft.EnterpriseManagement.Common.ObjectProjectionCriteria(viewSettingsCriteria, tpPersistedProjections, this.sdkService.MG);
             tracer.WriteTrace(LogTraceLevel.Debug, "TP:\r\n" + tpPersistedProjections.Name);
             tracer.WriteTrace(LogTraceLevel.Debug, "Criteria:\r\n" + viewSettingsCriteria);
-            var settingsPersistedProjectionReader = this.sdkService.MG.EntityObjects.GetObjectProjectionReader(projCriteria, Microsoft.EnterpriseManagement.Common.ObjectQueryOptions.Default);
+            var settingsPersistedProjectionReader = this.sdkService.MG.EntityObjects.GetObjectProjectionReader<Microsoft.EnterpriseManagement.Common.EnterpriseManagementObject>(projCriteria, Microsoft.EnterpriseManagement.Common.ObjectQueryOptions.Default);
             return settingsPersistedProjectionReader;
         }
     }

@@ -23,7 +23,7 @@ using System.Web;
 
 namespace obsaLin.ITSMPortal.Areas.EndUser.Controllers
 {
-    [Area(ViewModeEnum.EndUser)]
+    [Area(nameof(ViewModeEnum.EndUser))]
     public class FormsController : Controller
     {
         private ISdkService sdkService;

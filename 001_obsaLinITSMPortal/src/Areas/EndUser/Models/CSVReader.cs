@@ -2,7 +2,7 @@ using obsaLin.ITSMPortal.Helpers;
 using obsaLin.ITSMPortal.Models.SDK;
 using obsaLin.ITSMPortal.Shared.EMO;
 using obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel;
-using obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.GridFieldConfiguration;
+using static obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.GridFieldConfiguration;
 using LumenWorks.Framework.IO.Csv;
 using Microsoft.Data.OData.Query;
 using Microsoft.Data.OData.Query.SemanticAst;

@@ -9,7 +9,6 @@ using obsaLin.ITSMPortal.Shared.Helpers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EnterpriseManagement.Common;
-using Microsoft.EnterpriseManagement.Common.DataConverter;
 using Microsoft.EnterpriseManagement.Configuration;
 using Newtonsoft.Json;
 using System;

@@ -1,6 +1,5 @@
 using obsaLin.ITSMPortal.Helpers;
 using obsaLin.ITSMPortal.Helpers.API;
-using obsaLin.ITSMPortal.Helpers.Log;
 using obsaLin.ITSMPortal.Helpers.PSH;
 using obsaLin.ITSMPortal.Helpers.SDK;
 using Microsoft.AspNetCore.Http;
@@ -31,7 +30,6 @@ using System.Security;
 using System.Security.Principal;
 using System.Globalization;
 using obsaLin.ITSMPortal.Shared.EMO;
-using obsaLin.ITSMPortal.Models.ConditionScripts;
 using Microsoft.EnterpriseManagement;
 using static obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.GridFieldConfiguration;
 using System.Dynamic;
@@ -1276,7 +1274,7 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                         strVal = "";
                     }
 
-                    if (curQuestion.ControlTypeEnum == ROControlType.String)
+                    if (curQuestion.ControlTypeEnum == ROControlType.StringField)
                     {
                         StringFieldConfiguration stringFieldConfig = curQuestion.Configuration as StringFieldConfiguration;
                         if (stringFieldConfig != null && stringFieldConfig.IsHideString)
@@ -1730,7 +1728,7 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                             this.AddEMOPPropertyToOptions(column.PropertyName, tpType, queryOpt, out ManagementPackProperty property);
                         }
 
-                        IObjectProjectionReader<EnterpriseManagementObject> emoReader = this.GetEMOPReader(tpType, null, queryParams, criteria, queryOpt, counting: false);
+                        IObjectProjectionReader<EnterpriseManagementObject> emoReader = this.GetEMOPReader(tpType, null, queryParams, criteria, queryOpt);
                         tracer.WriteTrace(LogTraceLevel.Debug, "Objects found: {0}", emoReader.Count);
 
                         ret = this.GetODataObjectFromReader(queryParams, emoReader, tpType);

@@ -11,17 +11,12 @@ using obsaLin.ITSMPortal.Shared.EMO;
 using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EnterpriseManagement;
-using Microsoft.EnterpriseManagement.Extensions.Workflows;
 using Microsoft.EnterpriseManagement.Notifications;
 using obsaLin.ITSMPortal.Shared.Helpers;
 using obsaLin.ITSMPortal.Models.EMO;
 using obsaLin.ITSMPortal.Shared.ServiceCatalog;
 using Newtonsoft.Json;
-using Microsoft.EnterpriseManagement.Extensions.Workflows.Models;
-using Microsoft.EnterpriseManagement.Extensions.Workflows.Parser;
-using obsaLin.ITSMPortal.Shared.ServiceCatalog.Objects;
 using Newtonsoft.Json.Linq;
-using obsaLin.ITSMPortal.Shared.Extensions;
 using Jaldania.ITSMPortal.Shared.RO;
 
 namespace obsaLin.ITSMPortal.Areas.EndUser.Models

@@ -37,7 +37,7 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.TagHelpers
 			output.Attributes.RemoveAll("itx-rocondition");
 			output.Attributes.RemoveAll("itx-rocondition-summary");
 
-			if (QuestionOrPage.ConditionMode == DependModes.DependOff)
+			if (QuestionOrPage.ConditionMode == ConditionModeEnum.NoCondition)
 				return;
 
 			// bei summary von repeating Tables nix machen

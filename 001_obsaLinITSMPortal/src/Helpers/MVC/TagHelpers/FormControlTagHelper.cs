@@ -10,7 +10,6 @@ using System.Linq;
 using obsaLin.ITSMPortal.Helpers.dotnet;
 using Microsoft.AspNetCore.Http;
 using Jaldania.ITSMPortal.Shared.Helpers;
-using Jaldania.ITSMPortal.Shared.EMO;
 using obsaLin.ITSMPortal.Models.SDK;
 using obsaLin.ITSMPortal.Models.MVC;
 

@@ -20,7 +20,7 @@ namespace obsaLin.ITSMPortal.Helpers.SDK.Extensions
         /// Returns "Property[Type='alias!TypeName']/PropName", or with idsOnly both parts are ids.
         /// May add a reference to mp as a side effect.
         /// </summary>
-        public static string ToStringHelper(this PropertyPathElement pathElement, ManagementPack mp, bool idsOnly)
+        public static string ToStringHelper(this PropertyPathElement pathElement, ManagementPack mp, bool idsOnly = false)
         {
             // With idsOnly a null Property is not caught here and the id lookups below will throw.
             if (pathElement.Property == null && !idsOnly)
@@ -63,7 +63,7 @@ namespace obsaLin.ITSMPortal.Helpers.SDK.Extensions
         /// Returns "Path[Relationship='...'", optional SeedRole and TypeConstraint, then "]". May
         /// add references to mp for the relationship and constraint packs.
         /// </summary>
-        public static string ToStringHelper(this RelationshipPathElement pathElement, ManagementPack mp, bool idsOnly)
+        public static string ToStringHelper(this RelationshipPathElement pathElement, ManagementPack mp, bool idsOnly = false)
         {
             // if the relationship is null, there is nothing to build so we return null.
             if (pathElement.Relationship == null && !idsOnly)

@@ -34,6 +34,14 @@ namespace Microsoft.EnterpriseManagement.Common
         }
 
         /// <summary>
+        /// GetEMOPByEMOId with the default query options.
+        /// </summary>
+        public static EnterpriseManagementObjectProjection GetEMOPByEMOId(this IEntityObjectsManagement entityObjects, Guid emoId, ManagementPackTypeProjection targetTypeProjection)
+        {
+            return GetEMOPByEMOId(entityObjects, emoId, targetTypeProjection, ObjectQueryOptions.Default);
+        }
+
+        /// <summary>
         /// Same query as GetEMOPByEMOId, but reports a miss through the return value and leaves
         /// emop null.
         /// </summary>

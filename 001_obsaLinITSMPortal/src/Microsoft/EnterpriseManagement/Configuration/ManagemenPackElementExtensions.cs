@@ -2,7 +2,6 @@ using Microsoft.EnterpriseManagement.Configuration;
 using System;
 using System.Linq;
 using System.Reflection;
-using obsaLin.ITSMPortal.Shared.Views;
 using obsaLin.ITSMPortal.Shared.Helpers;
 using obsaLin.ITSMPortal.Shared.EMO;
 using obsaLin.ITSMPortal.Helpers;
@@ -164,7 +163,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
             var emo = new EMObject
             {
                 {nameof(tpComponentElement.Alias), tpComponentElement.Alias  },
-                {nameof(tpComponentElement.DisplayName), tpComponentElement.TargetEndpoint.DisplayName ?? tpComponentElement.TargetEndpoint.Name },
+                {"DisplayName", tpComponentElement.TargetEndpoint.DisplayName ?? tpComponentElement.TargetEndpoint.Name },
 
                 { "TargetType", (tpComponentElement.TargetConstraint ?? tpComponentElement.TargetType).ToEMObject() },
                 { "Components",

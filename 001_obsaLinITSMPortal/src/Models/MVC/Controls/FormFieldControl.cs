@@ -1,7 +1,6 @@
 using obsaLin.ITSMPortal.Shared.EMO;
 using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using Microsoft.AspNetCore.Mvc.ViewFeatures.Infrastructure;
 using System;
 
 namespace obsaLin.ITSMPortal.Models.MVC.Controls

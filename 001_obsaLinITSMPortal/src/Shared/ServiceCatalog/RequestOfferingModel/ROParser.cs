@@ -488,7 +488,7 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
 												if (configData.Element("IsShowTimePicker") != null)
 												{
 													if (curQuestion.Configuration == null) {
-														curQuestion.Configuration = new DateFieldConfiguration(null);
+														curQuestion.Configuration = new DateFieldConfiguration((XElement)null);
 													}
 													((DateFieldConfiguration)curQuestion.Configuration).ShowTimePicker = Boolean.Parse(configData.Element("IsShowTimePicker").Value);
 												}

@@ -2,7 +2,6 @@ using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
 using obsaLin.ITSMPortal.Helpers;
-using obsaLin.ITSMPortal.Shared.Configuration;
 using obsaLin.ITSMPortal.Shared.EMO;
 using obsaLin.ITSMPortal.Shared.Helpers;
 using obsaLin.ITSMPortal.Shared.Model;
