@@ -276,7 +276,7 @@ namespace Jaldania.ITSMPortal.Console.UI
         this.curConfig.PSHScriptId = (Guid) this.SelectedInstance["$Id$"];
       }
       // This replaces the whole ControlConfiguration. Outputs from a previous save do not survive.
-      this.windowContext.ControlConfiguration = new ControlConfiguration();
+      this.windowContext.ControlConfiguration = new Microsoft.EnterpriseManagement.ServiceManager.Applications.ServiceCatalog.Tasks.RequestOffering.ControlConfiguration();
       // Multi-select exposes a single string output named JSON. Single-select exposes one output
       // per column, in grid order. For example, columns Name and Email give two outputs called
       // Name and Email.

@@ -17,7 +17,7 @@ public partial class AssignIconControl : WizardRegularPageBase
 	private void butBrowseImage_Click ( object sender , RoutedEventArgs e )
 	{
 			var _ofd = new Microsoft.Win32.OpenFileDialog ( ) ;
-			_ofd . Filter = $"{Helpers.Constants.LocalizationStrings["Images"]} (PNG)|*.png" ;
+			_ofd . Filter = $"{Constants.LocalizationStrings["Images"]} (PNG)|*.png" ;
 			var _ofdRes = _ofd . ShowDialog ( ) ;
 
 			if ( _ofdRes . HasValue && _ofdRes . Value )

@@ -9,6 +9,7 @@ using Microsoft.EnterpriseManagement.ServiceManager.Application.Common;
 using Microsoft.EnterpriseManagement.UI.DataModel;
 using Microsoft.EnterpriseManagement.UI.FormsInfra;
 using Microsoft.EnterpriseManagement.UI.SdkDataAccess.DataAdapters;
+using Microsoft.EnterpriseManagement.UI.Extensions.Shared;
 
 namespace Jaldania.ITSMPortal.Console.UI.ROWizard
 {

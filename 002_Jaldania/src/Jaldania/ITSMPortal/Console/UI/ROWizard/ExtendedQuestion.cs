@@ -38,7 +38,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
             }
         }
 
-        private QuestionModeEnum questionMode = QuestionModeEnum.Normal;
+        private QuestionModeEnum questionMode = QuestionModeEnum.RegularQuestion;
         public QuestionModeEnum QuestionMode
         {
             get { return questionMode; }
@@ -77,16 +77,16 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
                         // PageBreaker, and RepeatingTable becomes PageBreakAndRepeatingTable.
                         if (QuestionMode != QuestionModeEnum.PageBreaker && QuestionMode != QuestionModeEnum.PageBreakAndRepeatingTable)
                         {
-                            QuestionMode = (QuestionMode == QuestionModeEnum.Normal ? QuestionModeEnum.PageBreaker : QuestionModeEnum.PageBreakAndRepeatingTable);
+                            QuestionMode = (QuestionMode == QuestionModeEnum.RegularQuestion ? QuestionModeEnum.PageBreaker : QuestionModeEnum.PageBreakAndRepeatingTable);
                         }
                     }
                     if (!isPageBreak)
                     {
                         // Removes only the page-break part: PageBreakAndRepeatingTable becomes
                         // RepeatingTable, and PageBreaker becomes Normal.
-                        if (QuestionMode != QuestionModeEnum.Normal && QuestionMode != QuestionModeEnum.RepeatingTable)
+                        if (QuestionMode != QuestionModeEnum.RegularQuestion && QuestionMode != QuestionModeEnum.RepeatingTable)
                         {
-                            QuestionMode = (QuestionMode == QuestionModeEnum.PageBreakAndRepeatingTable ? QuestionModeEnum.RepeatingTable : QuestionModeEnum.Normal);
+                            QuestionMode = (QuestionMode == QuestionModeEnum.PageBreakAndRepeatingTable ? QuestionModeEnum.RepeatingTable : QuestionModeEnum.RegularQuestion);
                         }
                     }
                     // A question is in a sub level while it breaks a page or sits in a repeating
@@ -164,16 +164,16 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
                         // RepeatingTable, and PageBreaker becomes PageBreakAndRepeatingTable.
                         if (QuestionMode != QuestionModeEnum.RepeatingTable && QuestionMode != QuestionModeEnum.PageBreakAndRepeatingTable)
                         {
-                            QuestionMode = (QuestionMode == QuestionModeEnum.Normal ? QuestionModeEnum.RepeatingTable : QuestionModeEnum.PageBreakAndRepeatingTable);
+                            QuestionMode = (QuestionMode == QuestionModeEnum.RegularQuestion ? QuestionModeEnum.RepeatingTable : QuestionModeEnum.PageBreakAndRepeatingTable);
                         }
                     }
                     if (!isRepeatingTable)
                     {
                         // Removes only the table part: PageBreakAndRepeatingTable becomes
                         // PageBreaker, and RepeatingTable becomes Normal.
-                        if (QuestionMode != QuestionModeEnum.Normal && QuestionMode != QuestionModeEnum.PageBreaker)
+                        if (QuestionMode != QuestionModeEnum.RegularQuestion && QuestionMode != QuestionModeEnum.PageBreaker)
                         {
-                            QuestionMode = (QuestionMode == QuestionModeEnum.PageBreakAndRepeatingTable ? QuestionModeEnum.PageBreaker : QuestionModeEnum.Normal);
+                            QuestionMode = (QuestionMode == QuestionModeEnum.PageBreakAndRepeatingTable ? QuestionModeEnum.PageBreaker : QuestionModeEnum.RegularQuestion);
                         }
                     }
                     // Turning a table on resets it to a one-question table that is shown in the

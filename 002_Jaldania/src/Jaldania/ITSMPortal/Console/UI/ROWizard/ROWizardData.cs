@@ -39,6 +39,9 @@ using Microsoft.EnterpriseManagement.Core.SdkUtilities.Common;
 using Microsoft.EnterpriseManagement.ServiceManager.Application.Common;
 using Microsoft.EnterpriseManagement.ServiceManager.Application.Common.Global;
 using Jaldania.Tracing;
+using QuestionModeEnum = obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.QuestionModeEnum;
+using ConditionModeEnum = obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.ConditionModeEnum;
+using DependOperators = obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.DependOperators;
 using Pair = Microsoft.EnterpriseManagement.UI.DataModel.Pair<Microsoft.EnterpriseManagement.ServiceManager.Applications.ServiceCatalog.Tasks.RequestOffering.ObjectTemplate, Microsoft.EnterpriseManagement.Configuration.ManagementPackRelationship>;
 
 namespace Jaldania.ITSMPortal.Console.UI.ROWizard
@@ -548,9 +551,9 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
                             .Where(el => el.Element("Depends") != null))
                         {
                             // Only the first child of Depends is read. A condition whose Mode is
-                            // Unused, or has no Mode, leaves the question unconditional.
+                            // NoCondition, or has no Mode, leaves the question unconditional.
                             XElement dependElem = xQuestion.Element("Depends").Elements().FirstOrDefault();
-                            if (dependElem != null && dependElem.Attribute(XName.Get("Mode")) != null && (ConditionModeEnum)Enum.Parse(typeof(ConditionModeEnum), dependElem.Attribute(XName.Get("Mode")).Value) != ConditionModeEnum.Unused)
+                            if (dependElem != null && dependElem.Attribute(XName.Get("Mode")) != null && (ConditionModeEnum)Enum.Parse(typeof(ConditionModeEnum), dependElem.Attribute(XName.Get("Mode")).Value) != ConditionModeEnum.NoCondition)
                             {
                                 // The conditional and the question it depends on are both found by
                                 // SequenceId from the Ordinal and DependFrom attributes.
@@ -896,7 +899,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
                             }
 
                             sbManual.AppendLine(">");
-                            if (question.ConditionMode != ConditionModeEnum.Unused)
+                            if (question.ConditionMode != ConditionModeEnum.NoCondition)
                             {
                                 object dependedValue = question.DependedValue;
 
@@ -1226,7 +1229,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
             // When a question below the second position becomes a page break and the first
             // question is not one, the first question is made a page break as well, keeping its
             // repeating-table flag. This keeps the first page starting at the top.
-            if (oldMode == QuestionModeEnum.NoSpecial || oldMode == QuestionModeEnum.RepeatingTable)
+            if (oldMode == QuestionModeEnum.RegularQuestion || oldMode == QuestionModeEnum.RepeatingTable)
             {
                 if (question.QuestionMode == QuestionModeEnum.PageBreaker 
                     || question.QuestionMode == QuestionModeEnum.PageBreakAndRepeatingTable)
@@ -1234,7 +1237,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
                     if (this.ExtendedQuestions.IndexOf(question) > 1 && this.ExtendedQuestions[0].QuestionMode != QuestionModeEnum.PageBreaker 
                         && this.ExtendedQuestions[0].QuestionMode != QuestionModeEnum.PageBreakAndRepeatingTable)
                     {
-                        this.ExtendedQuestions[0].QuestionMode = this.ExtendedQuestions[0].QuestionMode == QuestionModeEnum.NoSpecial
+                        this.ExtendedQuestions[0].QuestionMode = this.ExtendedQuestions[0].QuestionMode == QuestionModeEnum.RegularQuestion
                             ? QuestionModeEnum.PageBreaker
                             : QuestionModeEnum.PageBreakAndRepeatingTable;
                     }

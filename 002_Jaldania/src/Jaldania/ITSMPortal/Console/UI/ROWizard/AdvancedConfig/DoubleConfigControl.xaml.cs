@@ -58,7 +58,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard.AdvancedConfig
         {
             // Picks the extended question whose SequenceId matches the current question.
             // FirstOrDefault gives null when none matches, and the next line then throws.
-            curExtendedQuestion = ((context.RequestOfferingWizardData as MicrosoftSupport.RequestOffering.ROWizardData).ExtendedQuestions).Where(q => q.BaseQuestion.SequenceId == context.CurrentQuestion.SequenceId).FirstOrDefault();
+            curExtendedQuestion = ((context.RequestOfferingWizardData as ROWizardData).ExtendedQuestions).Where(q => q.BaseQuestion.SequenceId == context.CurrentQuestion.SequenceId).FirstOrDefault();
 
             // Reads as double? with a null fallback so a missing key and a stored value of 0 stay
             // distinct.

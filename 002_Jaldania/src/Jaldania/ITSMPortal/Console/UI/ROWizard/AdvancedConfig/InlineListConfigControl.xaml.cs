@@ -34,7 +34,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard.AdvancedConfig
         {
             // The question is matched by SequenceId. FirstOrDefault yields null when nothing
             // matches, and the next line then throws.
-            curExtendedQuestion = ((context.RequestOfferingWizardData as MicrosoftSupport.RequestOffering.ROWizardData).ExtendedQuestions).Where(q => q.BaseQuestion.SequenceId == context.CurrentQuestion.SequenceId).FirstOrDefault();
+            curExtendedQuestion = ((context.RequestOfferingWizardData as ROWizardData).ExtendedQuestions).Where(q => q.BaseQuestion.SequenceId == context.CurrentQuestion.SequenceId).FirstOrDefault();
             
             // A missing key reads as false, so user input stays enabled.
             IsNoUserInput = curExtendedQuestion.Configuration.GetValue("IsNoUserInput", false);

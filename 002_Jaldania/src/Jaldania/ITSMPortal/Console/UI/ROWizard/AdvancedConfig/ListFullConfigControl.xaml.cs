@@ -29,7 +29,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard.AdvancedConfig
 		public static readonly DependencyProperty ControlObjectProperty = DependencyProperty.Register("ControlObject", typeof(ControlObject), typeof(MPListFullConfigControl), new PropertyMetadata());
 
 		// Using a DependencyProperty as the backing store for SelectionMode.  This enables animation, styling, binding, etc...
-		public static readonly DependencyProperty SelectionModeProperty = DependencyProperty.Register("SelectionMode", typeof(Shared.RO.MPListSelectionModeEnum), typeof(MPListFullConfigControl), new PropertyMetadata(Shared.RO.MPListSelectionModeEnum.Single));
+		public static readonly DependencyProperty SelectionModeProperty = DependencyProperty.Register("SelectionMode", typeof(Shared.RO.MPListSelectionModeEnum), typeof(MPListFullConfigControl), new PropertyMetadata(Shared.RO.MPListSelectionModeEnum.Any));
 
 
 		// Using a DependencyProperty as the backing store for AvailibleEnums.  This enables animation, styling, binding, etc...
@@ -158,8 +158,8 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard.AdvancedConfig
 				this.DefaultValue = ConsoleContextHelper.Instance.GetEnumeration(defaultValueId.Value);
 			}
 
-			// Questions saved without a mode load as Single.
-			this.SelectionMode = curExtendedQuestion.Configuration.GetValue<Shared.RO.MPListSelectionModeEnum>("SelectionMode", Shared.RO.MPListSelectionModeEnum.Single);
+			// Questions saved without a mode load as Any.
+			this.SelectionMode = curExtendedQuestion.Configuration.GetValue<Shared.RO.MPListSelectionModeEnum>("SelectionMode", Shared.RO.MPListSelectionModeEnum.Any);
 			// This empties whichever collection is set now. A new collection replaces it once
 			// allEnums has been gathered.
 			AvailibleEnums.Clear();
@@ -318,7 +318,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard.AdvancedConfig
 		public bool Save()
 		{
 			// do question config
-			curExtendedQuestion.BaseQuestion.ControlObject.ControlConfiguration = this.context.ControlConfiguration = new ControlConfiguration();
+			curExtendedQuestion.BaseQuestion.ControlObject.ControlConfiguration = this.context.ControlConfiguration = new Microsoft.EnterpriseManagement.ServiceManager.Applications.ServiceCatalog.Tasks.RequestOffering.ControlConfiguration();
 
 			// create only one entry for List
 			List<QuestionOutputToken> outputTokens = new List<QuestionOutputToken>();

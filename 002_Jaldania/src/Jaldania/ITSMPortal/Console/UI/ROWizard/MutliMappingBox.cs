@@ -5,7 +5,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
     /// <summary>
     /// Tokenizing text box whose tokens are string values.
     /// </summary>
-    public class QuestionsTokinizedBox : TokenizingControl<string>
+    public class MutliMappingBox : TokenizingControl<string>
     {
     }
 }
