@@ -1,5 +1,9 @@
 // Stands in for the SCSM SDK's management pack loading: turns management pack XML (public SCSM schema) into the
 // element objects of one management group; element ids follow IdRule, texts come from the connection's language.
+// Stand-in data extension: an element may carry the attribute Id="{guid}" beside its ID; that Guid is then the
+// element's id instead of the one the id rule computes from its name (also where its own pack refers to it by name;
+// other packs reach it by Guid only). It is for the few elements whose ids the portal hard-codes and whose real names
+// are not public (a service request type projection, three end-user folders), nothing else.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
