@@ -95,14 +95,17 @@ namespace Microsoft.EnterpriseManagement
         public string GetUserName() => userName;
 
         /// <summary>The groups of the connection's account: its primary group and the groups that list it (/etc/group).</summary>
-        public IList<string> GetConnectedUserAdGroups()
+        public IList<string> GetConnectedUserAdGroups() => UnixGroups(AccountName);
+
+        /// <summary>The groups of a local account: its primary group and the groups that list it (/etc/group).</summary>
+        internal static IList<string> UnixGroups(string account)
         {
             var groups = new List<string>();
             try
             {
-                var passwd = File.ReadAllLines("/etc/passwd").Select(l => l.Split(':')).FirstOrDefault(f => f.Length > 3 && f[0] == AccountName);
+                var passwd = File.ReadAllLines("/etc/passwd").Select(l => l.Split(':')).FirstOrDefault(f => f.Length > 3 && f[0] == account);
                 foreach (var g in File.ReadAllLines("/etc/group").Select(l => l.Split(':')).Where(f => f.Length > 3))
-                    if ((passwd != null && g[2] == passwd[3]) || g[3].Split(',').Contains(AccountName)) groups.Add(g[0]);
+                    if ((passwd != null && g[2] == passwd[3]) || g[3].Split(',').Contains(account)) groups.Add(g[0]);
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }

@@ -231,7 +231,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
                     {
                         var l = Kid(body, "ValueExpression").Elements().First();
                         bool isNull = Kid(body, "Operator").Value.Trim() == "IsNull";
-                        return o => (valueOf(o, l) == null) == isNull;
+                        return o => IsNull(valueOf(o, l)) == isNull;
                     }
                 case "In":
                     {
@@ -243,6 +243,9 @@ namespace Microsoft.EnterpriseManagement.Configuration
                     throw new InvalidCriteriaException("Unsupported criteria element " + body.Name.LocalName);
             }
         }
+
+        /// <summary>Null, or a list of values (reached over relationship hops) one of which is null.</summary>
+        static bool IsNull(object value) => value == null || value is IList list && list.Cast<object>().Any(v => v == null);
 
         public static string Operator(string op)
         {
