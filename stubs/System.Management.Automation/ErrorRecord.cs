@@ -1,10 +1,18 @@
-// Stands in for System.Management.Automation.ErrorRecord, ErrorCategoryInfo, InvocationInfo and
-// RuntimeException (PowerShell): the entries of $error that pwsh reports at the end of a pipeline.
+// Stands in for System.Management.Automation.ErrorRecord, ErrorCategoryInfo, InvocationInfo,
+// RuntimeException and PropertyNotFoundException (PowerShell): the entries of $error that pwsh reports
+// at the end of a pipeline, and the error the portal raises for a property it cannot find.
 namespace System.Management.Automation
 {
     public class RuntimeException : SystemException
     {
         public RuntimeException(string message) : base(message)
+        {
+        }
+    }
+
+    public class PropertyNotFoundException : RuntimeException
+    {
+        public PropertyNotFoundException(string message) : base(message)
         {
         }
     }
