@@ -139,7 +139,8 @@ namespace obsaLin.ITSMPortal
                 // RequestOfferingConfiguration are discovered too.
                 var partMgr = new ApplicationPartManager();
                 partMgr.ApplicationParts.Add(new AssemblyPart(typeof(Startup).Assembly));
-                partMgr.ApplicationParts.Add(new AssemblyPart(typeof(RequestOfferingConfiguration).Assembly));
+                // Its WPF controls (console extension) do not load under Mono: the part offers the types that do.
+                partMgr.ApplicationParts.Add(new LoadableTypesAssemblyPart(typeof(RequestOfferingConfiguration).Assembly));
                 services.AddSingleton(partMgr);
 
                 var mvcBuilder = services.AddMvc(options =>
