@@ -12,7 +12,6 @@ using Microsoft.EnterpriseManagement.UI.SdkDataAccess.DataContracts;
 using Microsoft.EnterpriseManagement.UI.WpfControls;
 using Jaldania.ITSMPortal.Shared;
 using Jaldania.ITSMPortal.Shared.Helpers;
-using Jaldania.ITSMPortal.Shared.ViewModels;
 
 namespace Jaldania.ITSMPortal.Console.UI
 {

@@ -1,19 +1,14 @@
 using obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel;
-using obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel.Question;
 using Microsoft.EnterpriseManagement.GenericForm;
 using System;
-using Jaldania.ITSMPortal.Console.UI.ROWizardV3.Controls;
-using Jaldania.ITSMPortal.Console.UI.ROWizardV3.Infrastructure;
 using obsaLin.ITSMPortal.Console.UI.ROWizardV3.Model;
 using System.Windows;
 using Microsoft.EnterpriseManagement.Common;
-using Jaldania.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel;
 using System.Windows.Controls;
 using obsaLin.ITSMPortal.Shared.Model;
 using Microsoft.EnterpriseManagement.Core.Serialization;
 using Microsoft.EnterpriseManagement.Runtime;
 using Microsoft.EnterpriseManagement.UI.SdkDataAccess;
-using Jaldania.ITSMPortal.UI.Mgmt.Helper;
 
 namespace obsaLin.ITSMPortal.Console.UI.ROWizardV3.Model
 {
