@@ -60,7 +60,9 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                     {
                         // Only an impersonated identity needs reverting; otherwise the thread
                         // already runs as the pool account.
-                        if (currentWindowsIdentity.IsAuthenticated && currentWindowsIdentity.ImpersonationLevel == TokenImpersonationLevel.Impersonation)
+                        // Mono has no ImpersonationLevel (it throws): a token is the effective uid there and the portal runs
+                        // as root (uid 0), so any other token is an impersonation, as the level Impersonation says on Windows.
+                        if (currentWindowsIdentity.IsAuthenticated && currentWindowsIdentity.Token != IntPtr.Zero)
                         {
                             revertToAppPoolAccount = true;
                             tracer.WriteTrace("InitUserRoles executed under impersonation");
