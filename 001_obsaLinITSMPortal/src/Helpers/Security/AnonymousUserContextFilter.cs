@@ -49,7 +49,8 @@ namespace obsaLin.ITSMPortal.Helpers.Security
                         var user = Thread.CurrentPrincipal;
                         string temporarUser = user?.Identity?.Name;
                         tracer.WriteTrace(LogTraceLevel.Info, string.Format("User from thread: '{0}', authenticated: {1}", user?.Identity?.Name, user?.Identity?.IsAuthenticated));
-                        context.HttpContext.Response.StatusCode = 403;
+                        // Set as the result, so the action does not run and answer in place of the 403.
+                        context.Result = new Microsoft.AspNetCore.Mvc.StatusCodeResult(403);
                         return;
                     }
                     else
