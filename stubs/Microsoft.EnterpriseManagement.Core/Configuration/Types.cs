@@ -11,9 +11,10 @@ using Microsoft.EnterpriseManagement.Common;
 
 namespace Microsoft.EnterpriseManagement.Configuration
 {
+    // The values in this order: the portal casts a property's type to its own EMOPropertyTypeEnum.
     public enum ManagementPackEntityPropertyTypes
     {
-        @string, @int, @double, @decimal, @bool, datetime, guid, @enum, richtext, binary,
+        @int, @decimal, @double, @string, datetime, guid, @bool, @enum, richtext, binary,
         Binary, Blob, DateTime, Id, SecurePropertyReference
     }
 
