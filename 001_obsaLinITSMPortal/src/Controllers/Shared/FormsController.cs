@@ -55,7 +55,7 @@ namespace obsaLin.ITSMPortal.Controllers.Shared
         /// </summary>
         public ActionResult Index(Guid id)
         {
-            return RedirectToActionPermanent(nameof(Open), id);
+            return RedirectToActionPermanent(nameof(Open), new { id });
         }
 
         /// <summary>
