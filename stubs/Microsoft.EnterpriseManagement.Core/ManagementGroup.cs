@@ -7,6 +7,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Security;
 using System.Security.Principal;
 using Microsoft.EnterpriseManagement.Common;
@@ -40,6 +43,9 @@ namespace Microsoft.EnterpriseManagement
         /// <summary>Opens the management group over the data folders; the account is the thread's Windows identity now.</summary>
         public EnterpriseManagementGroup(EnterpriseManagementConnectionSettings connectionSettings)
         {
+            // The management server is this machine: a server name that is none of its addresses has no SDK service to answer.
+            if (!IsThisMachine(connectionSettings.ServerName))
+                throw new EnterpriseManagementException("The SDK service on '" + connectionSettings.ServerName + "' cannot be reached.");
             ConnectionSettings = connectionSettings;
             Store = ScsmStore.Open();
             LanguageCode = string.IsNullOrEmpty(connectionSettings.ThreeLetterWindowsLanguageName)
@@ -61,6 +67,19 @@ namespace Microsoft.EnterpriseManagement
             Registry = new RegistryManagement(this);
             Extensions = new ExtensionManagement(this);
             InitializeInstanceSide();
+        }
+
+        static bool IsThisMachine(string serverName)
+        {
+            try
+            {
+                var local = NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses).Select(a => a.Address).ToList();
+                return Dns.GetHostAddresses(serverName).Any(a => IPAddress.IsLoopback(a) || local.Contains(a));
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         /// <summary>The instance side sets up EntityObjects and Security here.</summary>
