@@ -15,7 +15,8 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.TagHelpers
     {
 
         [Required]
-        [HtmlAttributeName("itx-ro-href")]
+        // EMObject is a dictionary: without a null prefix Razor binds itx-ro-href-service into it as "service".
+        [HtmlAttributeName("itx-ro-href", DictionaryAttributePrefix = null)]
         public EMObject RequestOffering { get; set; }
 
         [HtmlAttributeName("itx-ro-href-service")]
