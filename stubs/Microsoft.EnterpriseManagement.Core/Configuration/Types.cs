@@ -11,9 +11,11 @@ using Microsoft.EnterpriseManagement.Common;
 
 namespace Microsoft.EnterpriseManagement.Configuration
 {
+    // The portal casts a property's type to its own EMOPropertyTypeEnum (EMObjectUpdatable), so the
+    // first ten values keep that order.
     public enum ManagementPackEntityPropertyTypes
     {
-        @string, @int, @double, @decimal, @bool, datetime, guid, @enum, richtext, binary,
+        @int, @decimal, @double, @string, datetime, guid, @bool, @enum, richtext, binary,
         Binary, Blob, DateTime, Id, SecurePropertyReference
     }
 
