@@ -51,7 +51,7 @@ namespace obsaLin.ITSMPortal.Controllers.API
                 ManagementPackClass mpc = sdkService.EmgCache.MPCache.ClassCache[classId, sdkService.MG];
 
                 return (from cl in mpc.GetBaseTypes().Cast<ManagementPackClass>()
-                        where cl.Extension && !extensions
+                        where !cl.Extension || extensions
                         select cl).Select(cl => EMObjectDataHelper.ToEmoObjectData(cl)).ToList(); ;
             }
         }
