@@ -67,7 +67,8 @@ namespace obsaLin.ITSMPortal.Controllers.API
 
 				ObjectProjectionCriteria currentUserCriteria = new ObjectProjectionCriteria(Constants.CriteriaGetCurrentUserByToken, projection, sdkService.MG);
 
-				IObjectProjectionReader<EnterpriseManagementObject> reader = sdkService.MG.EntityObjects.GetObjectProjectionReader<EnterpriseManagementObject>(currentUserCriteria, ObjectQueryOptions.Default);
+				// The criteria's token is the connection's user, so the query runs on the signed-in user's connection.
+				IObjectProjectionReader<EnterpriseManagementObject> reader = sdkService.RunImpersonated(() => sdkService.MG.EntityObjects.GetObjectProjectionReader<EnterpriseManagementObject>(currentUserCriteria, ObjectQueryOptions.Default));
 
 				if (reader.Count == 1)
 				{
