@@ -1,0 +1,81 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using obsaLin.ITSMPortal.Shared.Helpers;
+using Xunit;
+
+namespace ITSMPortal.Tests.Portal
+{
+    /// <summary>Issue 15, J17: the generic SDK API; the enumeration trees and class families it answers from the packs.</summary>
+    public class SdkApiTests : IClassFixture<PortalHost>
+    {
+        private readonly PortalHost portal;
+
+        public SdkApiTests(PortalHost portal)
+        {
+            this.portal = portal;
+        }
+
+        [Fact]
+        public async Task AnalystFindsAUserAndTheMailAddressesOfTheUsersAffectedByIncidents()
+        {
+            var client = await portal.SignInAsync("analyst", "Analyst1");
+
+            var users = JArray.Parse(await client.GetStringAsync($"api/SDK/GetObjects?classId={Constants.Class_System_Domain_User}&searchString=Ann"));
+
+            Assert.Equal("Anna Analyst", (string)Assert.Single(users)["$DisplayName$"]["Value"]);
+            Assert.Equal("enduser@contoso.com", await client.GetStringAsync("api/SDK/GetAffectedUserEmails?instanceId=" + await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR1")));
+            Assert.Equal("analyst@contoso.com", await client.GetStringAsync("api/SDK/GetAffectedUserEmails?instanceId=" + await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR2")));
+        }
+
+        [Fact]
+        public async Task EnumerationTreeNestsEachValueUnderItsParent()
+        {
+            var client = await portal.SignInAsync("analyst", "Analyst1");
+            var category = Constants.Enum_System_Knowledge_CategoryEnum;
+
+            var tree = JArray.Parse(await client.GetStringAsync($"api/SDK/GetEnums?enumId={category}"));
+            var paths = JArray.Parse(await client.GetStringAsync($"api/SDK/GetChildEnums?enumId={category}&showFullPath=true&sortByDisplayName=true&showRootName=true"));
+            var flat = JArray.Parse(await client.GetStringAsync($"api/SDK/GetEjEnums?enumId={category}"));
+
+            Assert.Equal(new[] { "Hardware", "Software" }, tree.Select(n => (string)n["text"]));
+            Assert.Equal("Printers", (string)Assert.Single(tree[0]["children"])["text"]);
+            Assert.Equal(new[] { @"Knowledge Category\Hardware", @"Knowledge Category\Hardware\Printers", @"Knowledge Category\Software" }, paths.Select(e => (string)e["DisplayName"]));
+            Assert.Equal(flat.Single(e => (string)e["text"] == "Hardware")["id"], flat.Single(e => (string)e["text"] == "Printers")["parentId"]);
+        }
+
+        [Theory]
+        [InlineData("System.WorkItem.Incident", "System.WorkItem", true)]
+        [InlineData("a604b942-4c7b-2fb2-28dc-61dc6f465c68", "a604b942-4c7b-2fb2-28dc-61dc6f465c68", true)]
+        [InlineData("System.WorkItem", "System.WorkItem.Incident", false)]
+        [InlineData("System.WorkItem.Incident", "System.WorkItem.ServiceRequest", false)]
+        public async Task ClassIsInTheFamilyOfItselfAndItsBaseClasses(string targetClass, string family, bool inFamily)
+        {
+            var client = await portal.SignInAsync("analyst", "Analyst1");
+
+            Assert.Equal(inFamily, bool.Parse(await client.GetStringAsync($"api/SDK/IsClassInFamily?targetClassNameOrId={targetClass}&classNameOrId={family}")));
+        }
+
+        [Fact]
+        public async Task ParentClassesOfAnIncidentAreItsBaseClasses()
+        {
+            var client = await portal.SignInAsync("analyst", "Analyst1");
+
+            var parents = JArray.Parse(await client.GetStringAsync($"api/SDK/GetParentClasses?classId={Constants.Class_System_WorkItem_Incident}"));
+
+            Assert.Equal(new[] { "System.WorkItem.TroubleTicket", "System.WorkItem", "System.Entity" }, parents.Select(c => (string)c["Name"]));
+        }
+    }
+
+    internal static class PortalObjects
+    {
+        /// <summary>The id of the one object of the class whose display name holds the text (api/SDK/GetObjects).</summary>
+        public static async Task<Guid> IdOf(this HttpClient client, Guid classId, string text)
+        {
+            var found = JArray.Parse(await client.GetStringAsync($"api/SDK/GetObjects?classId={classId}&searchString={text}"));
+            return (Guid)found.Single(o => ((string)o["$DisplayName$"]["Value"]).StartsWith(text + " ", StringComparison.Ordinal))["$Id$"]["Value"];
+        }
+    }
+}
