@@ -36,8 +36,9 @@ namespace Microsoft.EnterpriseManagement.Configuration
 
         public IList<ManagementPackType> GetBaseTypes() => SelfAndBases().Skip(1).Cast<ManagementPackType>().ToList();
 
+        /// <summary>True for the class itself too: the callers pass a template projection's own target class.</summary>
         public bool IsSubtypeOf(ManagementPackClass managementPackClass) =>
-            managementPackClass != null && SelfAndBases().Skip(1).Any(c => c.Id == managementPackClass.Id);
+            managementPackClass != null && SelfAndBases().Any(c => c.Id == managementPackClass.Id);
 
         /// <summary>The classes whose base is this class (extension classes included); a new list each call.</summary>
         public IList<ManagementPackClass> GetDerivedTypes(TraversalDepth traversalDepth)
