@@ -46,12 +46,27 @@ namespace obsaLin.ITSMPortal.Helpers.API
             {
                 if (Thread.CurrentPrincipal.Identity.IsAuthenticated)
                 {
-                    return Thread.CurrentPrincipal.Identity.Name;
+                    return WithDomain(Thread.CurrentPrincipal.Identity.Name);
                 }
                 using (WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent())
                 {
-                    return currentIdentity.Name;
+                    return WithDomain(currentIdentity.Name);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Under Mono a WindowsIdentity's Name is the bare account name where Windows gives "DOMAIN\name";
+        /// the directory that holds the account names its domain, as the account's SID translates on Windows.
+        /// </summary>
+        private static string WithDomain(string name)
+        {
+            if (name.Contains("\\"))
+                return name;
+            using (var context = new PrincipalContext(ContextType.Domain, null))
+            {
+                UserPrincipal user = UserPrincipal.FindByIdentity(context, name);
+                return user == null ? name : user.Sid.Translate(typeof(NTAccount)).Value;
             }
         }
 
