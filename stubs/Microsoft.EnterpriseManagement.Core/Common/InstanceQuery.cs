@@ -1,8 +1,8 @@
 // Stands in for the SCSM management server's query and commit engine: a query's consistent view of the instance store
 // read in a group's terms (objects, relationship instances, projection trees), the instance criteria (criteria XML with
-// property paths, relationship hops, generic properties and the [me]/[mygroups] tokens; the old text form; the
-// relationship text form), sorting, readers, and the commit of objects and relationship instances as one history
-// transaction.
+// property paths, relationship hops, generic properties, the [me]/[mygroups] tokens and the enumeration Under operator;
+// the old text form; the relationship text form), sorting, readers, and the commit of objects and relationship instances
+// as one history transaction.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -205,6 +205,17 @@ namespace Microsoft.EnterpriseManagement.Common
             {
                 var m = MPElement.Match(value.Value.Trim());
                 if (m.Success) value.Value = new Resolver(mp, group).Element<ManagementPackElement>(m.Groups[1].Value).Id.ToString();
+            }
+            // Under: the enumeration given or one below it, as an In over the subtree.
+            foreach (var simple in root.Descendants().Where(e => e.Name.LocalName == "SimpleExpression" && e.Elements().Any(o => o.Name.LocalName == "Operator" && o.Value.Trim() == "Under")).ToList())
+            {
+                var ns = simple.Name.Namespace;
+                var top = Guid.Parse(simple.Elements().Single(e => e.Name.LocalName == "ValueExpressionRight").Value.Trim());
+                var all = group.EntityTypes.GetEnumerations();
+                var subtree = new List<Guid> { top };
+                for (int i = 0; i < subtree.Count; i++) subtree.AddRange(all.Where(e => e.Parent != null && e.Parent.Id == subtree[i]).Select(e => e.Id));
+                simple.ReplaceWith(new XElement(ns + "In", simple.Elements().Single(e => e.Name.LocalName == "ValueExpressionLeft").Elements().First(),
+                    new XElement(ns + "Values", subtree.Select(id => new XElement(ns + "Value", id)))));
             }
             return root.ToString();
         }
