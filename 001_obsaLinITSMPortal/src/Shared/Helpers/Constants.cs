@@ -464,7 +464,8 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
 </Criteria>";
 
         /// <summary>
-        /// As Criteria_GetKBWithLCIDFilter, for articles tagged as featured.
+        /// As Criteria_GetKBWithLCIDFilter, for articles whose Tag is the portal's Featured value
+        /// (Jaldania.ITSMPortalSupporting.Knowledge.TagEnum.Featured, a child of System.Knowledge.TagEnum).
         /// </summary>
         public const string Criteria_GetKBFeaturedWithLCIDFilter = @"<Criteria xmlns='http://Microsoft.EnterpriseManagement.Core.Criteria/'>
   <Reference Id='System.Knowledge.Library' Version='7.5.1561.0' PublicKeyToken='31bf3856ad364e35' Alias='KB' />
@@ -489,7 +490,7 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
         <SimpleExpression>
           <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Tag$</Property></ValueExpressionLeft>
           <Operator>Equal</Operator>
-          <ValueExpressionRight><Value>9b6b7416-d8c6-553d-b4e9-99c1457c5cc3</Value></ValueExpressionRight>
+          <ValueExpressionRight><Value>be385874-6bf2-ca8f-cddc-0ff8ab089777</Value></ValueExpressionRight>
         </SimpleExpression>
       </Expression>
       <Expression>
