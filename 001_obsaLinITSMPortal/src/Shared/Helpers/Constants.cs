@@ -548,42 +548,61 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
 </Criteria>";
 
         /// <summary>
-        /// Knowledge articles whose id, title, abstract or keywords contain the text. {0}: the XML-escaped
-        /// search text.
+        /// Published knowledge articles, not pending delete, whose id, title, abstract or keywords contain
+        /// the text. {0}: the XML-escaped search text.
         /// </summary>
         public const string Criteria_SearchKBFullText = @"<Criteria xmlns='http://Microsoft.EnterpriseManagement.Core.Criteria/'>
   <Reference Id='System.Knowledge.Library' Version='7.5.1561.0' PublicKeyToken='31bf3856ad364e35' Alias='KB' />
+  <Reference Id='System.Library' Version='7.5.1561.0' PublicKeyToken='31bf3856ad364e35' Alias='System' />
   <Expression>
-    <Or>
+    <And>
       <Expression>
         <SimpleExpression>
-          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/ArticleId$</Property></ValueExpressionLeft>
-          <Operator>Like</Operator>
-          <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Status$</Property></ValueExpressionLeft>
+          <Operator>Equal</Operator>
+          <ValueExpressionRight><Value>761b8724-8307-8f26-3dc5-cf017922b603</Value></ValueExpressionRight>
         </SimpleExpression>
       </Expression>
       <Expression>
         <SimpleExpression>
-          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Title$</Property></ValueExpressionLeft>
-          <Operator>Like</Operator>
-          <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+          <ValueExpressionLeft><Property>$Context/Property[Type='System!System.ConfigItem']/ObjectStatus$</Property></ValueExpressionLeft>
+          <Operator>NotEqual</Operator>
+          <ValueExpressionRight><Value>47101e64-237f-12c8-e3f5-ec5a665412fb</Value></ValueExpressionRight>
         </SimpleExpression>
       </Expression>
       <Expression>
-        <SimpleExpression>
-          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Abstract$</Property></ValueExpressionLeft>
-          <Operator>Like</Operator>
-          <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
-        </SimpleExpression>
+        <Or>
+          <Expression>
+            <SimpleExpression>
+              <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/ArticleId$</Property></ValueExpressionLeft>
+              <Operator>Like</Operator>
+              <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+            </SimpleExpression>
+          </Expression>
+          <Expression>
+            <SimpleExpression>
+              <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Title$</Property></ValueExpressionLeft>
+              <Operator>Like</Operator>
+              <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+            </SimpleExpression>
+          </Expression>
+          <Expression>
+            <SimpleExpression>
+              <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Abstract$</Property></ValueExpressionLeft>
+              <Operator>Like</Operator>
+              <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+            </SimpleExpression>
+          </Expression>
+          <Expression>
+            <SimpleExpression>
+              <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Keywords$</Property></ValueExpressionLeft>
+              <Operator>Like</Operator>
+              <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+            </SimpleExpression>
+          </Expression>
+        </Or>
       </Expression>
-      <Expression>
-        <SimpleExpression>
-          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Keywords$</Property></ValueExpressionLeft>
-          <Operator>Like</Operator>
-          <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
-        </SimpleExpression>
-      </Expression>
-    </Or>
+    </And>
   </Expression>
 </Criteria>";
 
