@@ -464,7 +464,8 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
 </Criteria>";
 
         /// <summary>
-        /// As Criteria_GetKBWithLCIDFilter, for articles tagged as featured.
+        /// As Criteria_GetKBWithLCIDFilter, for articles whose Tag is the portal's Featured value
+        /// (Jaldania.ITSMPortalSupporting.Knowledge.TagEnum.Featured, a child of System.Knowledge.TagEnum).
         /// </summary>
         public const string Criteria_GetKBFeaturedWithLCIDFilter = @"<Criteria xmlns='http://Microsoft.EnterpriseManagement.Core.Criteria/'>
   <Reference Id='System.Knowledge.Library' Version='7.5.1561.0' PublicKeyToken='31bf3856ad364e35' Alias='KB' />
@@ -489,7 +490,7 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
         <SimpleExpression>
           <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Tag$</Property></ValueExpressionLeft>
           <Operator>Equal</Operator>
-          <ValueExpressionRight><Value>9b6b7416-d8c6-553d-b4e9-99c1457c5cc3</Value></ValueExpressionRight>
+          <ValueExpressionRight><Value>be385874-6bf2-ca8f-cddc-0ff8ab089777</Value></ValueExpressionRight>
         </SimpleExpression>
       </Expression>
       <Expression>
@@ -547,42 +548,61 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
 </Criteria>";
 
         /// <summary>
-        /// Knowledge articles whose id, title, abstract or keywords contain the text. {0}: the XML-escaped
-        /// search text.
+        /// Published knowledge articles, not pending delete, whose id, title, abstract or keywords contain
+        /// the text. {0}: the XML-escaped search text.
         /// </summary>
         public const string Criteria_SearchKBFullText = @"<Criteria xmlns='http://Microsoft.EnterpriseManagement.Core.Criteria/'>
   <Reference Id='System.Knowledge.Library' Version='7.5.1561.0' PublicKeyToken='31bf3856ad364e35' Alias='KB' />
+  <Reference Id='System.Library' Version='7.5.1561.0' PublicKeyToken='31bf3856ad364e35' Alias='System' />
   <Expression>
-    <Or>
+    <And>
       <Expression>
         <SimpleExpression>
-          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/ArticleId$</Property></ValueExpressionLeft>
-          <Operator>Like</Operator>
-          <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Status$</Property></ValueExpressionLeft>
+          <Operator>Equal</Operator>
+          <ValueExpressionRight><Value>761b8724-8307-8f26-3dc5-cf017922b603</Value></ValueExpressionRight>
         </SimpleExpression>
       </Expression>
       <Expression>
         <SimpleExpression>
-          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Title$</Property></ValueExpressionLeft>
-          <Operator>Like</Operator>
-          <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+          <ValueExpressionLeft><Property>$Context/Property[Type='System!System.ConfigItem']/ObjectStatus$</Property></ValueExpressionLeft>
+          <Operator>NotEqual</Operator>
+          <ValueExpressionRight><Value>47101e64-237f-12c8-e3f5-ec5a665412fb</Value></ValueExpressionRight>
         </SimpleExpression>
       </Expression>
       <Expression>
-        <SimpleExpression>
-          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Abstract$</Property></ValueExpressionLeft>
-          <Operator>Like</Operator>
-          <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
-        </SimpleExpression>
+        <Or>
+          <Expression>
+            <SimpleExpression>
+              <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/ArticleId$</Property></ValueExpressionLeft>
+              <Operator>Like</Operator>
+              <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+            </SimpleExpression>
+          </Expression>
+          <Expression>
+            <SimpleExpression>
+              <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Title$</Property></ValueExpressionLeft>
+              <Operator>Like</Operator>
+              <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+            </SimpleExpression>
+          </Expression>
+          <Expression>
+            <SimpleExpression>
+              <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Abstract$</Property></ValueExpressionLeft>
+              <Operator>Like</Operator>
+              <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+            </SimpleExpression>
+          </Expression>
+          <Expression>
+            <SimpleExpression>
+              <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Keywords$</Property></ValueExpressionLeft>
+              <Operator>Like</Operator>
+              <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
+            </SimpleExpression>
+          </Expression>
+        </Or>
       </Expression>
-      <Expression>
-        <SimpleExpression>
-          <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/Keywords$</Property></ValueExpressionLeft>
-          <Operator>Like</Operator>
-          <ValueExpressionRight><Value>%{0}%</Value></ValueExpressionRight>
-        </SimpleExpression>
-      </Expression>
-    </Or>
+    </And>
   </Expression>
 </Criteria>";
 
