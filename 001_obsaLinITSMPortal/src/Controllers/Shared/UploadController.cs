@@ -31,9 +31,8 @@ namespace obsaLin.ITSMPortal.Controllers.Shared
         {
             var guids = new List<Guid>();
 
-            // Only files bound to the parameter are skipped; when binding yields none, the raw
-            // form files are read instead.
-            if (files.Count <= 0)
+            // The raw form files are read, whether or not binding also gave them to the parameter.
+            if (this.Request.HasFormContentType)
             {
                 var filesContent = this.Request.Form.Files;
 
