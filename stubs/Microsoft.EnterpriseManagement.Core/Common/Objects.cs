@@ -168,8 +168,15 @@ namespace Microsoft.EnterpriseManagement.Common
         internal ManagementPackRelationship Relationship { get; set; }
         internal override IList<ManagementPackProperty> ReadSlots() => PropertyValue.RelationshipProperties(Relationship);
 
-        /// <summary>Stores the instance (one per relationship, source and target) with its properties.</summary>
-        internal override void Save(CommitScope commit, bool overwrite) => commit.Link(Relationship, SourceObject.Id, TargetObject.Id, this);
+        /// <summary>
+        /// Stores the instance (one per relationship, source and target) with its properties; a new endpoint (a creatable
+        /// object not committed yet) is stored with it in the same commit.
+        /// </summary>
+        internal override void Save(CommitScope commit, bool overwrite)
+        {
+            foreach (var end in new[] { SourceObject, TargetObject }.Where(o => o.IsNew)) commit.Save(end, overwrite);
+            commit.Link(Relationship, SourceObject.Id, TargetObject.Id, this);
+        }
     }
 
     public class CreatableEnterpriseManagementRelationshipObject : EnterpriseManagementRelationshipObject<EnterpriseManagementObject>
