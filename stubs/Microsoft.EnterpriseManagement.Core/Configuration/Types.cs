@@ -11,9 +11,10 @@ using Microsoft.EnterpriseManagement.Common;
 
 namespace Microsoft.EnterpriseManagement.Configuration
 {
+    /// <remarks>In this order: the portal casts a value to its own EMOPropertyTypeEnum (int, decimal, double, string, ...).</remarks>
     public enum ManagementPackEntityPropertyTypes
     {
-        @string, @int, @double, @decimal, @bool, datetime, guid, @enum, richtext, binary,
+        @int, @decimal, @double, @string, datetime, guid, @bool, @enum, richtext, binary,
         Binary, Blob, DateTime, Id, SecurePropertyReference
     }
 
