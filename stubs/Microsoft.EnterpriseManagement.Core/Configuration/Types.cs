@@ -11,7 +11,8 @@ using Microsoft.EnterpriseManagement.Common;
 
 namespace Microsoft.EnterpriseManagement.Configuration
 {
-    // The values in this order: the portal casts a property's type to its own EMOPropertyTypeEnum.
+    // The portal casts a property's type to its own EMOPropertyTypeEnum (EMObjectUpdatable), so the
+    // first ten values keep that order.
     public enum ManagementPackEntityPropertyTypes
     {
         @int, @decimal, @double, @string, datetime, guid, @bool, @enum, richtext, binary,
@@ -37,8 +38,9 @@ namespace Microsoft.EnterpriseManagement.Configuration
 
         public IList<ManagementPackType> GetBaseTypes() => SelfAndBases().Skip(1).Cast<ManagementPackType>().ToList();
 
+        /// <summary>True for the class itself too: the callers pass a template projection's own target class.</summary>
         public bool IsSubtypeOf(ManagementPackClass managementPackClass) =>
-            managementPackClass != null && SelfAndBases().Skip(1).Any(c => c.Id == managementPackClass.Id);
+            managementPackClass != null && SelfAndBases().Any(c => c.Id == managementPackClass.Id);
 
         /// <summary>The classes whose base is this class (extension classes included); a new list each call.</summary>
         public IList<ManagementPackClass> GetDerivedTypes(TraversalDepth traversalDepth)
