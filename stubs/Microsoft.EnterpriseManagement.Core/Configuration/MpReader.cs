@@ -2,8 +2,10 @@
 // element objects of one management group; element ids follow IdRule, texts come from the connection's language.
 // Stand-in data extension: an element may carry the attribute Id="{guid}" beside its ID; that Guid is then the
 // element's id instead of the one the id rule computes from its name (also where its own pack refers to it by name;
-// other packs reach it by Guid only). It is for the few elements whose ids the portal hard-codes and whose real names
-// are not public (a service request type projection, three end-user folders), nothing else.
+// other packs reach it by Guid only). It is for the few elements whose ids the portal or the console extension
+// hard-codes and that the id rule cannot give here (the portal: a service request type projection, three end-user
+// folders; the console extension: the portal control classes, its script and External Query classes, its projections
+// and its announcement settings class), nothing else.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -134,7 +136,11 @@ namespace Microsoft.EnterpriseManagement.Configuration
                 foreach (var e in All(presentation, "Folders", "Folder"))
                     Add(e, new ManagementPackFolder { ParentFolder = mp.OptionalReference<ManagementPackFolder>((string)e.Attribute("ParentFolder")) });
                 foreach (var e in All(presentation, "Forms", "Form"))
-                    Add(e, new ManagementPackForm { Target = mp.Reference<ManagementPackElement>((string)e.Attribute("Target")) });
+                    Add(e, new ManagementPackForm
+                    {
+                        Target = mp.Reference<ManagementPackElement>((string)e.Attribute("Target")),
+                        Assembly = mp.OptionalReference<ManagementPackAssembly>((string)e.Attribute("Assembly")), TypeName = (string)e.Attribute("TypeName"),
+                    });
                 foreach (var e in All(presentation, "StringResources", "StringResource")) Add(e, new ManagementPackStringResource());
                 foreach (var e in All(presentation, "ConsoleTasks", "ConsoleTask"))
                 {
@@ -142,7 +148,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
                     {
                         Target = mp.OptionalReference<ManagementPackClass>((string)e.Attribute("Target")),
                         Enabled = Flag(e, "Enabled", true), Comment = (string)e.Attribute("Comment"), Criteria = (string)e.Element("Criteria"),
-                        Handler = (string)e.Element("Handler"),
+                        Handler = (string)e.Element("Handler"), Assembly = mp.OptionalReference<ManagementPackAssembly>((string)e.Element("Assembly")),
                     });
                     foreach (var a in All(e, "Parameters", "Argument")) t.ArgumentCollection.Add(new ManagementPackConsoleTaskParameter((string)a.Attribute("Name"), a.Value));
                 }
@@ -153,6 +159,8 @@ namespace Microsoft.EnterpriseManagement.Configuration
             }
 
             foreach (var e in All(x, "Resources", "Image")) Add(e, new ManagementPackImage { FileName = (string)e.Attribute("FileName") });
+            foreach (var e in All(x, "Resources", "Assembly"))
+                Add(e, new ManagementPackAssembly { FileName = (string)e.Attribute("FileName"), QualifiedName = (string)e.Attribute("QualifiedName") });
             ExtensionReader.Read(mp, group);
             return mp;
         }

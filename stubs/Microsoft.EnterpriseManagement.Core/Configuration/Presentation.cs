@@ -1,5 +1,5 @@
 // Stands in for the SCSM SDK's presentation and template elements (Microsoft.EnterpriseManagement.Configuration):
-// views, view types, folders, forms, images, string resources, console tasks and object templates.
+// views, view types, folders, forms, images, assemblies, string resources, console tasks and object templates.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,6 +38,17 @@ namespace Microsoft.EnterpriseManagement.Configuration
     {
         internal ManagementPackForm() { }
         public ManagementPackElementReference<ManagementPackElement> Target { get; internal set; }
+        /// <summary>The assembly that holds the form's class, and the class.</summary>
+        public ManagementPackElementReference<ManagementPackAssembly> Assembly { get; internal set; }
+        public string TypeName { get; internal set; }
+    }
+
+    /// <summary>An assembly the pack ships for the console (Resources/Assembly).</summary>
+    public class ManagementPackAssembly : ManagementPackAccessibleElement
+    {
+        internal ManagementPackAssembly() { }
+        public string FileName { get; internal set; }
+        public string QualifiedName { get; internal set; }
     }
 
     public class ManagementPackImage : ManagementPackAccessibleElement
@@ -76,6 +87,8 @@ namespace Microsoft.EnterpriseManagement.Configuration
         public string Comment { get; internal set; }
         public string Criteria { get; internal set; }
         public string Handler { get; internal set; }
+        /// <summary>The assembly that holds the handler's class.</summary>
+        public ManagementPackElementReference<ManagementPackAssembly> Assembly { get; internal set; }
         public IList<ManagementPackConsoleTaskParameter> ArgumentCollection { get; } = new List<ManagementPackConsoleTaskParameter>();
     }
 

@@ -1,14 +1,19 @@
 // Stands in for the SCSM console's extension helpers (Microsoft.EnterpriseManagement.UI.Extensions.Shared): dialogs,
 // images, console settings, and the context helper through which forms and wizards get and save SDK instances,
-// classes, enumerations and templates as data items. That context is the console's data cache, which does not run
-// here: lookups find nothing, new items are empty bindable items, and updates are not kept.
+// classes, enumerations and templates as data items. The context reads and writes instances, projections, classes
+// and enumerations in the console's management group (SdkItems); the lookups of projection types, management packs,
+// templates, the current user and the activity prefix are the console's cache, which does not run here: they find
+// nothing.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using Microsoft.EnterpriseManagement.Common;
+using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.EnterpriseManagement.ConsoleFramework;
 using Microsoft.EnterpriseManagement.UI.DataModel;
 using Microsoft.EnterpriseManagement.UI.SdkDataAccess;
@@ -65,52 +70,67 @@ namespace Microsoft.EnterpriseManagement.UI.Extensions.Shared
             get { return null; }
         }
 
+        /// <summary>A new item of the class, stored on its first update.</summary>
         public IDataItem CreateNewInstanceBindableItem(Guid classId)
         {
-            return new BindableDataItem();
+            return SdkItems.Item(new CreatableEnterpriseManagementObject(SdkItems.Group, SdkItems.Group.EntityTypes.GetClass(classId)));
         }
 
+        /// <summary>A new item of the projection's type with its (empty) components, stored on its first update.</summary>
         public IDataItem CreateNewProjectionInstanceBindableItem(Guid typeProjectionId)
         {
-            return new BindableDataItem();
+            ManagementPackTypeProjection typeProjection = SdkItems.Group.EntityTypes.GetTypeProjection(typeProjectionId);
+            return SdkItems.Item(new EnterpriseManagementObjectProjection(SdkItems.Group, typeProjection.TargetType), typeProjection);
         }
 
         public IDataItem GetInstance(Guid instanceId)
         {
-            return null;
+            return SdkItems.Item(SdkItems.Group.EntityObjects.GetObject<EnterpriseManagementObject>(instanceId, ObjectQueryOptions.Default));
         }
 
+        /// <summary>The items of the instances that exist.</summary>
         public IList<IDataItem> GetInstances(IList<Guid> instanceIds)
         {
-            return new List<IDataItem>();
+            return SdkItems.Group.EntityObjects.GetObjectReader<EnterpriseManagementObject>(instanceIds, ObjectQueryOptions.Default).Select(SdkItems.Item).ToList();
         }
 
         public IList<IDataItem> GetInstances(IList<Guid> instanceIds, Guid typeProjectionId)
         {
-            return new List<IDataItem>();
+            return instanceIds.Select(id => GetProjectionInstance(id, typeProjectionId)).ToList();
         }
 
         public IDataItem GetProjectionInstance(Guid instanceId, Guid typeProjectionId)
         {
-            return null;
+            ManagementPackTypeProjection typeProjection = SdkItems.Group.EntityTypes.GetTypeProjection(typeProjectionId);
+            return SdkItems.Item(SdkItems.Group.EntityObjects.GetObjectProjectionWithAccessRights<EnterpriseManagementObject>(instanceId, typeProjection), typeProjection);
         }
 
         /// <summary>Adds to <paramref name="item"/> the components of the type projection it lacks.</summary>
         public void FetchAndMergeSubProjection(IDataItem item, Guid typeProjectionId)
         {
+            ManagementPackTypeProjection typeProjection = SdkItems.Group.EntityTypes.GetTypeProjection(typeProjectionId);
+            BindableDataItem bindable = (BindableDataItem)item;
+            SdkItems.Merge(bindable, typeProjection, (bool)item["$IsNew$"]
+                ? new EnterpriseManagementObjectProjection(bindable.Object)
+                : SdkItems.Group.EntityObjects.GetObjectProjectionWithAccessRights<EnterpriseManagementObject>(bindable.Object.Id, typeProjection));
         }
 
         public void UpdateInstance(IDataItem item)
         {
+            SdkItems.Write(item);
         }
 
         public void UpdateEnterpriseManagementObjectProjectionInstances(IList<IDataItem> items)
         {
+            foreach (IDataItem item in items)
+            {
+                SdkItems.Write(item);
+            }
         }
 
         public IDataItem GetClassType(Guid classId)
         {
-            return null;
+            return SdkItems.Item(SdkItems.Group.EntityTypes.GetClass(classId));
         }
 
         public IDataItem GetProjectionType(Guid typeProjectionId)
@@ -120,7 +140,7 @@ namespace Microsoft.EnterpriseManagement.UI.Extensions.Shared
 
         public IDataItem GetEnumeration(Guid enumerationId)
         {
-            return null;
+            return SdkItems.Item(SdkItems.Group.EntityTypes.GetEnumeration(enumerationId));
         }
 
         public IDataItem GetManagementPack(Guid managementPackId)

@@ -1,8 +1,9 @@
 // Stands in for the SCSM console's request offering wizard (Microsoft.EnterpriseManagement.ServiceManager.Applications.
 // ServiceCatalog.Tasks.RequestOffering): the wizard data with its questions, their controls, output tokens and
 // configurations, the templates they map to, the question configuration window and its forms, and the stock pages.
-// Reading the questions and templates of an offering and writing them back is the console data layer's work, which
-// does not run here: a wizard starts with none and a save goes to the (empty) data layer.
+// The wizard reads the questions of an offering from its presentation mapping (their prompts, control classes and
+// control configurations); the template, its objects and the output tokens are not read, and the stock save adds
+// nothing of its own before the offering item goes to the console data layer.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -13,10 +14,12 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml;
+using System.Xml.Linq;
 using System.Xml.Serialization;
 using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.EnterpriseManagement.UI.DataModel;
 using Microsoft.EnterpriseManagement.UI.Extensions.Shared;
+using Microsoft.EnterpriseManagement.UI.SdkDataAccess;
 using Microsoft.EnterpriseManagement.UI.WpfWizardFramework;
 
 namespace Microsoft.EnterpriseManagement.ServiceManager.Applications.ServiceCatalog.Tasks.RequestOffering
@@ -75,9 +78,35 @@ namespace Microsoft.EnterpriseManagement.ServiceManager.Applications.ServiceCata
             base.AcceptChanges(wizardMode);
         }
 
-        /// <summary>Reads the questions and the template of the offering.</summary>
+        /// <summary>Reads the questions of the offering: one per Source of its presentation mapping but the offering's own (empty Id).</summary>
         protected virtual void RetrieveValues()
         {
+            string mapping = Offering["PresentationMappingTemplate"] as string;
+            if (string.IsNullOrEmpty(mapping))
+            {
+                return;
+            }
+
+            foreach (XElement source in XDocument.Parse(mapping).Descendants("Source").Where(s => Guid.Parse((string)s.Attribute("Id")) != Guid.Empty))
+            {
+                Question question = new Question
+                {
+                    WizardData = this, Id = Guid.Parse((string)source.Attribute("Id")), SequenceId = (int)source.Attribute("Ordinal"), DisplayName = (string)source.Attribute("Prompt"),
+                    Optional = (bool?)source.Attribute("Optional") ?? false, ReadOnly = (bool?)source.Attribute("ReadOnly") ?? false, Mapped = source.Element("Targets")?.HasElements == true,
+                };
+                string controlType = (string)source.Attribute("ControlType");
+                question.ControlObject.ClassItem = SdkItems.Item(SdkItems.Group.EntityTypes.GetClasses(new ManagementPackClassCriteria("Name = '" + controlType + "'")).FirstOrDefault());
+                XElement configuration = source.Element("ControlConfiguration");
+                question.ControlObject.ControlConfiguration = new ControlConfiguration
+                {
+                    Configuration = configuration?.Element("Configuration")?.Elements().Select(c => (XmlElement)new XmlDocument().ReadNode(c.CreateReader())).FirstOrDefault(),
+                    AddressableOutputs = configuration?.Element("AddressableOutputs")?.Elements().Select(o => new AddressableOutputsAddressableOutput
+                    {
+                        OutputName = (string)o.Attribute("OutputName"), OutputType = (string)o.Attribute("OutputType"), OutputTypeMetadata = (string)o.Attribute("OutputTypeMetadata"),
+                    }).ToArray() ?? new AddressableOutputsAddressableOutput[0],
+                };
+                Questions.Add(question);
+            }
         }
 
         /// <summary>Writes the questions and the template back into the offering.</summary>

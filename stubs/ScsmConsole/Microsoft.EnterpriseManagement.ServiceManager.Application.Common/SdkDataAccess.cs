@@ -1,10 +1,12 @@
 // Stands in for the SCSM console data layer (Microsoft.EnterpriseManagement.UI.SdkDataAccess): console commands, the
-// error dialog, and the adapters through which the console queries and writes SDK objects as data items. The
-// console's data cache does not run here: queries find nothing and writes are not kept. Extension identifiers are
-// made in the SCSM stand-in's management group.
+// error dialog, and the adapters through which the console queries and writes SDK objects as data items; they read and
+// write the console's management group (SdkItems). Extension identifiers are made in the SCSM stand-in's management
+// group.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
+using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.EnterpriseManagement.ConsoleFramework;
 using Microsoft.EnterpriseManagement.UI.Core.Connection;
@@ -41,11 +43,41 @@ namespace Microsoft.EnterpriseManagement.UI.SdkDataAccess.Common
     public class DataAccessQuery
     {
         /// <summary>
-        /// Runs the adapter <paramref name="adapterName"/> with the given parameters (a criteria to read, or
-        /// DeleteObject / OverwriteObject to write <paramref name="inputs"/>) and gives the items read.
+        /// Runs the adapter <paramref name="adapterName"/> with the given parameters and gives the items read: the
+        /// projections of TypeProjectionId that match TypeProjectionCriteria (criteria XML), or the instances of
+        /// ManagementPackClassId that match InstanceCriteria (text form). DeleteObject deletes the instances of
+        /// <paramref name="inputs"/> at once; OverwriteObject writes the inputs that were not deleted.
         /// </summary>
         public IList<IDataItem> QueryAdapter(Dictionary<string, object> parameters, IList<IDataItem> inputs, Type adapterType, string adapterName)
         {
+            EnterpriseManagementGroup group = SdkItems.Group;
+            if (parameters.ContainsKey("DeleteObject"))
+            {
+                foreach (IDataItem input in inputs)
+                {
+                    SdkItems.Delete(input);
+                }
+            }
+            else if (parameters.ContainsKey("OverwriteObject"))
+            {
+                foreach (IDataItem input in inputs.Where(i => !((BindableDataItem)i).Deleted))
+                {
+                    SdkItems.Write(input);
+                }
+            }
+            else if (parameters.ContainsKey("TypeProjectionId"))
+            {
+                ManagementPackTypeProjection typeProjection = group.EntityTypes.GetTypeProjection((Guid)parameters["TypeProjectionId"]);
+                ObjectProjectionCriteria criteria = new ObjectProjectionCriteria((string)parameters["TypeProjectionCriteria"], typeProjection, group);
+                return group.EntityObjects.GetObjectProjectionReader<EnterpriseManagementObject>(criteria, ObjectQueryOptions.Default).Select(p => SdkItems.Item(p, typeProjection)).ToList();
+            }
+            else if (parameters.ContainsKey("ManagementPackClassId"))
+            {
+                ManagementPackClass managementPackClass = group.EntityTypes.GetClass((Guid)parameters["ManagementPackClassId"]);
+                EnterpriseManagementObjectCriteria criteria = new EnterpriseManagementObjectCriteria((string)parameters["InstanceCriteria"], managementPackClass);
+                return group.EntityObjects.GetObjectReader<EnterpriseManagementObject>(criteria, ObjectQueryOptions.Default).Select(SdkItems.Item).ToList();
+            }
+
             return new List<IDataItem>();
         }
     }

@@ -33,10 +33,13 @@ namespace Microsoft.EnterpriseManagement.ConsoleFramework
         }
     }
 
-    /// <summary>A node of the console's navigation tree; as a data item it carries the properties of what it shows.</summary>
+    /// <summary>
+    /// A node of the console's navigation tree; as a data item it carries the properties of what it shows (names matched
+    /// without regard to case, as the console's data items).
+    /// </summary>
     public class NavigationModelNodeBase : IDataItem
     {
-        private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         public Uri Location { get; set; }
 
