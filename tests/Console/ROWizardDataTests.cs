@@ -30,6 +30,7 @@ namespace ITSMPortal.Tests.Console
             Assert.True(data.IsOpenRODirectly);
             Assert.False(data.IsUseSummary);
             Assert.Equal(new[] { 1, 2 }, data.ExtendedQuestions.Select(q => q.BaseQuestion.SequenceId));
+            Assert.Equal(new[] { PortalControlsEnum.String, PortalControlsEnum.Boolean }, data.ExtendedQuestions.Select(q => q.BaseQuestion.GetPortalEnumValue()).ToArray());
             Assert.Equal("Laser 3", data.ExtendedQuestions[0].Configuration.GetValue<string>("DefaultValue"));
             var page = data.ExtendedQuestions[1];
             Assert.Equal((true, "Working", true, 1), (page.IsPageBreak, page.PageTitle, page.IsAutoForward, page.PageNmbr));

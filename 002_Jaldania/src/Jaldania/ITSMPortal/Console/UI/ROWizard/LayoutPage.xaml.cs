@@ -13,7 +13,8 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
         public LayoutPage(Microsoft.EnterpriseManagement.UI.WpfWizardFramework.WizardData data)
         {
             this.InitializeComponent();
-            this.data = data as ROWizardData;
+            // The questions list binds to the wizard data's ExtendedQuestions.
+            this.DataContext = this.data = data as ROWizardData;
         }
 
         private void butShowContextMenu_Click(object sender, RoutedEventArgs e)

@@ -541,7 +541,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
                         if (this.extendedQuestions[i].IsRepeatingTable)
                         {
                             lastQuestionInTempNmbr = this.extendedQuestions[i].RepeatingTableLastQuestionInt;
-                            this.extendedQuestions[i].RepeatingTableLastQuestion = this.extendedQuestions[lastQuestionInTempNmbr - 1];
+                            this.extendedQuestions[i].RepeatingTableLastQuestion = this.extendedQuestions.First(q => q.BaseQuestion.SequenceId == lastQuestionInTempNmbr);
                         }
                     }
 
@@ -884,8 +884,8 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
 
                             if (question.IsRepeatingTable)
                             {
-                                // LastRepeatQuestion is written as a SequenceId, while loading
-                                // reads it back as a 1-based list position.
+                                // LastRepeatQuestion is written as a SequenceId, and loading
+                                // finds the question by it.
                                 sbManual.AppendFormat(" RepeatingTableTitle=\"{0}\" LastRepeatQuestion=\"{1}\" RepeatingTableMaxAppearance=\"{2}\" RepeatingTableMinAppearance=\"{3}\" "
                                     , SecurityElement.Escape(question.RepeatingTableTitle), question.RepeatingTableLastQuestion.BaseQuestion.SequenceId
                                     , question.RepeatingTableMaxAppearance, question.RepeatingTableMinAppearance);
@@ -1145,6 +1145,8 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
             var mppe = mp.Extensions.Retrieve<ManagementPackPortalElement>().FirstOrDefault();
 
             ExtensionChangelist<ManagementPackPortalElement> extensionChangelist = new ExtensionChangelist<ManagementPackPortalElement>();
+            if (mppe != null)
+                extensionChangelist.Updates.Add(mppe);
 
             mgSession.ManagementGroup.Extensions.Commit(extensionChangelist);
         }
