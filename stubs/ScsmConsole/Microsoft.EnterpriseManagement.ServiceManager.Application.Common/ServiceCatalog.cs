@@ -1,7 +1,7 @@
 // Stands in for the SCSM console's service catalog application (Microsoft.EnterpriseManagement.ServiceManager.
 // Applications.ServiceCatalog): its constants, the offering wizard data and pages, the copy wizard, and the wizard's
-// texts and images. Loading an offering into the wizard and saving it back is the console data layer's work, which
-// does not run here: the wizard starts with no questions or templates, and a save goes to the (empty) data layer.
+// texts and images. The request offering wizard data (RequestOffering.cs) reads the offering's questions; a save goes
+// to the console data layer. The copy wizard's pages are the console's, which do not run here: no copy is made.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
