@@ -88,6 +88,7 @@ namespace Microsoft.EnterpriseManagement
             lock (Sync)
             {
                 var source = new PackSource { Xml = new XElement(xml), Folder = folder, TimeAdded = when, LastModified = when };
+                IdRule.Give(xml);
                 var old = Packs.FirstOrDefault(p => p.Name == source.Name);
                 if (old != null && old.PackVersion >= source.PackVersion) return false;
                 if (old != null) Packs.Remove(old);

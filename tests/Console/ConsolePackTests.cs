@@ -46,5 +46,12 @@ namespace ITSMPortal.Tests.Console
                 forms.Select(f => f.TypeName).OrderBy(n => n));
             Assert.Equal(Constants.Class_obsaLin_ITSMPortal_PortalControl_ExternalQuery, forms.Single(f => f.TypeName.EndsWith(nameof(ExternalQueryForm))).Target.GetElement().Id);
         }
+
+        /// <summary>The extension's texts are the string resources of the pack whose id its Constants state.</summary>
+        [Fact]
+        public void TextsComeFromTheSupportingPackByItsId()
+        {
+            Assert.Equal("Select the icon of {0}.", Constants.LocalizationStrings["AssignIconPrompt"]);
+        }
     }
 }

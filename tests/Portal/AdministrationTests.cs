@@ -13,8 +13,9 @@ namespace ITSMPortal.Tests.Portal
 {
     /// <summary>
     /// Issue 16: administration through the real Startup as an SCSM administrator; publishing console folders and
-    /// views with their parents, the settings update's required server, the SMAdmins policy refusing a non-admin.
-    /// The settings file the portal writes is the build output's, so each test that writes it puts it back.
+    /// views with their parents, the settings update's required server, the analyst form settings, the SMAdmins policy
+    /// refusing a non-admin. The settings files the portal writes are the build output's, so each test that writes one
+    /// puts it back.
     /// </summary>
     public class AdministrationTests : IClassFixture<PortalHost>
     {
@@ -106,6 +107,35 @@ namespace ITSMPortal.Tests.Portal
             await Publish(client, new[] { AllWorkItems, IncidentsAssignedToMe }, new string[0]);
             Assert.True(await IsPublished(client, ServiceDesk));
             Assert.Equal(new[] { ServiceDesk }, await RootFolders(client));
+        }
+
+        [Fact]
+        public async Task FormSettingsKeepTheClassAndGroupNamesAndTheHistoryViewIsNoForm()
+        {
+            var client = await portal.SignInAsync("scsmadmin", "ScsmAdmin1");
+            var formsFile = Path.Combine(PortalHost.Output, "wwwroot", "Settings", "AnalystForms.json");
+            var original = File.ReadAllBytes(formsFile);
+            try
+            {
+                var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "TargetClassName", "System.WorkItem.Problem" }, { "DefaultFormData.FormName", "GenericForm" }, { @"Groups[CONTOSO\analysts].FormName", "IncidentForm" } });
+                (await client.PostAsync("api/Admin/Admin/AddFormSettings?viewMode=Analyst", form)).EnsureSuccessStatusCode();
+
+                var written = JObject.Parse(File.ReadAllText(formsFile));
+                Assert.Equal(new[] { "System.WorkItem.Incident", "System.WorkItem.ServiceRequest", "System.WorkItem.Problem" }, written.Properties().Select(p => p.Name));
+                Assert.Equal("IncidentForm", (string)written["System.WorkItem.Problem"]["groups"][@"CONTOSO\analysts"]["formName"]);
+                (await client.PostAsync("api/Admin/Admin/RemoveFormGroup?viewMode=Analyst&formName=System.WorkItem.Problem&groupName=CONTOSO%5Canalysts", null)).EnsureSuccessStatusCode();
+                Assert.Empty(JObject.Parse(File.ReadAllText(formsFile))["System.WorkItem.Problem"]["groups"]);
+
+                var page = new HttpRequestMessage(HttpMethod.Get, "Admin/Admin/AnalystForms");
+                page.Headers.Add("X-RequestedBy", "angularjs");
+                var forms = await (await client.SendAsync(page)).Content.ReadAsStringAsync();
+                Assert.Contains("<option>GenericForm</option>", forms);
+                Assert.DoesNotContain("<option>History</option>", forms);
+            }
+            finally
+            {
+                File.WriteAllBytes(formsFile, original);
+            }
         }
 
         [Fact]

@@ -43,9 +43,18 @@ namespace ITSMPortal.Tests.Portal
             var favorites = JObject.Parse(await client.GetStringAsync("api/NavigationAPI/LoadFolders/" + Constants.Folder_Favorites));
             Assert.Equal(new[] { IncidentsAssignedToMe }, favorites["Views"].Select(v => (Guid)v["Id"]));
 
-            var image = await client.GetAsync("api/NavigationAPI/GetViewImage/" + AllWorkItems);
-            Assert.Equal("image/png", image.Content.Headers.ContentType.MediaType);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(PortalHost.Output, "ScsmData", "ManagementPacks", "contoso.view16.png")), await image.Content.ReadAsByteArrayAsync());
+            // Every host of the run shares the image cache files, and a host that reads them while another writes them
+            // keeps an element's image ids without the images; a host of its own without those files reads them anew.
+            foreach (var file in Directory.GetFiles(Path.Combine(PortalHost.Output, "wwwroot", "App_Data", "cache"), "*.json"))
+            {
+                File.Delete(file);
+            }
+            using (var own = new PortalHost())
+            {
+                var image = await (await own.SignInAsync("analyst", "Analyst1")).GetAsync("api/NavigationAPI/GetViewImage/" + AllWorkItems);
+                Assert.Equal("image/png", image.Content.Headers.ContentType.MediaType);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(PortalHost.Output, "ScsmData", "ManagementPacks", "contoso.view16.png")), await image.Content.ReadAsByteArrayAsync());
+            }
         }
 
         [Fact]
@@ -96,6 +105,14 @@ namespace ITSMPortal.Tests.Portal
             var page = Assert.IsType<ViewResult>(view.Open(IncidentsAssignedToMe));
             Assert.Equal("GridViewType", page.ViewName);
             Assert.Contains("e-field=\"Status.Value\"", view.Render(page));
+
+            // LoadView reads as the user too: [me] is the analyst. (A host of its own: loading a view changes the
+            // columns of its cached parser.)
+            using (var own = new PortalHost())
+            {
+                var analyst = await own.SignInAsync("analyst", "Analyst1");
+                Assert.Equal(new[] { "IR1" }, JObject.Parse(await analyst.GetStringAsync("api/ViewAPI/LoadView?id=" + IncidentsAssignedToMe))["ObjectList"].Select(i => (string)i["Id"]["Value"]));
+            }
         }
 
         [Fact]

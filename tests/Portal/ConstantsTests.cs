@@ -16,6 +16,7 @@ namespace ITSMPortal.Tests.Portal
 
             Assert.Equal("System.WorkItem.Incident", cache.ClassCache[Constants.Class_System_WorkItem_Incident].Name);
             Assert.Equal("System.WorkItemAffectedUser", cache.RelationshipCache[Constants.Rel_System_WorkItemAffectedUser].Name);
+            Assert.Equal("obsaLin.Extensions.ITSMPortalCMDB", cache.ClassCache[Constants.Class_obsaLin_Extensions_ITSMPortalCMDB].Name);
             Assert.Equal("obsaLin.ITSMPortal.Analyst.UserWithAddress.Projection", cache.TypeProjectionCache[Constants.TP_obsaLin_ITSMPortal_Analyst_UserWithAddress_Projection].Name);
             Assert.Equal("System.Offering.StatusEnum.Published", cache.EnumerationCache[Constants.Enum_System_Offering_StatusEnum_Published].Name);
             Assert.Equal("ServiceManager.Console.RootFolder", mg.Presentation.GetFolder(Constants.Folder_ServiceManager_Console_RootFolder).Name);

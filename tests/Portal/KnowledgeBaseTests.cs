@@ -50,6 +50,8 @@ namespace ITSMPortal.Tests.Portal
 
                 // The draft about the VPN is not found, the published one is.
                 Assert.Equal(new[] { "KA3" }, Ids(await client.GetStringAsync("api/EndUser/KB/SearchKb?searchString=vpn")));
+                // Within the user's languages: the German article about the printer is not found.
+                Assert.Equal(new[] { "KA1" }, Ids(await client.GetStringAsync("api/EndUser/KB/SearchKb?searchString=printer")));
                 Assert.Equal(readable.Count, (int)JObject.Parse(await client.GetStringAsync("api/SDK/SearchKBs"))["Count"]);
             }
         }

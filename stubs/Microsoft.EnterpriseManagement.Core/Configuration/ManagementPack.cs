@@ -24,7 +24,6 @@ namespace Microsoft.EnterpriseManagement.Configuration
         internal readonly List<Tuple<Guid, Guid>> FolderItems = new List<Tuple<Guid, Guid>>();
         internal readonly List<ManagementPackImageReference> ImageReferences = new List<ManagementPackImageReference>();
         Dictionary<string, XElement> displayStrings;
-        readonly Dictionary<string, Guid> idOverrides = new Dictionary<string, Guid>();
         internal DateTime lastModified, timeAdded;
 
         /// <summary>Reads a management pack XML file (not yet imported into any management group).</summary>
@@ -38,9 +37,8 @@ namespace Microsoft.EnterpriseManagement.Configuration
             Version = new Version((string)identity.Element("Version") ?? "1.0.0.0");
             KeyToken = (string)identity.Element("PublicKeyToken");
             if (KeyToken == "") KeyToken = null;
+            IdRule.Give(xml);
             Id = IdRule.Pack(Name, KeyToken);
-            foreach (var e in xml.Descendants().Where(e => e.Attribute("ID") != null && e.Attribute("Id") != null))
-                idOverrides[(string)e.Attribute("ID")] = Guid.Parse((string)e.Attribute("Id"));
             References = new ManagementPackReferenceCollection(this);
             foreach (var r in xml.Element("Manifest").Element("References")?.Elements("Reference") ?? Enumerable.Empty<XElement>())
                 References[(string)r.Attribute("Alias")] = new ManagementPackReference(this, (string)r.Element("ID"), (string)r.Element("Version"), (string)r.Element("PublicKeyToken"));
@@ -103,9 +101,8 @@ namespace Microsoft.EnterpriseManagement.Configuration
 
         // ---- reference resolution within this pack ----
 
-        /// <summary>The id of an element of this pack (an Id attribute of the element overrides it, see MpReader).</summary>
-        internal Guid ElementId(string element, string sub = null) =>
-            sub == null && idOverrides.TryGetValue(element, out var id) ? id : IdRule.Element(Name, KeyToken, element, sub);
+        /// <summary>The id of an element of this pack (an Id attribute of the element gives it, see IdRule).</summary>
+        internal Guid ElementId(string element, string sub = null) => IdRule.Element(Name, KeyToken, element, sub);
 
         /// <summary>Resolves "alias!Name", "Name" (this pack) or a Guid to (id, name).</summary>
         internal bool TryResolve(string text, out Guid id, out string name)

@@ -54,7 +54,7 @@ namespace obsaLin.ITSMPortal.Controllers.API
                 // of one view reuse the parsed definition.
                 SCSMViewParser scsmViewParser = SCSMViewParser.CreateCached(id, sdkService, viewCache, false);
                 // Rows are paged by start index and count; the defaults return the first 60 rows.
-                EMObject eMObject = scsmViewParser.GetViewEMObject(index, counToFetch);
+                EMObject eMObject = sdkService.RunImpersonated(() => scsmViewParser.GetViewEMObject(index, counToFetch));
                 return eMObject;
             }
         }

@@ -60,9 +60,10 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                     {
                         // Only an impersonated identity needs reverting; otherwise the thread
                         // already runs as the pool account.
-                        // Mono has no ImpersonationLevel (it throws): a token is the effective uid there and the portal runs
-                        // as root (uid 0), so any other token is an impersonation, as the level Impersonation says on Windows.
-                        if (currentWindowsIdentity.IsAuthenticated && currentWindowsIdentity.Token != IntPtr.Zero)
+                        // ImpersonationLevel throws under Mono, so only there the token decides: it is the effective uid and
+                        // the portal runs as root (uid 0), so any other token is an impersonation, as the level says on Windows.
+                        if (currentWindowsIdentity.IsAuthenticated && (Type.GetType("Mono.Runtime") == null
+                            ? currentWindowsIdentity.ImpersonationLevel == TokenImpersonationLevel.Impersonation : currentWindowsIdentity.Token != IntPtr.Zero))
                         {
                             revertToAppPoolAccount = true;
                             tracer.WriteTrace("InitUserRoles executed under impersonation");

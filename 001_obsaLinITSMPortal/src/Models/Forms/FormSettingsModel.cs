@@ -31,12 +31,13 @@ namespace obsaLin.ITSMPortal.Models.Forms
 
 
         /// <summary>
-        /// Shared by loading and saving so the file is read back with the same camel-case names and
-        /// string enum values it was written with.
+        /// Shared by loading and saving so the file is read back with the same camel-case property
+        /// names and string enum values it was written with; dictionary keys (class and group names)
+        /// are kept as they are.
         /// </summary>
         private JsonSerializerSettings jsonSerializeSettings = new JsonSerializerSettings
         {
-            ContractResolver = new CamelCasePropertyNamesContractResolver(),
+            ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() },
             Converters = new List<JsonConverter>
             {
                 new StringEnumConverter(),
@@ -95,7 +96,7 @@ namespace obsaLin.ITSMPortal.Models.Forms
                     // A missing folder leaves the form list empty rather than failing.
                     if (diForms.Exists)
                     {
-                        AvailibleForms.AddRange(diForms.GetFiles("*.cshtml", SearchOption.AllDirectories).Where(fi => fi.Name != "History").Select(fi =>
+                        AvailibleForms.AddRange(diForms.GetFiles("*.cshtml", SearchOption.AllDirectories).Where(fi => Path.GetFileNameWithoutExtension(fi.Name) != "History").Select(fi =>
                         {
                             if (fi.DirectoryName == diForms.FullName)
                             {

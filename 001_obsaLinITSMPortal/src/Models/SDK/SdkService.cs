@@ -146,10 +146,11 @@ namespace obsaLin.ITSMPortal.Models.SDK {
                     return;
                 }
                 using (WindowsIdentity wi = WindowsIdentity.GetCurrent()) {
-                    // Mono has no WindowsIdentity.ImpersonationLevel (it throws): there a token is the effective uid, and
-                    // the portal runs as root (uid 0, the token Impersonate(IntPtr.Zero) reverts to), so any other
-                    // token is an impersonation, as the level Impersonation says on Windows.
-                    var impersonationLevel = wi.Token != IntPtr.Zero ? TokenImpersonationLevel.Impersonation : TokenImpersonationLevel.None;
+                    // WindowsIdentity.ImpersonationLevel throws under Mono, so only there the token decides: it is the
+                    // effective uid, and the portal runs as root (uid 0, the token Impersonate(IntPtr.Zero) reverts to), so
+                    // any other token is an impersonation, as the level Impersonation says on Windows.
+                    var impersonationLevel = Type.GetType("Mono.Runtime") == null ? wi.ImpersonationLevel
+                        : wi.Token != IntPtr.Zero ? TokenImpersonationLevel.Impersonation : TokenImpersonationLevel.None;
                     trace.WriteTrace(LogTraceLevel.Debug, "Current identity context:\r\nUserName: {0}\r\nImpersonationLevel: {1}\r\nIsAuthenticated: {2}\r\n", wi.Name, impersonationLevel, wi.IsAuthenticated);
                     if (wi.IsAuthenticated && impersonationLevel == TokenImpersonationLevel.Impersonation) {
                         trace.WriteTrace(LogTraceLevel.Info, "User already impersonated");
@@ -210,8 +211,8 @@ namespace obsaLin.ITSMPortal.Models.SDK {
                     }
                     catch { }
 
-                    // Mono: ImpersonationLevel throws; a token other than root's uid 0 is an impersonation (see above).
-                    if (wi.IsAuthenticated && wi.Token != IntPtr.Zero) {
+                    // Under Mono ImpersonationLevel throws; a token other than root's uid 0 is an impersonation (see above).
+                    if (wi.IsAuthenticated && (Type.GetType("Mono.Runtime") == null ? wi.ImpersonationLevel == TokenImpersonationLevel.Impersonation : wi.Token != IntPtr.Zero)) {
                         trace.WriteTrace(LogTraceLevel.Info, "User already impersonated");
                         return action();
                     }

@@ -51,7 +51,7 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
         public static readonly Guid Class_System_WorkItem_TroubleTicket = new Guid("f20a2c01-a0fe-c48c-db71-aade427d19ec");
         public static readonly Guid Class_System_WorkItem_TroubleTicket_ActionLog = new Guid("dbb6a632-0a7e-cef8-1fc9-405d5cd4d911");
         public static readonly Guid Class_System_WorkItem_TroubleTicket_UserCommentLog = new Guid("a3d4e16f-5e8a-18ba-9198-d9815194c986");
-        public static readonly Guid Class_obsaLin_Extensions_ITSMPortalCMDB = new Guid("233387de-48cd-7591-169d-be1e8707a0ea");
+        public static readonly Guid Class_obsaLin_Extensions_ITSMPortalCMDB = new Guid("0a290277-d297-c5fc-76fe-39259c863012");
         public static readonly Guid Class_obsaLin_ITSMPortal_Analyst_FavoriteView = new Guid("6236f17f-45b7-2017-d2a5-ed9f439b350e");
         public static readonly Guid Class_obsaLin_SupportGroupAssigment_Settings = new Guid("daf899d4-7df4-b041-a1ef-b07eee989ce2");
         public static readonly Guid Class_obsaLin_UserPreference_AnnouncementDismissed = new Guid("fbf58516-aa9f-9bd6-0060-df75fcb30c00");
@@ -541,6 +541,37 @@ namespace obsaLin.ITSMPortal.Shared.Helpers
             </SimpleExpression>
           </Expression>
           {0}
+        </Or>
+      </Expression>
+    </And>
+  </Expression>
+</Criteria>";
+
+        /// <summary>
+        /// Knowledge articles by a list of ids, of no language (0) or of one of the user's languages.
+        /// {0}: the ids, each as a Value element; {{0}} becomes the {0} that LanguageHelper.BuildExpressionWithLanguages
+        /// fills with the PrimaryLocaleID clauses.
+        /// </summary>
+        public const string Criteria_GetKBByIdsWithLCIDFilter = @"<Criteria xmlns='http://Microsoft.EnterpriseManagement.Core.Criteria/'>
+  <Reference Id='System.Knowledge.Library' Version='7.5.1561.0' PublicKeyToken='31bf3856ad364e35' Alias='KB' />
+  <Expression>
+    <And>
+      <Expression>
+        <In>
+          <GenericProperty>Id</GenericProperty>
+          <Values>{0}</Values>
+        </In>
+      </Expression>
+      <Expression>
+        <Or>
+          <Expression>
+            <SimpleExpression>
+              <ValueExpressionLeft><Property>$Context/Property[Type='KB!System.Knowledge.Article']/PrimaryLocaleID$</Property></ValueExpressionLeft>
+              <Operator>Equal</Operator>
+              <ValueExpressionRight><Value>0</Value></ValueExpressionRight>
+            </SimpleExpression>
+          </Expression>
+          {{0}}
         </Or>
       </Expression>
     </And>

@@ -533,7 +533,7 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                         var classRating = sdkService.EmgCache.MPCache.ClassCache[Constants.Class_System_StarRating];
                         oqo.AddPropertyToRetrieve(classRating, classRating["TotalRatingStars"]);
 
-                        string kbIdCritString = string.Format(Constants.CriteriaGetObjectsByIds, string.Join("\r\n", guidList.Select(i => $"<Value>{i:D}</Value>")));
+                        string kbIdCritString = string.Format(Constants.Criteria_GetKBByIdsWithLCIDFilter, string.Join("\r\n", guidList.Select(i => $"<Value>{i:D}</Value>")));
                         IObjectProjectionReader<EnterpriseManagementObject> articleReaderProj = GetKBReader(kbIdCritString);
                         var portalWrapper = new EMOWraperPortal(sdkService);
                         var projType = sdkService.EmgCache.MPCache.TypeProjectionCache[Constants.TP_Jaldania_ITSMPortalSupporting_Objects_KnowledgeArticle_ProjectionType];

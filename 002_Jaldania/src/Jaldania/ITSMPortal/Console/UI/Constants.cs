@@ -20,7 +20,7 @@ namespace Jaldania.ITSMPortal.Console.UI
         /// one is changed here, lookups against the server no longer find the element.
         /// </summary>
         public static readonly Guid ObjectTemplate_obsaLin_ITSMPortal_DummyTemplate = new Guid("bf6a9f58-ae53-90e5-018d-15c4276585dd");
-        public static readonly Guid MP_Jaldania_ITSMPortalSupporting_Library = new Guid("830ffcc9-1e99-e733-0984-5755fcb8f2c1");
+        public static readonly Guid MP_Jaldania_ITSMPortalSupporting_Library = new Guid("4245cb33-e7ac-7420-a720-63bd363e2821");
 
         /// <summary>
         /// Unlike most entries here, this one and a few others are not readonly, so any code can
