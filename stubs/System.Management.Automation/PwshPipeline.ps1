@@ -11,17 +11,6 @@ function __SmaEmit([hashtable]$Record) {
     [Console]::Out.WriteLine($__sma.marker + (ConvertTo-Json -InputObject $Record -Compress -Depth 3 -EscapeHandling EscapeNonAscii))
 }
 
-# Write-Progress reaches the host UI in a hosted runspace; here it goes out as a tagged information record,
-# so that it keeps its place among the other writes.
-function global:Write-Progress {
-    param([Parameter(Position = 0)][string]$Activity, [Parameter(Position = 1)][string]$Status = 'Processing',
-        [Parameter(Position = 2)][int]$Id = 0, [int]$PercentComplete = -1, [int]$SecondsRemaining = -1,
-        [string]$CurrentOperation, [int]$ParentId = -1, [switch]$Completed, [int]$SourceId = 0)
-    Write-Information -MessageData @{ activity = $Activity; status = $Status; id = $Id; percent = $PercentComplete
-        seconds = $SecondsRemaining; operation = $CurrentOperation; parent = $ParentId; completed = [bool]$Completed
-        source = $SourceId } -Tags '__SmaProgress'
-}
-
 function __SmaWrite($Item) {
     if ($Item -is [System.Management.Automation.ErrorRecord]) {
         __SmaEmit @{ kind = 'error'; text = $Item.ToString() }
@@ -32,9 +21,7 @@ function __SmaWrite($Item) {
     } elseif ($Item -is [System.Management.Automation.DebugRecord]) {
         __SmaEmit @{ kind = 'debug'; text = $Item.Message }
     } elseif ($Item -is [System.Management.Automation.InformationRecord]) {
-        if ($Item.Tags -contains '__SmaProgress') {
-            __SmaEmit @{ kind = 'progress'; progress = $Item.MessageData }
-        } elseif ($Item.MessageData -is [System.Management.Automation.HostInformationMessage]) {
+        if ($Item.MessageData -is [System.Management.Automation.HostInformationMessage]) {
             # Write-Host; other information records are not shown at the default preference and are left out.
             $m = $Item.MessageData
             __SmaEmit @{ kind = 'host'; text = $m.Message; noNewLine = [bool]$m.NoNewLine

@@ -135,17 +135,6 @@ namespace System.Management.Automation
                 case "error":
                     ui?.WriteErrorLine(text);
                     break;
-                case "progress":
-                    JToken p = record["progress"];
-                    ui?.WriteProgress((long)p["source"], new ProgressRecord((int)p["id"], (string)p["activity"], (string)p["status"])
-                    {
-                        ParentActivityId = (int)p["parent"],
-                        CurrentOperation = (string)p["operation"],
-                        PercentComplete = (int)p["percent"],
-                        SecondsRemaining = (int)p["seconds"],
-                        RecordType = (bool)p["completed"] ? ProgressRecordType.Completed : ProgressRecordType.Processing
-                    });
-                    break;
                 case "failed":
                     result.Failure = (bool)record["runtime"] ? new RuntimeException(text) : new Exception(text);
                     break;

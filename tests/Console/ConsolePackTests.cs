@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Resources;
+using System.Text;
 using Jaldania.ITSMPortal.Console.UI;
 using Jaldania.ITSMPortal.Console.UI.ROWizard;
 using Jaldania.ITSMPortal.Console.UI.Tasks;
@@ -45,6 +48,30 @@ namespace ITSMPortal.Tests.Console
                 new[] { nameof(AnnouncementForm), nameof(FormFillingActivityForm), nameof(ValidationScriptForm), nameof(ExternalQueryForm) }.Select(n => "Jaldania.ITSMPortal.Console.UI." + n).OrderBy(n => n),
                 forms.Select(f => f.TypeName).OrderBy(n => n));
             Assert.Equal(Constants.Class_obsaLin_ITSMPortal_PortalControl_ExternalQuery, forms.Single(f => f.TypeName.EndsWith(nameof(ExternalQueryForm))).Target.GetElement().Id);
+        }
+
+        /// <summary>
+        /// The validation script form binds its script box to the binary script of the item (a stream) through the
+        /// stream-to-text converter; the announcement form binds the body to the rich text box's two-way text.
+        /// </summary>
+        [Fact]
+        public void FormsBindTheScriptAndTheBodyOfTheirItems()
+        {
+            string validationForm = Baml("jaldania/itsmportal/console/ui/validationscriptform.baml");
+            Assert.Contains("Jaldania.ITSMPortal.Console.UI.Helpers.BinaryToTextConverter", validationForm);
+            Assert.Contains("ScriptText", validationForm);
+            Assert.IsAssignableFrom<Stream>(ConsoleContextHelper.Instance.GetInstance(new Guid("7c2d9e14-3b5a-4f61-9a0e-1d2c3b4a5f02"))["ScriptText"]);
+            Assert.Contains("TextProxy", Baml("jaldania/itsmportal/console/ui/announcementform.baml"));
+        }
+
+        /// <summary>The compiled form of a XAML page of the extension.</summary>
+        static string Baml(string name)
+        {
+            using (var resources = new ResourceReader(typeof(ROTaskHandler).Assembly.GetManifestResourceStream("Jaldania.ITSMPortal.Console.UI.g.resources")))
+            {
+                resources.GetResourceData(name, out _, out byte[] data);
+                return Encoding.UTF8.GetString(data);
+            }
         }
 
         /// <summary>The extension's texts are the string resources of the pack whose id its Constants state.</summary>

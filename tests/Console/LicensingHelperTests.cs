@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using obsaLin.Licensing;
 using Xunit;
 
@@ -10,6 +11,8 @@ namespace ITSMPortal.Tests.Console
         [Fact]
         public void RefusesTheRequestOfferingWizardWithoutALicence()
         {
+            // The refusal is the licence library's, found as the helper looks it up.
+            Assert.NotNull(Assembly.Load("Jaldania.SCSM.Licensing").GetType("Jaldania.SCSM.Licensing.CheckLicense", false, true)?.GetMethod("GetLicenseState", BindingFlags.Static | BindingFlags.Public));
             Assert.False(LicensingHelper.CheckAllLicenses(out DateTime expiration));
             Assert.Equal(DateTime.MinValue, expiration);
         }

@@ -17,11 +17,16 @@ namespace ITSMPortal.Tests.Console
 
         /// <summary>
         /// The edit wizard's data loads the offering's questions with their settings from its extension record, and
-        /// the wizard's finish writes the offering's settings and questions back into the record.
+        /// the wizard's finish writes the offering's settings and questions back into the record. The sample printer
+        /// offering loads with its instance picker, whose unchanged class asks for no template reset.
         /// </summary>
         [Fact]
         public void LoadsAndSavesTheExtensionRecordOfAnOffering()
         {
+            var printer = new ROWizardData(ConsoleContextHelper.Instance.GetProjectionInstance(new Guid("2a4c6e80-1b3d-4f5a-8c7e-9d0f1a2b3c01"), Constants.TP_System_RequestOffering_ProjectionType));
+            Assert.Contains(PortalControlsEnum.InstancePicker, printer.ExtendedQuestions.Select(q => q.BaseQuestion.GetPortalEnumValue()));
+            printer.Verify();
+
             var mg = Group;
             var offeringId = mg.EntityObjects.GetObjectReader<EnterpriseManagementObject>(
                 new EnterpriseManagementObjectCriteria("Path = 'OfferingWizardTest'", mg.EntityTypes.GetClass(Constants.Class_System_RequestOffering)), ObjectQueryOptions.Default).GetData(0).Id;

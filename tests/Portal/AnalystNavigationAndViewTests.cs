@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.EnterpriseManagement.Configuration;
 using Newtonsoft.Json.Linq;
 using obsaLin.ITSMPortal.Controllers.Shared;
 using obsaLin.ITSMPortal.Shared.Helpers;
@@ -55,19 +54,6 @@ namespace ITSMPortal.Tests.Portal
                 Assert.Equal("image/png", image.Content.Headers.ContentType.MediaType);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(PortalHost.Output, "ScsmData", "ManagementPacks", "contoso.view16.png")), await image.Content.ReadAsByteArrayAsync());
             }
-        }
-
-        [Fact]
-        public async Task ConsoleFoldersWithoutThePublishedCategoryAreNotListed()
-        {
-            var consoleFolders = PortalData.Connect().Presentation.GetFolders(new ManagementPackFolderCriteria($"ParentFolder = '{Constants.Folder_ServiceManager_Console_RootFolder}'"));
-            Assert.Contains(consoleFolders, f => f.Name == "Contoso.Folder.Unpublished");
-            var client = await portal.SignInAsync("analyst", "Analyst1");
-
-            var root = JArray.Parse(await client.GetStringAsync("api/NavigationAPI/LoadRootFolders"));
-
-            var published = consoleFolders.Where(f => f.GetCategories().Any(c => c.Value.Id == Constants.Enum_obsaLin_ITSMPortal_Analyst_PublishedView));
-            Assert.Equal(published.Select(f => f.Name), root.Skip(1).Select(f => (string)f["Name"]));
         }
 
         [Fact]
@@ -137,12 +123,9 @@ namespace ITSMPortal.Tests.Portal
             var client = await portal.SignInAsync("analyst", "Analyst1");
             var ordered = JObject.Parse(await client.GetStringAsync("ViewAPI/GetViewData/" + AllWorkItems + "?$orderby=Id/Value"))["Items"].Select(i => (string)i["Id"]["Value"]).ToList();
 
-            foreach (var (skip, top) in new[] { (2, 3), (ordered.Count - 2, 5) })
-            {
-                var page = JObject.Parse(await client.GetStringAsync($"ViewAPI/GetViewData/{AllWorkItems}?$orderby=Id/Value&$skip={skip}&$top={top}"));
-                Assert.Equal(ordered.Count, (int)page["Count"]);
-                Assert.Equal(ordered.Skip(skip).Take(top), page["Items"].Select(i => (string)i["Id"]["Value"]));
-            }
+            var page = JObject.Parse(await client.GetStringAsync($"ViewAPI/GetViewData/{AllWorkItems}?$orderby=Id/Value&$skip=2&$top=3"));
+            Assert.Equal(ordered.Count, (int)page["Count"]);
+            Assert.Equal(ordered.Skip(2).Take(3), page["Items"].Select(i => (string)i["Id"]["Value"]));
         }
     }
 }

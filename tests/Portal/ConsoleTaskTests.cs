@@ -25,7 +25,7 @@ namespace ITSMPortal.Tests.Portal
         public async Task IncidentGetsItsCommandLineTaskWhoseSeedPathLeadsToTheIncidentsId()
         {
             var client = await portal.SignInAsync("analyst", "Analyst1");
-            var ir1 = await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR1");
+            var ir1 = await client.IdOf("IR1");
 
             var task = Assert.Single(JArray.Parse(await client.GetStringAsync($"api/ConsoleTaskAPI/GetCommandLineTasks?emoId={ir1}")));
             var seedPath = Assert.Single(task["Parameters"]["CommandParametersSeedPaths"]);
@@ -39,13 +39,12 @@ namespace ITSMPortal.Tests.Portal
         [Theory]
         [InlineData("$Context/Property[Type='WorkItem!System.WorkItem']/Title$", "Title", "Printer on floor 2 does not print")]
         [InlineData("$Context/Path[Relationship='WorkItem!System.WorkItemAffectedUser']/Property[Type='System!System.Domain.User']/UserName$", "UserName", "enduser")]
-        [InlineData("$Context/Path[Relationship='WorkItem!System.WorkItemAssignedToUser']/Property[Type='System!System.Domain.User']/UserName$", "UserName", "analyst")]
         public async Task SeedPathOfATaskArgumentResolvesAgainstThePackAndLeadsToTheRelatedObjects(string path, string property, string value)
         {
             var mg = PortalData.Connect();
             var pack = mg.ManagementPacks.GetManagementPacks().Single(p => p.Name == "Contoso.ServiceManager.Configuration");
             var client = await portal.SignInAsync("analyst", "Analyst1");
-            var ir1 = await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR1");
+            var ir1 = await client.IdOf("IR1");
 
             var elements = PathElementUtility.ProcessPathStrings(@"\\share\" + path + @"\$Context/Property[Type='WorkItem!System.WorkItem']/NoSuchProperty$", pack, mg);
 

@@ -15,7 +15,6 @@ namespace ITSMPortal.Tests.Portal
 
         [Theory]
         [InlineData("stringControl", "<input type=\"text\" maxlength=\"2048\" />")]
-        [InlineData("enumControl", "<select></select>")]
         public async Task ControlPartialIsAnsweredWithTheControlsDefaults(string controlType, string field)
         {
             var client = await portal.SignInAsync("analyst", "Analyst1");

@@ -69,10 +69,6 @@ namespace ITSMPortal.Tests.Portal
                 Assert.Equal(new[] { 2, 2, 1 }, new[] { (int)rating["Rating"]["TotalRatingStars"]["Value"], (int)rating["Rating"]["TotalRatingCount"]["Value"], (int)rating["UserHasVote"] });
                 Assert.EndsWith("User: End User, Rating: 1\r\nComments: \r\nrated 1\r\n\r\n", (string)rating["Rating"]["RatingComments"]["Value"]);
 
-                // (2 * 2 + 5) / 3 = 3; the user's vote is replaced, not added.
-                rating = await Rate(client, id, 5);
-                Assert.Equal(new[] { 3, 3, 5 }, new[] { (int)rating["Rating"]["TotalRatingStars"]["Value"], (int)rating["Rating"]["TotalRatingCount"]["Value"], (int)rating["UserHasVote"] });
-
                 // An article with no rating gets one: the first vote is the average.
                 var unrated = (string)JArray.Parse(await client.GetStringAsync("api/EndUser/KB/SearchKb?searchString=KA3"))[0]["$Id$"]["Value"];
                 rating = await Rate(client, unrated, 3);

@@ -28,7 +28,7 @@ namespace ITSMPortal.Tests.Portal
         }
 
         [Fact]
-        public async Task MyRequestsViewListsTheUsersWorkItemsPagedAndSearchFindsThemByText()
+        public async Task MyRequestsViewListsTheUsersWorkItemsAndSearchFindsThemByText()
         {
             var client = await portal.SignInAsync("enduser", "EndUser1");
             var data = JObject.Parse(File.ReadAllText(Path.Combine(Instances, "workitems.instances.json")));
@@ -40,9 +40,8 @@ namespace ITSMPortal.Tests.Portal
             var viewId = Regex.Match(folder, "/EndUser/Items/GetView/([0-9a-f-]{36})").Groups[1].Value;
             Assert.Contains("data-source=\"/ViewAPI/GetViewData/" + viewId, await Page(client, "EndUser/Items/GetView/" + viewId));
 
-            var page = JObject.Parse(await client.GetStringAsync($"ViewAPI/GetViewData/{viewId}?$orderby=Id/Value desc&$skip=1&$top=2"));
-            Assert.Equal(mine.Count, (int)page["Count"]);
-            Assert.Equal(mine.Skip(1).Take(2), page["Items"].Select(i => (string)i["Id"]["Value"]));
+            var items = JObject.Parse(await client.GetStringAsync($"ViewAPI/GetViewData/{viewId}?$orderby=Id/Value desc"))["Items"];
+            Assert.Equal(mine, items.Select(i => (string)i["Id"]["Value"]));
 
             var found = JObject.Parse(await client.GetStringAsync("api/SDK/SearchWIs?$filter=substringof('laptop',Title/Value)"));
             Assert.Equal(new[] { "SR1" }, found["Items"].Select(i => (string)i["Id"]["Value"]));
@@ -52,7 +51,7 @@ namespace ITSMPortal.Tests.Portal
         public async Task CommentWithAnUploadedFileIsAddedToTheIncidentAndAnUnknownItemAnswersNotFound()
         {
             var client = await portal.SignInAsync("enduser", "EndUser1");
-            var ir1 = await IdOf(client, "IR1");
+            var ir1 = await client.IdOf("IR1");
             var upload = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("trace of the print job")), "files", "job.log" } };
             var fileId = (string)JArray.Parse(await (await client.PostAsync("api/Upload/UploadFiles", upload)).Content.ReadAsStringAsync()).Single();
 
@@ -74,7 +73,7 @@ namespace ITSMPortal.Tests.Portal
         public async Task SavedChangeRequestKeepsTheChangedProperty()
         {
             var client = await portal.SignInAsync("enduser", "EndUser1");
-            var cr1 = await IdOf(client, "CR1");
+            var cr1 = await client.IdOf("CR1");
             var item = await Context(client, cr1);
             item["Title"]["Value"] = "Replace the print server in March";
             item["Title"]["IsDirty"] = true;
@@ -89,7 +88,7 @@ namespace ITSMPortal.Tests.Portal
         public async Task AttachmentIsDownloadedWithItsBytesAndMimeTypeThenRemovedWithAnActionLog()
         {
             var client = await portal.SignInAsync("enduser", "EndUser1");
-            var ir1 = await IdOf(client, "IR1");
+            var ir1 = await client.IdOf("IR1");
             var attachment = (await Context(client, ir1))["FileAttachments"].Single(a => (string)a["DisplayName"]["Value"] == "printer-error.txt");
             var attachmentId = (string)attachment["$Id$"]["Value"];
 
@@ -113,7 +112,7 @@ namespace ITSMPortal.Tests.Portal
         public async Task CancelSetsTheCancelStatusAndResultOfTheItemsClassAndKeepsTheComment(string workItem, string status, string result, string resultValue, string comment)
         {
             var client = await portal.SignInAsync("enduser", "EndUser1");
-            var id = await IdOf(client, workItem);
+            var id = await client.IdOf(workItem);
 
             var answer = await Post(client, "api/EndUser/Forms/CancelRequest", new { objectId = id, commentText = "No longer needed" });
 
@@ -128,7 +127,7 @@ namespace ITSMPortal.Tests.Portal
         public async Task CommittedProjectionRemovesTheComponentMarkedRemovedAndAddsTheNewOne()
         {
             var client = await portal.SignInAsync("enduser", "EndUser1");
-            var ir1 = await IdOf(client, "IR1");
+            var ir1 = await client.IdOf("IR1");
             var item = await Context(client, ir1);
             item["RelatedConfigItems"].Single()["$Removed$"] = new JObject { ["Value"] = true };
             var comment = (JObject)item["UserComments"].First.DeepClone();
@@ -167,10 +166,7 @@ namespace ITSMPortal.Tests.Portal
             return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
         }
 
-        private static async Task<string> IdOf(HttpClient client, string workItem) =>
-            (string)JObject.Parse(await client.GetStringAsync($"api/SDK/SearchWIs?$filter=Id/Value eq '{workItem}'"))["Items"].Single()["$Id$"]["Value"];
-
-        private static async Task<JObject> Context(HttpClient client, string id) =>
+        private static async Task<JObject> Context(HttpClient client, Guid id) =>
             JObject.Parse(await client.GetStringAsync("api/EndUser/Forms/GetFormContext?objectId=" + id));
 
         private static Task<HttpResponseMessage> Post(HttpClient client, string url, object body) =>

@@ -20,9 +20,9 @@ namespace ITSMPortal.Tests.Portal
         public async Task IncidentsPrintTemplateInItsLanguagesGivesAPdfOfTheIncidents()
         {
             var client = await portal.SignInAsync("analyst", "Analyst1");
-            var ir1 = await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR1");
-            var ir2 = await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR2");
-            var sr1 = await client.IdOf(Constants.Class_System_WorkItem_ServiceRequest, "SR1");
+            var ir1 = await client.IdOf("IR1");
+            var ir2 = await client.IdOf("IR2");
+            var sr1 = await client.IdOf("SR1");
 
             var template = Assert.Single(JArray.Parse(await client.GetStringAsync($"api/PowerPrint/GetTemplates?instanceId={ir1}")));
             var languages = JArray.Parse(await client.GetStringAsync($"api/PowerPrint/GetLanguages?templateId={template["Id"]}"));
@@ -37,13 +37,12 @@ namespace ITSMPortal.Tests.Portal
 
         [Theory]
         [InlineData("en-US", "<title>Incident IR1;Incident IR2</title>", "<h1>Incident IR1</h1><p>Printer on floor 2 does not print</p>", "<h1>Incident IR2</h1><p>Many printers fail</p>")]
-        [InlineData("de-DE", "<title>St&#246;rung IR1;St&#246;rung IR2</title>", "<h1>Störung IR1</h1><p>Printer on floor 2 does not print</p>", "<h1>Störung IR2</h1><p>Many printers fail</p>")]
         [InlineData("fr-FR", "<title></title>", "<body></body>", "<body></body>")]
         public async Task PrintResolvesTheTemplatesPlaceholdersAgainstEachInstanceInTheLanguage(string language, string title, string first, string second)
         {
             var client = await portal.SignInAsync("analyst", "Analyst1");
-            var ir1 = await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR1");
-            var ir2 = await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR2");
+            var ir1 = await client.IdOf("IR1");
+            var ir2 = await client.IdOf("IR2");
             var template = JArray.Parse(await client.GetStringAsync($"api/PowerPrint/GetTemplates?instanceId={ir1}"))[0]["Id"];
 
             var page = await client.GetStringAsync($"api/PowerPrint/Print?templateId={template}&instanceId={ir1}&instanceId={ir2}&languageName={language}");

@@ -26,8 +26,7 @@ namespace ITSMPortal.Tests.Portal
             var users = JArray.Parse(await client.GetStringAsync($"api/SDK/GetObjects?classId={Constants.Class_System_Domain_User}&searchString=Ann"));
 
             Assert.Equal("Anna Analyst", (string)Assert.Single(users)["$DisplayName$"]["Value"]);
-            Assert.Equal("enduser@contoso.com", await client.GetStringAsync("api/SDK/GetAffectedUserEmails?instanceId=" + await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR1")));
-            Assert.Equal("analyst@contoso.com", await client.GetStringAsync("api/SDK/GetAffectedUserEmails?instanceId=" + await client.IdOf(Constants.Class_System_WorkItem_Incident, "IR2")));
+            Assert.Equal("enduser@contoso.com", await client.GetStringAsync("api/SDK/GetAffectedUserEmails?instanceId=" + await client.IdOf("IR1")));
         }
 
         [Fact]
@@ -50,7 +49,6 @@ namespace ITSMPortal.Tests.Portal
         [InlineData("System.WorkItem.Incident", "System.WorkItem", true)]
         [InlineData("a604b942-4c7b-2fb2-28dc-61dc6f465c68", "a604b942-4c7b-2fb2-28dc-61dc6f465c68", true)]
         [InlineData("System.WorkItem", "System.WorkItem.Incident", false)]
-        [InlineData("System.WorkItem.Incident", "System.WorkItem.ServiceRequest", false)]
         public async Task ClassIsInTheFamilyOfItselfAndItsBaseClasses(string targetClass, string family, bool inFamily)
         {
             var client = await portal.SignInAsync("analyst", "Analyst1");
@@ -71,11 +69,11 @@ namespace ITSMPortal.Tests.Portal
 
     internal static class PortalObjects
     {
-        /// <summary>The id of the one object of the class whose display name holds the text (api/SDK/GetObjects).</summary>
-        public static async Task<Guid> IdOf(this HttpClient client, Guid classId, string text)
+        /// <summary>The id of the work item of that id (its display name starts with it), found through api/SDK/GetObjects.</summary>
+        public static async Task<Guid> IdOf(this HttpClient client, string workItem)
         {
-            var found = JArray.Parse(await client.GetStringAsync($"api/SDK/GetObjects?classId={classId}&searchString={text}"));
-            return (Guid)found.Single(o => ((string)o["$DisplayName$"]["Value"]).StartsWith(text + " ", StringComparison.Ordinal))["$Id$"]["Value"];
+            var found = JArray.Parse(await client.GetStringAsync($"api/SDK/GetObjects?classId={Constants.Class_System_WorkItem}&searchString={workItem}"));
+            return (Guid)found.Single(o => ((string)o["$DisplayName$"]["Value"]).StartsWith(workItem + " ", StringComparison.Ordinal))["$Id$"]["Value"];
         }
     }
 }

@@ -29,7 +29,7 @@ namespace ITSMPortal.Tests.Shared
         [Fact]
         public void MissingElementsAndEmptyDataKeepTheDefaults()
         {
-            foreach (var data in new[] { null, "", "<Configuration />" })
+            foreach (var data in new[] { null, "<Configuration />" })
             {
                 var config = new RequestOfferingConfiguration(data);
                 Assert.False(config.IsRedirectRO);

@@ -304,7 +304,11 @@ namespace Microsoft.EnterpriseManagement.ServiceManager.Applications.ServiceCata
         public string OutputName { get; set; }
     }
 
-    /// <summary>The query of an instance picker control: the class or projection it lists, and how picks are related.</summary>
+    /// <summary>
+    /// The query of an instance picker control, the Details element of its configuration: the class or projection it
+    /// lists, and how picks are related. What it does not read (the columns, multi-select) is kept as it stands.
+    /// </summary>
+    [XmlRoot("Details")]
     public class QueryConfiguration
     {
         public QueryConfigurationClassOrProjection ClassOrProjection { get; set; }
@@ -312,25 +316,38 @@ namespace Microsoft.EnterpriseManagement.ServiceManager.Applications.ServiceCata
         public string Criteria { get; set; }
 
         public QueryConfigurationRelationshipConfiguration RelationshipConfiguration { get; set; }
+
+        [XmlAnyAttribute]
+        public XmlAttribute[] OtherAttributes { get; set; }
+
+        [XmlAnyElement]
+        public XmlElement[] OtherElements { get; set; }
     }
 
     public class QueryConfigurationClassOrProjection
     {
+        [XmlAttribute]
         public string Id { get; set; }
 
+        [XmlAttribute]
         public bool IsProjection { get; set; }
     }
 
     public class QueryConfigurationRelationshipConfiguration
     {
+        [XmlAttribute]
         public string RelationshipId { get; set; }
 
+        [XmlAttribute]
         public bool AddSelectedItemsAsRelatedItems { get; set; }
 
+        [XmlAttribute]
         public string RelatedItemRelationshipPath { get; set; }
 
+        [XmlAttribute]
         public bool AddSelectedItemsAsAffectedConfigItems { get; set; }
 
+        [XmlAttribute]
         public string AffectedItemRelationshipPath { get; set; }
     }
 

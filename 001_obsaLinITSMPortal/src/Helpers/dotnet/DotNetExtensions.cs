@@ -289,10 +289,10 @@ namespace obsaLin.ITSMPortal.Helpers.dotnet
                 }
                 // The view is first resolved relative to the executing file path, and only then
                 // looked up through the normal search locations.
-                var foundView = engine.GetView(context.ExecutingFilePath, viewName, isMainPage: false);
+                var foundView = engine.GetView(context.ExecutingFilePath, viewName, isMainPage: true);
                 if (foundView == null || !foundView.Success)
                 {
-                    foundView = engine.FindView(context, viewName, isMainPage: false);
+                    foundView = engine.FindView(context, viewName, isMainPage: true);
                 }
 
                 if (foundView == null || !foundView.Success)

@@ -46,7 +46,7 @@ namespace obsaLin.ITSMPortal.Models.OData
             {
                 orderByValue = EdmEmoDataType.EscapePropertyName(orderByValue);
                 OrderByClause oc = ODataUriParser.ParseOrderBy(orderByValue, model, model.EdmType);
-                // Unlike the filter, the work item flag is not passed here.
+                // Unlike the filter, the work item flag is off here, so a sort on Id stays on Id.
                 string propName = GetFormattedString(oc.Expression, false);
                 direction = oc.Direction;
                 TR.WriteTrace(LogTraceLevel.Info, "propName: {0}", propName);

@@ -78,30 +78,6 @@ namespace obsaLin.Migration.Helpers.WpfControls
                 // value back, and WPF stops there because it is equal.
                 richTextBox.realSMRichTextBox.TextProxy = (string)e.NewValue;
             }
-
-            // Keeps Text in step, so a binding on Text sees the edits too.
-            richTextBox.Text = (string)e.NewValue;
-        }
-
-        /// <summary>
-        /// Gets or sets Text
-        /// </summary>
-        public string Text
-        {
-            // The name the forms bind; a dependency property kept in step with TextProxy.
-            get { return (string)this.GetValue(TextProperty); }
-            set { this.SetValue(TextProperty, value); }
-        }
-
-        /// <summary>
-        /// Text handler
-        /// </summary>
-        /// <param name="o">Dependency object</param>
-        /// <param name="e">Event args</param>
-        private static void TextChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
-        {
-            // Only registered on SMRichTextBox, so the cast cannot fail. TextProxy carries the text into the inner box.
-            ((SMRichTextBox)o).TextProxy = (string)e.NewValue;
         }
 
         // Non-Dependency property
@@ -196,15 +172,6 @@ namespace obsaLin.Migration.Helpers.WpfControls
             typeof(string), 
             typeof(SMRichTextBox), 
             new PropertyMetadata(null, TextProxyChanged));
-
-        /// <summary>
-        /// TextProperty definition
-        /// </summary>
-        public static readonly DependencyProperty TextProperty = DependencyProperty.Register(
-            "Text",
-            typeof(string),
-            typeof(SMRichTextBox),
-            new PropertyMetadata(null, TextChanged));
         #endregion
     }
 }

@@ -122,6 +122,9 @@ namespace Jaldania.ITSMPortal.Console.UI.Tasks {
             if (!IsOpenFromForm) {
                 ConsoleContextHelper.Instance.UpdateInstance(this.dataItem);
             }
+
+            // Tells the task handler that the icon was saved, so it refreshes the view.
+            this.WizardResult = WizardResult.Success;
         }
 
         /// <summary>
