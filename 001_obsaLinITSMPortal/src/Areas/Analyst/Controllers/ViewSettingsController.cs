@@ -41,7 +41,7 @@ public class ViewSettingsController : Controller
         sdkService.RunImpersonated(() => {
             // The old defaults are queried before the commit so that the new object, which is
             // already flagged as default, is not picked up and then cleared.
-            var currentDefaultSettings = model.IsDefault ? this.GetDefaultSettingsReader(model.ViewId) : null;
+            var currentDefaultSettings = model.IsDefault ? this.GetDefaultSettingsReader(model.ViewId).ToList() : null;
 
             var userHasPrefRel = sdkService.EmgCache.MPCache.RelationshipCache[Constants.Rel_System_UserHasPreference];
             var placeHolder = new Microsoft.EnterpriseManagement.Common.EnterpriseManagementObjectProjection(sdkService.MG, sdkService.EmgCache.MPCache.ClassCache[Constants.Class_obsaLin_UserPreference_PortalViewSettings]);
