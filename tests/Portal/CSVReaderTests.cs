@@ -24,6 +24,10 @@ namespace ITSMPortal.Tests.Portal
 
             Assert.Equal(new[] { "Printer 2", "Printer 1" }, data.Items.Select(i => (string)i["Name"]).ToArray());
             Assert.Equal(2, data.Count);
+
+            // Two conditions on one column: a row matching either is kept.
+            data = new CSVReader(config).GetData(new ODataQueryParams { Filter = "startswith(Name,'Scan') or endswith(Name,' 2')" });
+            Assert.Equal(new[] { "Scanner", "Printer 2" }, data.Items.Select(i => (string)i["Name"]).ToArray());
             File.Delete(csv);
         }
     }

@@ -185,19 +185,19 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                         {
                             case "substringof":
                                 string propName = GetLeftPartName(nodeFuncCall, out val);
-                                // Adding a second condition on the same column throws, since
-                                // dictionary keys must be unique.
-                                compareDic.Add(propName, (input) => input.IndexOf(val, StringComparison.InvariantCultureIgnoreCase) >= 0);
+                                // A second condition on the same column is OR-ed with the one
+                                // already recorded for it.
+                                AddCondition(compareDic, propName, (input) => input.IndexOf(val, StringComparison.InvariantCultureIgnoreCase) >= 0);
                                 // Empty string means the condition was recorded in the dictionary
                                 // rather than returned as a value.
                                 return "";
                             case "startswith":
                                 string spropName = GetLeftPartName(nodeFuncCall, out val);
-                                compareDic.Add(spropName, (input) => input.StartsWith(val, StringComparison.InvariantCultureIgnoreCase));
+                                AddCondition(compareDic, spropName, (input) => input.StartsWith(val, StringComparison.InvariantCultureIgnoreCase));
                                 return "";
                             case "endswith":
                                 string epropName = GetLeftPartName(nodeFuncCall, out val);
-                                compareDic.Add(epropName, (input) => input.EndsWith(val, StringComparison.InvariantCultureIgnoreCase));
+                                AddCondition(compareDic, epropName, (input) => input.EndsWith(val, StringComparison.InvariantCultureIgnoreCase));
                                 return "";
                             case "tolower":
                                 // tolower is unwrapped to its argument; matching is already
@@ -229,6 +229,15 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                 val = BuildCSVExpression(rightArg, null);
                 return propName;
             }
+        }
+
+        private static void AddCondition(Dictionary<string, Func<string, bool>> compareDic, string propName, Func<string, bool> cond)
+        {
+            Func<string, bool> existing;
+            if (compareDic.TryGetValue(propName, out existing))
+                compareDic[propName] = (input) => existing(input) || cond(input);
+            else
+                compareDic.Add(propName, cond);
         }
     }
 }
