@@ -189,9 +189,9 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                 //check for paging
                 List<ROPage> pageList = new List<ROPage>();
                 ROPage curPage = new ROPage(1, null, sdkService.GlobalLocalizer["EndUserDefaultPageTitle"], AttachmentSettings);
-                if (roParser.ListQuestions.Count > 0 && roParser.ListQuestions[1].IsPageBreak)
+                if (roParser.ListQuestions.Count > 0 && roParser.ListQuestions[0].IsPageBreak)
                 {
-                    curPage = new ROPage(1, roParser.ListQuestions[1], sdkService.GlobalLocalizer["EndUserDefaultPageTitle"], AttachmentSettings);
+                    curPage = new ROPage(1, roParser.ListQuestions[0], sdkService.GlobalLocalizer["EndUserDefaultPageTitle"], AttachmentSettings);
                 }
                 int currentQuestionNmbr = 0;
                 int questionPerPages = 0;
@@ -372,7 +372,7 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                     SetValues(formData, xUserInputs);
                     if (!IsUpdate)
                     {
-                        string clientIP = null;
+                        string clientIP = httpContextAccessor.HttpContext?.Connection.RemoteIpAddress?.ToString();
                         CreatableObject.Object[null, "DisplayName"].Value = string.Format("{0} - {1}", CreatableObject.Object[null, "Id"].Value, CreatableObject.Object[null, "Title"].Value);
 
                         //check if users endsystem should be added to cis and compuerid exists in form
@@ -1952,7 +1952,7 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                                     switch (q.ControlTypeEnum)
                                     {
                                         case ROControlType.DateField:
-                                            q.DefaultValue = DateTime.Parse(templateData[key].FirstOrDefault(), CultureInfo.InvariantCulture);
+                                            q.DefaultValue = DateTime.Parse(templateData[key].FirstOrDefault(), sdkService.UserCulture);
 
                                             if (q.DefaultValue is DateTime)
                                             {
@@ -1984,7 +1984,10 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                                             string defaultList = templateData[key].FirstOrDefault();
                                             var config = (InnerListFieldConfiguration)q.Configuration;
                                             var activeLink = config.ListValues.Where(k => k.Key == defaultList).FirstOrDefault();
-                                            config.ListValues[activeLink.Key] = true;
+                                            if (activeLink.Key != null)
+                                            {
+                                                config.ListValues[activeLink.Key] = true;
+                                            }
                                             
                                             break;
                                         default:
@@ -2182,7 +2185,7 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
                 }
                 else
                 {
-                    if (roModel.OnBehalfOfQuestion != null)
+                    if (roModel.OnBehalfOfQuestion != null && !request.Query.ContainsKey("affectedUser"))
                     {
                         roModel.OnBehalfOfQuestion.DefaultValue = null;
                     }
