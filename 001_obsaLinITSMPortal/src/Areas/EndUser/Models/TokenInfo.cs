@@ -21,9 +21,9 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.Models
             if (tokenMatches != null && tokenMatches.Count > 0)
             {
                 tokenInfo.TokenElement = tokenMatches[0].Value; //<Token>##TokenSourceId__70e9fd40-38b9-4368-851f-7b418d8a7c74##TokenId__Operator##</Token>
-                // Only the first ##...## pair is taken; with the sample marker that is the whole
+                // The text from the first ## to the last ## is taken; with the sample marker that is the whole
                 // text between the outer hashes.
-                MatchCollection attributeMatches = Regex.Matches(tokenMatches[0].Value, @"(##)(.+?)(##)");
+                MatchCollection attributeMatches = Regex.Matches(tokenMatches[0].Value, @"(##)(.+)(##)");
                 if (attributeMatches != null && attributeMatches.Count > 0)
                 {
                     // Splitting on '#' with empty entries removed must leave exactly the source
