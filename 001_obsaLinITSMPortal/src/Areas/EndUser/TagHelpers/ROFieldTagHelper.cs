@@ -487,7 +487,7 @@ namespace obsaLin.ITSMPortal.Areas.EndUser.TagHelpers
             StringFieldConfiguration stringConfiguration = (StringFieldConfiguration)Question.Configuration;
             // validate input type configuration
             string inputType = "text";
-            if (stringConfiguration != null && stringConfiguration.LimitStringLength && stringConfiguration.MaximumLength <= 256 || !string.IsNullOrEmpty(stringConfiguration.SelectedContentConstraint) && stringConfiguration.SelectedContentConstraint != "AnyString" || stringConfiguration.IsHideString)
+            if (stringConfiguration != null && (stringConfiguration.LimitStringLength && stringConfiguration.MaximumLength <= 256 || !string.IsNullOrEmpty(stringConfiguration.SelectedContentConstraint) && stringConfiguration.SelectedContentConstraint != "AnyString" || stringConfiguration.IsHideString))
             {
                 // text according to content and length
                 output.TagName = "input";
