@@ -240,15 +240,22 @@ namespace obsaLin.ITSMPortal.Controllers.API
         /// </summary>
         private List<EMObject> BuildRelatedObjectTree(Guid objectId, IList<EnterpriseManagementRelationshipObject<EnterpriseManagementObject>> listRelated, bool byTarget, int level = 1)
         {
+            return BuildRelatedObjectTree(objectId, listRelated, byTarget, level, new HashSet<Guid>() { objectId });
+        }
+
+        private List<EMObject> BuildRelatedObjectTree(Guid objectId, IList<EnterpriseManagementRelationshipObject<EnterpriseManagementObject>> listRelated, bool byTarget, int level, HashSet<Guid> visited)
+        {
             using (new Helpers.Tracer())
             {
                 List<EMObject> retList = new List<EMObject>();
                 foreach (var ro in listRelated.Where(ro => { return byTarget ? ro.TargetObject.Id == objectId : ro.SourceObject.Id == objectId; }))
                 {
+                    if (!visited.Add(byTarget ? ro.SourceObject.Id : ro.TargetObject.Id))
+                        continue;
                     var wraper = new Models.EMO.EMOWraperPortal(this.sdkService, true);
                     EMObject emo = wraper.WrapObject(byTarget ? ro.SourceObject : ro.TargetObject);
                     emo.Add("_Level", level);
-                    List<EMObject> listRelatedObjects = BuildRelatedObjectTree(byTarget ? ro.SourceObject.Id : ro.TargetObject.Id, listRelated, byTarget, level + 1);
+                    List<EMObject> listRelatedObjects = BuildRelatedObjectTree(byTarget ? ro.SourceObject.Id : ro.TargetObject.Id, listRelated, byTarget, level + 1, visited);
                     // "_RelatedObjects" is only added when children exist, so callers must treat a
                     // missing key as a leaf.
                     if (listRelatedObjects.Count > 0)
