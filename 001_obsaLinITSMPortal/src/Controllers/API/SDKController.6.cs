@@ -101,9 +101,9 @@ namespace obsaLin.ITSMPortal.Controllers.API
 
     public JArray GetAvailibleLanguages(bool byName = false)
     {
-      // The list is built once and cached, so the byName flag of the first call fixes the id
-      // format for every later call, whatever they pass.
-      if (sdkService.CacheHelper.All32Languages == null)
+      // The list with LCID ids is built once and cached; a list with name ids is built on each
+      // call and not cached.
+      if (byName || sdkService.CacheHelper.All32Languages == null)
       {
         var cultures = CultureInfo.GetCultures(CultureTypes.InstalledWin32Cultures);
         JArray langList = new JArray();
@@ -122,6 +122,8 @@ namespace obsaLin.ITSMPortal.Controllers.API
           langList.Add(row);
         }
 
+        if (byName)
+          return langList;
         sdkService.CacheHelper.All32Languages = langList;
       }
 
