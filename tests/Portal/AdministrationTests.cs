@@ -50,7 +50,7 @@ namespace ITSMPortal.Tests.Portal
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 Assert.Equal(25, (int)JObject.Parse(await client.GetStringAsync("api/Admin/Admin/GetSettings"))["KeepAliveInterval"]);
                 var written = JObject.Parse(File.ReadAllText(SettingsFile));
-                Assert.Equal(new[] { "ITSMPortalSettings" }, written.Properties().Select(p => p.Name));
+                Assert.Equal(new[] { "ITSMPortalSettings", "Logging" }, written.Properties().Select(p => p.Name));
                 Assert.Equal(25, (int)written["ITSMPortalSettings"]["KeepAliveInterval"]);
                 settings["KeepAliveInterval"] = keepAlive;
                 (await client.PostAsync("api/Admin/Admin/UpdateSettings", Json(settings))).EnsureSuccessStatusCode();

@@ -113,9 +113,12 @@ namespace obsaLin.ITSMPortal.Controllers.Admin
                         filePath = env.MapRootPath("appsettings.json");
                     }
 
+                    JObject root = System.IO.File.Exists(filePath) ? JObject.Parse(System.IO.File.ReadAllText(filePath)) : new JObject();
+                    root["ITSMPortalSettings"] = JObject.FromObject(settings, JsonSerializer.Create(jsonSettings));
+
                     using (TextWriter tw = new StreamWriter(filePath, false, Encoding.UTF8))
                     {
-                        string jSon = JsonConvert.SerializeObject(new { ITSMPortalSettings = settings }, jsonSettings);
+                        string jSon = JsonConvert.SerializeObject(root, jsonSettings);
                         tw.Write(jSon);
                         tw.Close();
                     }
