@@ -156,10 +156,13 @@ namespace obsaLin.ITSMPortal.Controllers.EndUser
         [HttpPost]
         public ActionResult RemoveROTemplate(Guid id)
         {
-            var sdk = httpContextAccessor.GetService<ISdkService>();
-            var emo = sdk.MG.EntityObjects.GetObject<EnterpriseManagementObject>(id, ObjectQueryOptions.Default);
-            sdk.RemoveEmo(emo);
-            return new OkResult();
+            return sdkService.RunImpersonated<ActionResult>(() =>
+            {
+                var sdk = httpContextAccessor.GetService<ISdkService>();
+                var emo = sdk.MG.EntityObjects.GetObject<EnterpriseManagementObject>(id, ObjectQueryOptions.Default);
+                sdk.RemoveEmo(emo);
+                return new OkResult();
+            });
         }
 
         [Route("api/[area]/[controller]/[action]/{id}")]
