@@ -63,8 +63,8 @@ namespace obsaLin.ITSMPortal.Controllers.Shared
             }
 
             // On success the body is the return path itself, not a redirect; the client navigates
-            // to it.
-            return new OkObjectResult(returnPath);
+            // to it. Only local paths are returned; any other return path falls back to the root.
+            return new OkObjectResult(Url.IsLocalUrl(returnPath) ? returnPath : "/");
         }
 
         public IActionResult ChangePassword([FromQuery]string returnPath = "/")
@@ -86,7 +86,7 @@ namespace obsaLin.ITSMPortal.Controllers.Shared
                 return StatusCode(500, ex.Message);
             }
 
-            return new OkObjectResult(returnPath);
+            return new OkObjectResult(Url.IsLocalUrl(returnPath) ? returnPath : "/");
         }
 
 
