@@ -53,7 +53,7 @@ namespace obsaLin.ITSMPortal.Controllers.Shared
                     {
                         // Plain-text bodies are wrapped with the subject as a heading and kept
                         // preformatted so line breaks survive.
-                        mailbody = "<h2>" + mail.Subject + "</h2><br/><pre>" + mailbody + "</pre>";
+                        mailbody = "<h2>" + System.Net.WebUtility.HtmlEncode(mail.Subject) + "</h2><br/><pre>" + System.Net.WebUtility.HtmlEncode(mailbody) + "</pre>";
                     }
 
                     if (!string.IsNullOrEmpty(subject))
