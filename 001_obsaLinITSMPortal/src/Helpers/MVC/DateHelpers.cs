@@ -39,8 +39,8 @@ namespace obsaLin.ITSMPortal.Helpers.MVC
                 throw new ArgumentException("clientDateValue");
             }
             
-            // Parses with the default request culture, then adds the offset, so with -120, 12:00
-            // becomes 10:00 UTC.
+            // Parses with the default request culture, then uses the user's cached time zone when
+            // present, otherwise adds the offset, so with -120, 12:00 becomes 10:00 UTC.
             ISdkService sdlService = (ISdkService)html.ViewContext.HttpContext.RequestServices.GetService(typeof(ISdkService));
             var culture = sdlService.Localization.DefaultRequestCulture.Culture;
             if (culture == null)
@@ -48,7 +48,13 @@ namespace obsaLin.ITSMPortal.Helpers.MVC
                 throw new Exception(string.Format("DateFromClientToUTC: Unable to get the CultureInfo"));
             }
 
-            return DateTime.Parse(clientDateValue, culture).AddMinutes(sdlService.CacheHelper.UserTimeZoneOffset);
+            DateTime parsedDate = DateTime.Parse(clientDateValue, culture);
+            if (sdlService.CacheHelper.UserTimeZoneInfo != null)
+            {
+                return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(parsedDate, DateTimeKind.Unspecified), sdlService.CacheHelper.UserTimeZoneInfo);
+            }
+
+            return parsedDate.AddMinutes(sdlService.CacheHelper.UserTimeZoneOffset);
         }
 
     }
