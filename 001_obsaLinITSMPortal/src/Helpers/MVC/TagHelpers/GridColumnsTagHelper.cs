@@ -99,8 +99,10 @@ namespace obsaLin.ITSMPortal.Helpers.MVC.TagHelpers
                 if (!string.IsNullOrEmpty(displayName))
                 {
                     // Both slash kinds are replaced after HTML encoding, so the header text
-                    // carries no raw slash or backslash.
+                    // carries no raw slash or backslash from the name. Apostrophes are then
+                    // escaped for the quoted client expression.
                     displayName = displayName.Replace("/", "&#x2F;").Replace("\\", "&#x2F;");
+                    displayName = displayName.Replace("&#39;", "\\&#39;");
                 }
 
                 output.Content.AppendHtml($"<div e-column ");
