@@ -35,14 +35,13 @@ namespace obsaLin.ITSMPortal.Helpers.MVC.TagHelpers
         }
 
         /// <summary>
-        /// Being async void, the tag helper pipeline does not wait for this method. Output written
-        /// after the await may arrive after rendering has finished.
+        /// Runs synchronously, so all output is written before the tag helper pipeline continues.
         /// </summary>
-        public async override void Process(TagHelperContext context, TagHelperOutput output)
+        public override void Process(TagHelperContext context, TagHelperOutput output)
         {
             output.TagName = "";
-            // This is null outside an area, and the Equals calls below would then throw.
-            string controller = ViewContext.RouteData.Values["area"]?.ToString();
+            // This is empty outside an area.
+            string controller = ViewContext.RouteData.Values["area"]?.ToString() ?? string.Empty;
 
             LicenseModel licenseModel = sdkService.CacheHelper.LicenseModel;
 
@@ -69,7 +68,7 @@ namespace obsaLin.ITSMPortal.Helpers.MVC.TagHelpers
                             "Unable to render modeselector because the view context was not found");
                     }
 
-                    var content2 = await ViewContext.RenderPartialView("modeselectorControl", this, "<span>Modeselector not found</span>", "EndUser");
+                    var content2 = ViewContext.RenderPartialView("modeselectorControl", this, "<span>Modeselector not found</span>", "EndUser").GetAwaiter().GetResult();
 
                     output.Content.AppendHtml(content2);
                 }
