@@ -117,6 +117,8 @@ namespace System.Management.Automation.Runspaces
 
         public event EventHandler<PipelineStateEventArgs> StateChanged;
 
+        public Runspace Runspace => runspace;
+
         public CommandCollection Commands { get; } = new CommandCollection();
 
         public PipelineWriter Input { get; } = new PipelineWriter();

@@ -231,12 +231,13 @@ namespace obsaLin.ITSMPortal.Helpers.PSH
                 case PipelineState.Completed:
                 case PipelineState.Failed:
                 case PipelineState.Stopped:
-                    PSScriptCompletedEventArgs cEventArgs = new PSScriptCompletedEventArgs(runspace.SessionStateProxy.GetVariable("error"), e);
+                    Runspace pipelineRunspace = ((Pipeline)sender).Runspace;
+                    PSScriptCompletedEventArgs cEventArgs = new PSScriptCompletedEventArgs(pipelineRunspace.SessionStateProxy.GetVariable("error"), e);
 
-                    if (this.runspace != null)
+                    if (pipelineRunspace != null)
                     {
-                        this.runspace.Close();
-                        this.runspace.Dispose();
+                        pipelineRunspace.Close();
+                        pipelineRunspace.Dispose();
                     }
 
                     if (this.PSScriptCompleted != null)
@@ -263,7 +264,8 @@ namespace obsaLin.ITSMPortal.Helpers.PSH
                 case PipelineState.Completed:
                 case PipelineState.Failed:
                 case PipelineState.Stopped:
-                    PSScriptCompletedEventArgs cEventArgs = new PSScriptCompletedEventArgs(runspace.SessionStateProxy.GetVariable("error"), e);
+                    Runspace pipelineRunspace = ((Pipeline)sender).Runspace;
+                    PSScriptCompletedEventArgs cEventArgs = new PSScriptCompletedEventArgs(pipelineRunspace.SessionStateProxy.GetVariable("error"), e);
 
 
                     if (this.PSScriptCompleted != null)
