@@ -51,8 +51,9 @@ namespace obsaLin.ITSMPortal.Helpers.PSH
                             if (error.Exception is RuntimeException)
                             {
                                 errorText.AppendFormat("Error occurred\t: {0}\r\n", error.Exception.Message);
-                                // Throws if InvocationInfo is null.
-                                errorText.AppendFormat("At line\t: {0} char:{1} ({2})\r\n", error.InvocationInfo.ScriptLineNumber, error.InvocationInfo.OffsetInLine, error.InvocationInfo.Line);
+                                // Script position is included only when InvocationInfo is present.
+                                if (error.InvocationInfo != null)
+                                    errorText.AppendFormat("At line\t: {0} char:{1} ({2})\r\n", error.InvocationInfo.ScriptLineNumber, error.InvocationInfo.OffsetInLine, error.InvocationInfo.Line);
                                 errorText.AppendFormat("\t+ CategoryInfo\t: {0}\r\n", error.CategoryInfo);
                                 errorText.AppendFormat("\t+ FullyQualifiedErrorId\t: {0}\r\n", error.FullyQualifiedErrorId);
 
