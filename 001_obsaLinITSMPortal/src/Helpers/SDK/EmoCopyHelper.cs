@@ -430,6 +430,7 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                                 // hold on to the source object's stream.
                                 var ms = new MemoryStream();
                                 objectStream.CopyTo(ms);
+                                ms.Position = 0;
                                 cmpEmo[prop].Value = ms;
                             }
                         }
