@@ -132,8 +132,8 @@ namespace obsaLin.ITSMPortal.Helpers.SDK.Extensions
             }
 
             // When the constraint was skipped above, constraintAlias stays null and the attribute
-            // is written as TypeConstraint=''.
-            if (pathElement.TypeConstraint != null)
+            // is left out.
+            if (constraintAlias != null)
             {
                 sb.AppendFormat(CultureInfo.InvariantCulture, " TypeConstraint='{0}'", constraintAlias);
             }
