@@ -127,10 +127,12 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
 
                             try
                             {
-                                // This clears only the id dictionary and takes no lock, so it can
-                                // run while another thread holds _lockObject inside the
-                                // two-argument indexer. The name dictionary keeps its entries.
-                                _internalCacheDic.Clear();
+                                // This clears only the id dictionary, under the same lock the
+                                // indexers use. The name dictionary keeps its entries.
+                                lock (_lockObject)
+                                {
+                                    _internalCacheDic.Clear();
+                                }
                             }
                             catch (Exception combined)
                             {
@@ -301,9 +303,8 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                                 var mp = mpClasses.FirstOrDefault();
                                 if (mp == null)
                                 {
-                                    // The exception is created but never thrown. Execution
-                                    // continues and caches a null entry for this name.
-                                    new ObjectNotFoundException(typeof(ManagementPackClass), name);
+                                    // Nothing is cached for a name that matches no element.
+                                    throw new ObjectNotFoundException(typeof(ManagementPackClass), name);
                                 }
                                 // Keys use the default case-sensitive string comparison, so names
                                 // that differ only by case get separate entries and separate
@@ -322,7 +323,7 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                                 var mp = mpCRelationships.FirstOrDefault();
                                 if (mp == null)
                                 {
-                                    new ObjectNotFoundException(typeof(ManagementPackRelationship), name);
+                                    throw new ObjectNotFoundException(typeof(ManagementPackRelationship), name);
                                 }
                                 _internalCacheNamesDic.Add(name, mp as T);
                             }
@@ -338,7 +339,7 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                                 var mp = mpTypeProjections.FirstOrDefault();
                                 if (mp == null)
                                 {
-                                    new ObjectNotFoundException(typeof(ManagementPackTypeProjection), name);
+                                    throw new ObjectNotFoundException(typeof(ManagementPackTypeProjection), name);
                                 }
                                 _internalCacheNamesDic.Add(name, mp as T);
                             }
@@ -354,7 +355,7 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                                 var mp = mpEnumerations.FirstOrDefault();
                                 if (mp == null)
                                 {
-                                    new ObjectNotFoundException(typeof(ManagementPackEnumeration), name);
+                                    throw new ObjectNotFoundException(typeof(ManagementPackEnumeration), name);
                                 }
                                 _internalCacheNamesDic.Add(name, mp as T);
                             }
