@@ -131,6 +131,8 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
         {
             foreach(EMObject pathElement in pathElements)
             {
+                if (pathElement == null)
+                    continue;
                 pathElement.Add("RelatedObjects", GetRelatedObjects(pathElement, new Guid[] { emoId }, sdkService));
             }
 
