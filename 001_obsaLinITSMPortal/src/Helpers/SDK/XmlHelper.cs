@@ -386,12 +386,13 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                     {
                         Func<Principal, List<Principal>> getGroupsRecursive = null;
                         tracer.WriteTrace(LogTraceLevel.Debug, "Adding groups recursive...");
-                        // The walk follows nested membership depth first. A group reached through
-                        // two parents is listed once for each path.
+                        // The walk follows nested membership depth first. Each group is listed
+                        // and walked only once, even when reached through several parents.
+                        var visitedGroups = new HashSet<string>();
                         getGroupsRecursive = (principal) =>
                         {
                             var groups = new List<Principal>();
-                            var localGroups = principal.GetGroups();
+                            var localGroups = principal.GetGroups().Where(g => visitedGroups.Add(g.Sid.Value)).ToList();
                             groups.AddRange(localGroups);
                             foreach (var localGroup in localGroups)
                             {
@@ -628,11 +629,11 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                                     string strTemplate = "";
                                     if (!string.IsNullOrEmpty(alias))
                                     {
-                                        // Both the alias and the class name feed the path's
-                                        // TypeConstraint placeholder and the Property type alike.
-                                        strTemplate = @"$Context/" + path + @"/Property[Type='{0}!{1}']/{2}$";
+                                        // The path's TypeConstraint placeholder takes the class
+                                        // Id, so the Property type is written by Id as well.
+                                        strTemplate = @"$Context/" + path + @"/Property[Type='{0:D}']/{1:D}$";
                                         property.InnerText = string.Format(strTemplate,
-                                            alias, prop.ParentElement.Name, prop.Name);
+                                            prop.ParentElement.Id, prop.Id);
                                     }
                                     else
                                     {
@@ -1084,12 +1085,12 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                         var pathParanParts = sortField.Split(new String[] { "." }, StringSplitOptions.RemoveEmptyEntries);
 
                         // calculate last step
-                        ITypeProjectionComponent progComponent = null;
+                        ITypeProjectionComponent progComponent = typeProjection;
                         // The class for the property is taken from the component named by the last
                         // part before the property.
                         for (int i = 0; i < pathParanParts.Length - 1; i++)
                         {
-                            progComponent = typeProjection[pathParanParts[i]];
+                            progComponent = progComponent[pathParanParts[i]];
                         }
                         var targetClass = progComponent.TargetConstraint == null ? progComponent.TargetType : progComponent.TargetConstraint;
 
