@@ -143,7 +143,7 @@ namespace obsaLin.ITSMPortal.Helpers.Security
                     // Reject the user if it wasn't in the cache
                     context.RejectPrincipal();
                     // Signs out the named scheme so the cookie is removed as well as rejected.
-                    await context.HttpContext.SignOutAsync(MiddlewareInstance);
+                    await context.HttpContext.SignOutAsync(context.Scheme.Name);
                     return;
                 }
 
