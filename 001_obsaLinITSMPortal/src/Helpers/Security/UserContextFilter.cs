@@ -63,7 +63,10 @@ namespace obsaLin.ITSMPortal.Helpers.Security
                                     if (cacheHelper.UserContextToken == IntPtr.Zero)
                                     {
                                         tr.WriteTrace(LogTraceLevel.Info, "Store HttpContext User Identity in cache: {0}", httpUserIdentity.Name);
-                                        cacheHelper.UserContextToken = httpUserIdentity.Token;
+                                        WindowsIdentity cachedIdentity = new WindowsIdentity(httpUserIdentity.Token);
+                                        bool tokenReferenced = false;
+                                        cachedIdentity.AccessToken.DangerousAddRef(ref tokenReferenced);
+                                        cacheHelper.UserContextToken = cachedIdentity.Token;
                                     }
                                     else
                                     {
