@@ -35,7 +35,7 @@ namespace Microsoft.EnterpriseManagement.Common
 
             // Keeps only classes that no other non-extension class names as its base, i.e. the
             // leaves of the hierarchy. With more than one leaf the first one returned wins.
-            derived = derived.Where(cl => !(derived).Any(cl2 => cl2.Base.Id==cl.Id)).ToList();
+            derived = derived.Where(cl => !(derived).Any(cl2 => cl2.Base != null && cl2.Base.Id==cl.Id)).ToList();
             if (derived.Count >= 1)
             {
                 return derived.FirstOrDefault();
