@@ -43,6 +43,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
 					// than the outer one, with its stack trace restarting here.
 					throw mpException;
 				}
+				throw;
 			}
 		}
 
