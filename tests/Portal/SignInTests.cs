@@ -30,6 +30,11 @@ namespace ITSMPortal.Tests.Portal
             Assert.Equal("CONTOSO", (string)user["Domain"]["Value"]);
             Assert.Equal("enduser", (string)user["UserName"]["Value"]);
             Assert.Equal("enduser", (string)JObject.Parse(await client.GetStringAsync("api/SDK/KeepAlive"))["UserName"]);
+
+            // A sign-in posted before any request started the session keeps the user signed in too.
+            var direct = portal.Client();
+            (await direct.PostAsync("api/Auth/Login", new FormUrlEncodedContent(new Dictionary<string, string> { { "userName", "enduser" }, { "password", "EndUser1" } }))).EnsureSuccessStatusCode();
+            Assert.Equal("enduser", (string)JObject.Parse(await direct.GetStringAsync("api/SDK/KeepAlive"))["UserName"]);
         }
 
         [Theory]

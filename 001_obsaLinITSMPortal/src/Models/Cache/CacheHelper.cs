@@ -47,13 +47,13 @@ namespace obsaLin.ITSMPortal.Models.Cache
         {
             using (Tracer trace = new Tracer())
             {
-                // The session cookie value is preferred over Session.Id, so the key stays the same
-                // for the whole cookie lifetime; without a cookie the session id is used instead.
+                // Session.Id is used with or without a session cookie, so the key stays the same
+                // for the whole session lifetime.
                 if (httpContextAccessor.HttpContext.Request.Cookies.ContainsKey(".AspNetCore.Session"))
                 {
                     string SessionCookieKey = httpContextAccessor.HttpContext.Request.Cookies[".AspNetCore.Session"];
                     trace.WriteTrace(LogTraceLevel.Debug, "Session Cookie Key found");
-                    return SessionCookieKey + id;
+                    return httpContextAccessor.HttpContext.Session.Id + id;
                 }
 
                 // Needs an active HttpContext; outside a request this dereferences null.
