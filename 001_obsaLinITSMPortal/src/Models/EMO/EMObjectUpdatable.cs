@@ -243,6 +243,7 @@ namespace obsaLin.ITSMPortal.Models.EMO
                         // make sure the object is not already in the projection
                         if (emopComp[tpComp.TargetEndpoint].Any(o => o.Object.Id == newEmo.Id) == false)
                             emopComp.Add(newEmo, tpComp.TargetEndpoint);
+                        (subComp["$Id$"] as EMObjectData).Value = newEmo.Id;
                     }
 
                     // The indexer throws when the id is not yet a child under this endpoint; the
