@@ -74,13 +74,17 @@ namespace obsaLin.ITSMPortal.Models.Navigation
                     {
                         DateTime? lastModifiedDate = null;
 
-                        // A missing or unreadable image file leaves an empty dictionary, so every
-                        // image is fetched again on demand.
-                        this.ReadCacheFile<ConcurrentDictionary<Guid, MPElementImageData>>(mpImageCachePath, out _imageCacheDic);
+                        // A missing or unreadable image file leaves an empty dictionary, so all
+                        // views and folders are loaded again.
+                        DateTime? imageFileDate = this.ReadCacheFile<ConcurrentDictionary<Guid, MPElementImageData>>(mpImageCachePath, out _imageCacheDic);
 
                         // Only the element file's last write time drives the incremental query; if
-                        // that file is missing, all views and folders are loaded.
+                        // either file is missing, all views and folders are loaded.
                         lastModifiedDate = this.ReadCacheFile<Dictionary<Guid, MPElementImageDataList>>(mpElementImageCachePath, out _mpElementImageCacheDic);
+                        if (imageFileDate == null)
+                        {
+                            lastModifiedDate = null;
+                        }
 
                         List<Task<CancellationToken>> taskList = new List<Task<CancellationToken>>();
 
@@ -174,10 +178,10 @@ namespace obsaLin.ITSMPortal.Models.Navigation
                 {
                     // Overwrites the whole file; a failed write is only logged, and the previous
                     // timestamp remains the incremental baseline.
+                    string jsonStr = JsonConvert.SerializeObject(cacheObject, this.jsonSerializeSettings);
+
                     using (TextWriter tw = new StreamWriter(path, false, System.Text.Encoding.UTF8))
                     {
-                        string jsonStr = JsonConvert.SerializeObject(cacheObject, this.jsonSerializeSettings);
-
                         tw.Write(jsonStr);
                         tw.Close();
                     }
@@ -212,7 +216,10 @@ namespace obsaLin.ITSMPortal.Models.Navigation
                             cacheObject = JsonConvert.DeserializeObject<T>(reader.ReadToEnd(), this.jsonSerializeSettings);
 
                             reader.Close();
-                            return file.LastWriteTimeUtc;
+                            if (cacheObject != null)
+                            {
+                                return file.LastWriteTimeUtc;
+                            }
                         }
                     }
                    
@@ -288,6 +295,7 @@ namespace obsaLin.ITSMPortal.Models.Navigation
             using (Tracer trace = new Tracer(element.Id))
             {
                 ManagementPackImage image = null;
+                MPElementImageDataList entry;
 
                 lock (_mpElementImageCacheDic)
                 {
@@ -296,10 +304,11 @@ namespace obsaLin.ITSMPortal.Models.Navigation
                         trace.WriteTrace(LogTraceLevel.Debug, "{0}: Image Data not exist", element.Id);
                         _mpElementImageCacheDic.Add(element.Id, new MPElementImageDataList());
                     }
+                    entry = _mpElementImageCacheDic[element.Id];
                 }
                 // Clearing first drops image references that the element no longer has.
-                _mpElementImageCacheDic[element.Id].ImageIds.Clear();
-                _mpElementImageCacheDic[element.Id].CachedLastModified = element.LastModified;
+                entry.ImageIds.Clear();
+                entry.CachedLastModified = element.LastModified;
 
                 foreach (ManagementPackImageReference imageReference in element.GetImageReferences())
                 {
@@ -308,9 +317,9 @@ namespace obsaLin.ITSMPortal.Models.Navigation
                     
                     MPElementImageData imageData = ConvertImageWithCaching(image);
 
-                    lock (_mpElementImageCacheDic[element.Id])
+                    lock (entry)
                     {
-                        _mpElementImageCacheDic[element.Id].ImageIds.Add(image.Id);
+                        entry.ImageIds.Add(image.Id);
                     }
                 }
             }
