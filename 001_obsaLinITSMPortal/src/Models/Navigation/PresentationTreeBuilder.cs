@@ -60,7 +60,7 @@ namespace obsaLin.ITSMPortal.Models.Navigation
                     {
                         EMObject folderObject = CreateFolderObject(folder, Constants.Enum_System_Internal_ManagementPack_Images_u32x32Icon);
 
-                        List<ManagementPackFolder> subFolders = folder.GetSubFolders().OrderBy(f => f.DisplayName).ToList();
+                        List<ManagementPackFolder> subFolders = GetSubFoldersOrdered(folder.Id).ToList();
                         // When a root folder has exactly one published subfolder, the entry
                         // carries that subfolder's id, so opening it goes straight one level down.
                         if (subFolders.Count == 1)
@@ -411,7 +411,10 @@ namespace obsaLin.ITSMPortal.Models.Navigation
                             //if this is view
                             viewItem = sdkService.MG.Presentation.GetView(viewId);
 
-                            mps.AddIfNew(CreatePublishCategory(viewItem));
+                            if (!viewItem.IsPublishedToPortal())
+                            {
+                                mps.AddIfNew(CreatePublishCategory(viewItem));
+                            }
                             publishedObjList.Add(BuildViewObject(viewItem, false));
                         }
                         catch
