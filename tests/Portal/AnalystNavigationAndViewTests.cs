@@ -111,6 +111,8 @@ namespace ITSMPortal.Tests.Portal
             Assert.Equal(new[] { "IR1", "IR2" }, all["Items"].Select(i => (string)i["Id"]["Value"]));
             var mine = JObject.Parse(await client.GetStringAsync("ViewAPI/GetViewData/" + IncidentsAssignedToMe + printers));
             Assert.Equal(new[] { "IR1" }, mine["Items"].Select(i => (string)i["Id"]["Value"]));
+            var comparedWithTrue = JObject.Parse(await client.GetStringAsync("ViewAPI/GetViewData/" + AllWorkItems + "?$filter=substringof('rinter',Title/Value) eq true&$orderby=Id/Value"));
+            Assert.Equal(new[] { "IR1", "IR2" }, comparedWithTrue["Items"].Select(i => (string)i["Id"]["Value"]));
 
             var lacking = await client.GetAsync("ViewAPI/GetViewData/" + IncidentsAssignedToMe + "?$filter=Cost/Value eq 1");
             Assert.Equal(HttpStatusCode.InternalServerError, lacking.StatusCode);

@@ -90,7 +90,12 @@ namespace obsaLin.ITSMPortal.Models.OData
                                 // ObjectStatus is handled separately because its criterion is
                                 // dropped as always true, not forced to false like other unknown
                                 // properties.
-                                input = ReplaceObjectStatusCriteria(input);
+                                string replacedInput = ReplaceObjectStatusCriteria(input);
+                                if (replacedInput == input)
+                                {
+                                    throw;
+                                }
+                                input = replacedInput;
                             }
                             else
                             {
@@ -323,16 +328,16 @@ namespace obsaLin.ITSMPortal.Models.OData
                                 // A string function compared with the constant false becomes a
                                 // NotLike expression. The comparison operator is not checked here,
                                 // so any operator against false takes this path. A comparison
-                                // against true falls through to the generic path.
+                                // against true becomes a Like expression.
                                 if (leftSingleValueFunctionCallNode != null)
                                 {
                                     var constantNodeRight = binaryOperatorNode.Right as ConstantNode;
                                     if (constantNodeRight != null)
                                     {
                                         var boolVal = constantNodeRight.Value as bool?;
-                                        if (boolVal.HasValue && boolVal.Value == false)
+                                        if (boolVal.HasValue)
                                         {
-                                            return BuildExpressionFromFunction(xmlDocCriteria, leftSingleValueFunctionCallNode, true);
+                                            return BuildExpressionFromFunction(xmlDocCriteria, leftSingleValueFunctionCallNode, boolVal.Value == false);
                                         }
                                     }
                                 }
@@ -494,6 +499,15 @@ namespace obsaLin.ITSMPortal.Models.OData
             return value.Replace("'", "''");
         }
 
+        private static string FormatLikeQuery(List<QueryNode> funcArgs, string format, bool isWorkItemClass)
+        {
+            ConstantNode likeConstant = funcArgs[1] as ConstantNode;
+            string likeValue = likeConstant != null && likeConstant.Value is String
+                ? EscapeQueryLiteral((String)likeConstant.Value)
+                : GetFormattedString(funcArgs[1], isWorkItemClass).Trim(new char[] { '\'' });
+            return string.Format("{0} like '" + format + "'", GetFormattedString(funcArgs[0], isWorkItemClass), likeValue);
+        }
+
         private static string GetOperator(BinaryOperatorKind operatorKind)
         {
             switch (operatorKind)
@@ -614,6 +628,10 @@ namespace obsaLin.ITSMPortal.Models.OData
                                 ? EscapeQueryLiteral((String)likeConstant.Value)
                                 : GetFormattedString(funcArgs[0], isWorkItemClass).Trim(new char[] { '\'' });
                             return string.Format("{0} like '%{1}%'", GetFormattedString(funcArgs[1], isWorkItemClass), likeValue);
+                        case "startswith":
+                            return FormatLikeQuery(nodeFuncCall.Arguments.ToList(), "{1}%", isWorkItemClass);
+                        case "endswith":
+                            return FormatLikeQuery(nodeFuncCall.Arguments.ToList(), "%{1}", isWorkItemClass);
                         case "tolower":
                             return GetFormattedString(nodeFuncCall.Arguments.FirstOrDefault(), isWorkItemClass);
                     }
