@@ -100,7 +100,7 @@ namespace obsaLin.ITSMPortal.Models.OData
                     {
                         // Matches a term such as "A|B/Value eq 'x'" or "A|B/Value ne null". Group
                         // 1 captures the "A|B" list of alternative property names.
-                        var regex = new Regex(@"\s*((?:\w+\|\w+)+)\/Value\s+(?:\w+)\s+(?:(?:guid)?'.+?'|null)");
+                        var regex = new Regex(@"\s*(\w+(?:\|\w+)+)\/Value\s+(?:\w+)\s+(?:(?:guid)?'.+?'|null)");
                         var matches = regex.Matches(queryParams.Filter);
 
                         //Parsed result
@@ -463,11 +463,15 @@ namespace obsaLin.ITSMPortal.Models.OData
             {
                 // The page length is capped at Top and then trimmed so Skip plus length never
                 // exceeds Count. Example: Count 25, Skip 20, Top 10 gives length 5. If Skip is
-                // greater than Count, the length becomes negative.
+                // greater than Count, an empty page is returned.
                 int endPosition = readerEMOP.Count > queryParams.Top ? queryParams.Top : readerEMOP.Count;
 
                 //Fix position and count bounds
                 endPosition = (endPosition + queryParams.Skip) > readerEMOP.Count ? readerEMOP.Count - queryParams.Skip : endPosition;
+                if (endPosition < 0)
+                {
+                    return new ejDataModel<EMObject>(new List<EMObject>(), readerEMOP.Count);
+                }
 
                 List<EMObject> queueEMO = wraper.WrapEmopReader(readerEMOP.GetRange(queryParams.Skip, endPosition), tpCurrent);
                 // The total is the reader's full count, not the page size, so the client can page
@@ -633,6 +637,8 @@ namespace obsaLin.ITSMPortal.Models.OData
                     // reader. Ordering is done afterwards in memory by GetSortedList over the
                     // merged items.
                     queryParams.OrderBy = null;
+                    string baseFilter = queryParams.Filter;
+                    object filterLock = new object();
 
                     for (int i = 0; i < criteriaList.Count; i++)
                     {
@@ -653,8 +659,8 @@ namespace obsaLin.ITSMPortal.Models.OData
                         }
 
                         // Each projection is read on its own task. queryParams is shared by every
-                        // task, and so is wraper; the first task to reach a config item type
-                        // appends the not-pending-delete clause to the shared Filter.
+                        // task, and so is wraper; each task resets the shared Filter and builds its
+                        // reader under a lock, so a clause added for one projection stays with it.
                         var task = new Task<ejDataModel<EMObject>>(() =>
                         {
                             using (Tracer taskTracer = new Tracer())
@@ -663,7 +669,12 @@ namespace obsaLin.ITSMPortal.Models.OData
                                 {
                                     taskTracer.WriteTrace(LogTraceLevel.Info, "create reader for: '{0}'", criteriaPair.First.Name);
                                     string parsedCriteriaString = runUnderAppPool ?  ReplaceTokens(criteriaPair.Second) : criteriaPair.Second;
-                                    var readerEMOP = GetEMOPReader(criteriaPair.First, managementPack, queryParams, parsedCriteriaString, GetEmopOptions(criteriaPair.First), ignoreSortingError: true, tryRemoveSearch: true);
+                                    IObjectProjectionReader<EnterpriseManagementObject> readerEMOP;
+                                    lock (filterLock)
+                                    {
+                                        queryParams.Filter = baseFilter;
+                                        readerEMOP = GetEMOPReader(criteriaPair.First, managementPack, queryParams, parsedCriteriaString, GetEmopOptions(criteriaPair.First), ignoreSortingError: true, tryRemoveSearch: true);
+                                    }
                                     return new ejDataModel<EMObject>(wraper.WrapEmopReader(readerEMOP, criteriaPair.First), readerEMOP.Count);
                                 }
                                 catch (Exception ex)
@@ -1127,9 +1138,9 @@ namespace obsaLin.ITSMPortal.Models.OData
                    EMObjectData data;
                    if (f.ContainsKey($"{sortProperty}") && (data = (f[$"{sortProperty}"] as EMObjectData)) != null)
                    {
-                       // Plain keys compare by string value, so numbers and dates sort as text
-                       // here.
-                       return data.Value?.ToString();
+                       // Plain keys compare by their own value when it is comparable, otherwise
+                       // by its text.
+                       return data.Value is IComparable ? data.Value : data.Value?.ToString();
                    }
                    else
                    {
