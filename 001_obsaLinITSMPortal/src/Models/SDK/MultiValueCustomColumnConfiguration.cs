@@ -23,7 +23,7 @@ namespace obsaLin.ITSMPortal.Models.SDK
         //Converter={x:Static conv:MultiValueIdConverter}
         private string Regex_WPFBinding_Converter = @"Converter={x:Static (?'converterNamesapce'\w+):(?'converter'[\w\.]+)}";
         //ConverterParameter=$Assigned User/Name$
-        private string Regex_WPFBinding_ConverterParameters = @"ConverterParameter=(?'conveterParameter'[\$\/\w\.]+)";
+        private string Regex_WPFBinding_ConverterParameters = @"ConverterParameter=(?'conveterParameter'[\$\/\w\.]+(?: +[\$\/\w\.]+)*)";
 
 
         public MultiValueCustomColumnConfiguration(string propertyName, string displayMemberBinding)
@@ -51,8 +51,8 @@ namespace obsaLin.ITSMPortal.Models.SDK
 
             this.converterName = match.Groups["converter"].Value;
 
-            // For "ConverterParameter=$Assigned User/Name$" the pattern stops at the space,
-            // capturing "$Assigned"; \w excludes spaces.
+            // For "ConverterParameter=$Assigned User/Name$" the pattern captures
+            // "$Assigned User/Name$"; spaces inside the path are kept.
             match = Regex.Match(displayMemberBinding, Regex_WPFBinding_ConverterParameters);
 
             if (!match.Success)
