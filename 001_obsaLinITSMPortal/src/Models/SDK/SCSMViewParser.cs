@@ -341,9 +341,9 @@ namespace obsaLin.ITSMPortal.Models.SDK
                             {
                                 // Each $MPElement[...]$ reference is replaced by the GUID of the
                                 // element it resolves to, so the criteria no longer depends on
-                                // management pack aliases. The pattern is greedy, so two
-                                // references on one line are matched as a single span.
-                                queryCriteria = Regex.Replace(queryCriteria, "\\$MPElement\\[Name=['\"].+[\"']\\]\\$", (m) =>
+                                // management pack aliases. The pattern is lazy, so two
+                                // references on one line are matched separately.
+                                queryCriteria = Regex.Replace(queryCriteria, "\\$MPElement\\[Name=['\"].+?[\"']\\]\\$", (m) =>
                                 {
                                     string r = m.ToString();
                                     Microsoft.EnterpriseManagement.Common.SeedPathElement seed = null;
@@ -814,10 +814,9 @@ namespace obsaLin.ITSMPortal.Models.SDK
                                 tracer.WriteTrace(LogTraceLevel.Info, "Skip column {0} because DisplayMemberBinding is empty or CellTemplate is not empty.", column.Name);
                                 continue;
                             }
-                            // At this point column.Property has just been emptied in the class
-                            // branch, so the generic check and the split there see an empty
-                            // string; this throws at the length check for any column not skipped
-                            // earlier.
+                            // In the class branch column.Property is emptied only for skipped
+                            // columns, so the generic check and the split there see the bound
+                            // property.
                             if (Regex.Match(column.Property, "^\\$.+\\$$").Success)
                             {
                                 tracer.WriteTrace(LogTraceLevel.Info, "Skip column {0} because is looks like Generic: {1} ", column.Name, column.Property);
@@ -893,13 +892,12 @@ namespace obsaLin.ITSMPortal.Models.SDK
 
                         foreach (ColumnInfo column in columns)
                         {
-                            // Property is cleared before it is read, so for every column that
-                            // reaches the split the property parts are empty and the method
-                            // throws.
-                            column.Property = "";
+                            // Property is cleared only for skipped columns, so bound columns
+                            // keep their property for the split below.
                             if (String.IsNullOrWhiteSpace(column.DisplayMemberBinding) || !String.IsNullOrWhiteSpace(column.CellTemplate))
                             {
                                 column.Valid = false;
+                                column.Property = "";
                                 tracer.WriteTrace(LogTraceLevel.Info, "Skip column {0} because DisplayMemberBinding is empty or CellTemplate is not empty.", column.Name);
                                 continue;
                             }
@@ -1419,12 +1417,12 @@ namespace obsaLin.ITSMPortal.Models.SDK
 
                 foreach (ColumnInfo column in columns)
                 {
-                    // Property is cleared before use, so every bound column reaches the empty
-                    // split and throws ArgumentOutOfRangeException.
-                    column.Property = "";
+                    // Property is cleared only for skipped columns, so bound columns keep
+                    // their property for the split below.
                     if (String.IsNullOrWhiteSpace(column.DisplayMemberBinding) || !String.IsNullOrWhiteSpace(column.CellTemplate))
                     {
                         column.Valid = false;
+                        column.Property = "";
                         tracer.WriteTrace(LogTraceLevel.Info, "Skip column {0} because DisplayMemberBinding is empty or CellTemplate is not empty.", column.Name);
                         continue;
                     }
