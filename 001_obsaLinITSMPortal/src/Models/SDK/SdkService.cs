@@ -1243,6 +1243,7 @@ namespace obsaLin.ITSMPortal.Models.SDK {
                     try {
                         var copyStream = new MemoryStream();
                         fileStream.CopyTo(copyStream);
+                        copyStream.Position = 0;
                         // The content is copied into memory before the file stream is closed in
                         // the finally block. The size recorded is the size of the uploaded file.
                         var attachmentObject = this.CreateAttachmentObject(fileInfoForAttachment.Name, copyStream, fileInfo.Length);
