@@ -110,10 +110,11 @@ namespace obsaLin.ITSMPortal.Models.SDK.TreeView
             XElement elementQueryCriteria = this.xTreeNode.Element(XName.Get("QueryCriteria", "http://tempuri.org/Criteria.xsd"));
             if (elementQueryCriteria != null)
             {
-                // Only freeform criteria are read: Criteria/FreeformCriteria/Freeform/Criteria.
-                // Any other structure under QueryCriteria makes this chain throw a
-                // NullReferenceException.
-                Criteria = elementQueryCriteria.Element(XName.Get("Criteria", "http://tempuri.org/Criteria.xsd")).Element(XName.Get("FreeformCriteria", "http://tempuri.org/Criteria.xsd")).Element(XName.Get("Freeform", "http://tempuri.org/Criteria.xsd")).Element(XName.Get("Criteria", "http://Microsoft.EnterpriseManagement.Core.Criteria/")).ToString();
+                // Freeform criteria are read from Criteria/FreeformCriteria/Freeform/Criteria.
+                // Otherwise the structured Criteria element directly under QueryCriteria is used,
+                // if present.
+                Criteria = elementQueryCriteria.Element(XName.Get("Criteria", "http://tempuri.org/Criteria.xsd"))?.Element(XName.Get("FreeformCriteria", "http://tempuri.org/Criteria.xsd"))?.Element(XName.Get("Freeform", "http://tempuri.org/Criteria.xsd"))?.Element(XName.Get("Criteria", "http://Microsoft.EnterpriseManagement.Core.Criteria/"))?.ToString()
+                    ?? elementQueryCriteria.Element(XName.Get("Criteria", "http://Microsoft.EnterpriseManagement.Core.Criteria/"))?.ToString();
             }
             // Sorting, displayed properties and child TreeNodes are parsed after the root-specific
             // fields.
