@@ -211,7 +211,12 @@ namespace obsaLin.ITSMPortal.Models.Security
                     {
                         // Signs in again with the new password so that the cookie and session
                         // match the new credentials.
-                        return SignIn(new LoginFormModel() { password = model.newpassword, userName = obsaLin.ITSMPortal.Helpers.API.ActiveDirectoryHelper.DomainUserNamePair });
+                        return SignIn(new LoginFormModel() { password = model.newpassword, userName = obsaLin.ITSMPortal.Helpers.API.ActiveDirectoryHelper.DomainUserNamePair }).ContinueWith(t =>
+                        {
+                            if (t.IsFaulted)
+                                throw new Exception("Unable to login after password change", t.Exception.GetBaseException());
+                            t.GetAwaiter().GetResult();
+                        }, TaskScheduler.Default);
                     } catch (Exception ex)
                     {
                         // The password has already been changed when this is thrown, so the caller
