@@ -50,8 +50,8 @@ namespace obsaLin.ITSMPortal.OData
         try
         {
           bool isNullable;
-          // Each EMObjectData property is added under the same escaped name.
-          base.AddStructuralProperty(this.EscapedPropertyName, ODataEdmHelpers.GetEmdProprtyKind(pi, out isNullable), isNullable);
+          // Each EMObjectData property is added under its own name.
+          base.AddStructuralProperty(pi.Name, ODataEdmHelpers.GetEmdProprtyKind(pi, out isNullable), isNullable);
         }
         catch (Exception)
         {
