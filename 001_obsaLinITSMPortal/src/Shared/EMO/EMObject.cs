@@ -65,6 +65,10 @@ namespace obsaLin.ITSMPortal.Shared.EMO
                                 }
                             }
                         }
+                        else
+                        {
+                            return default(T);
+                        }
                     }
                 }
                 else
@@ -142,6 +146,10 @@ namespace obsaLin.ITSMPortal.Shared.EMO
                                     return (value as EMObjectData).EnumId.Value;
                                 }
                             }
+                        }
+                        else
+                        {
+                            return System.Guid.Empty;
                         }
                     }
                 }
