@@ -69,7 +69,7 @@ namespace obsaLin.ITSMPortal.Shared.EMO
                 }
                 else
                 {
-                    object value = castMethod.Invoke(null, new object[] {x[propertyToCompare]});
+                    object value = x[propertyToCompare] == null ? null : castMethod.Invoke(null, new object[] {x[propertyToCompare]});
                     if (value != null)
                     {
                         MethodInfo compareMethod = value.GetType().GetMethod("CompareTo", new [] {typeof(object)});
