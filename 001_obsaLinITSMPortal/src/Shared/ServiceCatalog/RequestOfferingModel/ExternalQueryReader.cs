@@ -229,13 +229,13 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
                         if(constant.Value is DateTime)
                         {
                             var date = (DateTime)constant.Value;
-                            // DateTimes are sent as en-US formatted strings, so SQL Server has to
-                            // convert that text back to a date.
-                            constantText = date.ToString(new System.Globalization.CultureInfo("en-US"));
+                            // DateTimes are sent as ISO 8601 strings, so SQL Server converts that
+                            // text back to a date independent of the login language.
+                            constantText = date.ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            constantText = constant.Value?.ToString();
+                            constantText = (constant.Value as IFormattable)?.ToString(null, System.Globalization.CultureInfo.InvariantCulture) ?? constant.Value?.ToString();
                         }
                         if (constantText == null)
                         {
@@ -307,6 +307,16 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
                             if (rightPart == null)
                             {
                                 throw new ArgumentNullException("rightPart", "Unable to parse right part of BinaryOperator");
+                            }
+
+                            // A function call such as startswith compared with a boolean constant
+                            // already is a predicate, so it is used directly or negated.
+                            var boolConstant = binaryOperator.Right as ConstantNode;
+                            if (binaryOperator.Left is SingleValueFunctionCallNode && boolConstant != null && boolConstant.Value is bool
+                                && (binaryOperator.OperatorKind == BinaryOperatorKind.Equal || binaryOperator.OperatorKind == BinaryOperatorKind.NotEqual))
+                            {
+                                bool matches = (bool)boolConstant.Value == (binaryOperator.OperatorKind == BinaryOperatorKind.Equal);
+                                return matches ? "(" + leftPart + ")" : "NOT (" + leftPart + ")";
                             }
 
                             // Quotes the right side only when it is not a parameter name, for
