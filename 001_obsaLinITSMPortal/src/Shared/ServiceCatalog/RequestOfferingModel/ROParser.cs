@@ -863,7 +863,9 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
 					if (ex is ManagementPackException) {
 						try {
 							ManagementPack tpServiceManagerActivityManagementLibrary = _sdkService.MG.ManagementPacks.GetManagementPack(Constants.MP_ServiceManager_ActivityManagement_Library);
-							return GetPathElement(path, tpServiceManagerActivityManagementLibrary);
+							SeedPathElement retryPath = null;
+							SeedPathElement.TryParse(path, tpServiceManagerActivityManagementLibrary, this._sdkService.MG, out retryPath);
+							return retryPath;
 						}
 						catch (Exception exc) {
 							tracer.WriteTrace(LogTraceLevel.Error, "Unable to get path using ServiceManager.ActivityManagement.Library management pack");
