@@ -43,6 +43,11 @@ namespace obsaLin.SupportGroupAssigment.Helpers
             {
                 using (GroupPrincipal group = GroupPrincipal.FindByIdentity(context, type, groupName))
                 {
+                    if (group == null)
+                    {
+                        return new List<ADGroupData>();
+                    }
+
                     var members = group.GetMembers(recursive);
                     List<ADGroupData> list = new List<ADGroupData>();
 
@@ -99,22 +104,23 @@ namespace obsaLin.SupportGroupAssigment.Helpers
 
                 if (!string.IsNullOrEmpty(configurationNamingContext))
                 {
-                    DirectoryEntry partitions = new DirectoryEntry("LDAP://" + FQDN + "/cn=Partitions," + configurationNamingContext);
-
+                    using (DirectoryEntry partitions = new DirectoryEntry("LDAP://" + FQDN + "/cn=Partitions," + configurationNamingContext))
                     // OneLevel searches only the direct children of the Partitions container.
-                    DirectorySearcher search = new DirectorySearcher(partitions)
+                    using (DirectorySearcher search = new DirectorySearcher(partitions)
                     {
                         Filter = "(&(objectcategory=Crossref)(dnsRoot=" + EscapeLdapFilterValue(FQDN) + ")(netBIOSName=*))",
                         SearchScope = SearchScope.OneLevel
-                    };
-
-                    foreach (SearchResult result in search.FindAll())
+                    })
+                    using (SearchResultCollection results = search.FindAll())
                     {
-                        string netbiosName = result.Properties["netBIOSName"][0] as string;
-
-                        if (!string.IsNullOrEmpty(netbiosName))
+                        foreach (SearchResult result in results)
                         {
-                            return netbiosName;
+                            string netbiosName = result.Properties["netBIOSName"][0] as string;
+
+                            if (!string.IsNullOrEmpty(netbiosName))
+                            {
+                                return netbiosName;
+                            }
                         }
                     }
                 }
