@@ -105,7 +105,8 @@ public class TokenizingControl < T > : RichTextBox
 				private void TextBoxPasting ( object sender , DataObjectPastingEventArgs e )
 				{
 						var _textToPaste = e . DataObject . GetData ( DataFormats . Text ) as string ;
-						InsertTextToCurrentPosition ( _textToPaste ) ;
+						if ( _textToPaste != null )
+								InsertTextToCurrentPosition ( _textToPaste ) ;
 						e . CancelCommand ( ) ;
 				}
 
@@ -184,6 +185,7 @@ public class TokenizingControl < T > : RichTextBox
 												{
 														var _tokensStart = _inlines_content . ContentStart ;
 														bool _remove = false ;
+														int _tailIndex = 0 ;
 
 														for ( int i = 0 ; i < _tokenMatches . Count ; i++ )
 														{
@@ -220,19 +222,21 @@ public class TokenizingControl < T > : RichTextBox
 																						_paragraph . Inlines . InsertBefore ( _inlines_content , _container ) ;
 																				}
 
-																				// Only the last match writes the trailing text; text
+																				// Remembers where the text after this token begins; text
 																				// after the final token is appended after the
 																				// original run.
-																				if ( _match . Index + _match . Length < _inlines_content . Text . Length && _tokenMatches . Count == i + 1 )
-																				{
-																						var _run = new Run ( _inlines_content . Text . Substring ( _match . Index + _match . Length ) ) ;
-																						_paragraph . Inlines . InsertAfter ( _inlines_content , _run ) ;
-																				}
+																				_tailIndex = _match . Index + _match . Length ;
 
 																				_remove = true ;
 
 																		}
 																}
+														}
+
+														if ( _remove && _tailIndex < _inlines_content . Text . Length )
+														{
+																var _tailRun = new Run ( _inlines_content . Text . Substring ( _tailIndex ) ) ;
+																_paragraph . Inlines . InsertAfter ( _inlines_content , _tailRun ) ;
 														}
 
 														// The original run is removed only if at least one
