@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -36,7 +37,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
         /// parent. The script becomes the question's condition script only when that form is
         /// submitted. A cancelled form leaves the question unchanged.
         /// </summary>
-        private void butAddNewScript_Click(object sender, RoutedEventArgs e)
+        private async void butAddNewScript_Click(object sender, RoutedEventArgs e)
         {
             NavigationModelNodeBase createNode;
             NavigationModelNodeTask newItemTask = NavigationTasksHelper.CreateNewInstanceLink(ConsoleContextHelper.Instance.GetClassType(Constants.Class_obsaLin_ITSMPortal_ValidationScript));
@@ -65,10 +66,11 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
             // Runs the callback once on a pool thread when the form task completes, with no
             // timeout.
             ThreadPool.RegisterWaitForSingleObject(taskResult.AsyncWaitHandle, newItemCreationCallback, callbackData, Timeout.Infinite, true);
-            // The click handler returns only after the form task completes, checking every 100 ms.
+            // The click handler completes only after the form task completes, checking every 100 ms
+            // without blocking the UI thread.
             while (taskResult != null && !taskResult.IsCompleted)
             {
-                Thread.Sleep(100);
+                await Task.Delay(100);
             }
         }
 
