@@ -183,6 +183,8 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard {
                 newValue = ((int)value).ToString(CultureInfo.InvariantCulture);
             } else if (value is Double) {
                 newValue = ((double)value).ToString(CultureInfo.InvariantCulture);
+            } else if (value is Decimal) {
+                newValue = ((decimal)value).ToString(CultureInfo.InvariantCulture);
             }
 
             if (this.xConfiguration.Element("Data") == null) {
