@@ -460,11 +460,11 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
 
                                 Guid relatedItemRelGuid = Guid.Empty;
 
-                                if (queryConfig.RelationshipConfiguration.AddSelectedItemsAsAffectedConfigItems)
+                                if (isAddAsAffectedItem)
                                 {
                                     relatedItemRelGuid = Constants.Rel_System_WorkItemAboutConfigItem;
                                 }
-                                else if (!string.IsNullOrEmpty(queryConfig.RelationshipConfiguration.RelationshipId))
+                                else if (queryConfig.RelationshipConfiguration != null && !string.IsNullOrEmpty(queryConfig.RelationshipConfiguration.RelationshipId))
                                 {
                                     try
                                     {
@@ -505,7 +505,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
 
                                     // This skips the target that the "add as related items"
                                     // setting creates itself, matched the same way.
-                                    if (queryConfig.RelationshipConfiguration.AddSelectedItemsAsRelatedItems
+                                    if (queryConfig.RelationshipConfiguration != null && queryConfig.RelationshipConfiguration.AddSelectedItemsAsRelatedItems
                                         && !string.IsNullOrEmpty(queryConfig.RelationshipConfiguration.RelationshipId)
                                         && customRelId == Constants.Rel_System_WorkItemRelatesToConfigItem
                                         && queryConfig.RelationshipConfiguration.RelatedItemRelationshipPath == pathFromTemplate)
@@ -852,9 +852,9 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
                         , this.IsOpenRODirectly
                         , this.IsUseSummary
                         , this.ExternalValidationScript != null ? this.ExternalValidationScript["$Id$"] : ""
-                        , this.ExternalValidationMessage
+                        , SecurityElement.Escape(this.ExternalValidationMessage)
                         , this.IsRedirectRO
-                        , this.RedirectROUrl
+                        , SecurityElement.Escape(this.RedirectROUrl)
                         , this.IsRedirectToNewTab);
 
                     // The Questions object gets a new ID on every save. It is built from a Guid
@@ -1489,10 +1489,10 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
                 return;
             }
 
-            // When tokens are rewired, the property's current token is cleared first. It then
-            // points to the last matching question that is not of enum type. Enum outputs are
-            // never linked.
-            property.QuestionOutputToken.Properties.Clear();
+            // When tokens are rewired, the property is first removed from its current token. It
+            // then points to the last matching question that is not of enum type. Enum outputs
+            // are never linked.
+            property.QuestionOutputToken.Properties.Remove(property);
 
             foreach (var qIndex in matchedQuestionIndexList)
             {
@@ -1800,8 +1800,8 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
 
             if (extendedQuestion.IsInRepeatingTable)
             {
-                // The table root is the closest repeating-table root with a lower SequenceId.
-                var rtRoot = this.ExtendedQuestions.LastOrDefault(q => q.IsRepeatingTable && q.BaseQuestion.SequenceId < extendedQuestion.BaseQuestion.SequenceId);
+                // The table root is the closest repeating-table root at or before its SequenceId.
+                var rtRoot = this.ExtendedQuestions.LastOrDefault(q => q.IsRepeatingTable && q.BaseQuestion.SequenceId <= extendedQuestion.BaseQuestion.SequenceId);
 
                 wizResultSet.Add("This question was in the repeating table '" + rtRoot.RepeatingTableTitle + "' (prompt '" + rtRoot.BaseQuestion.DisplayName + "'), please check configuration of the repeating table to ensure that sequnce fo questions was not broken");
             }
@@ -1902,6 +1902,7 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
                     if (curQuestion.IsRepeatingTable && curQuestion.RepeatingTableLastQuestion == null)
                     {
                         MessageBox.Show("You last change cause the broke of the repeating table starting with prompt '"+ curQuestion.BaseQuestion.DisplayName +"'.\r\nPlease review the repeating table configuration.", "Please review configuration", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        break;
                     }
                     else if (curQuestion.RepeatingTableLastQuestion == null)
                     {
