@@ -36,9 +36,12 @@ namespace Jaldania.ITSMPortal.Console.UI
                          MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(rtfText));
                          textRange.Load(stream, DataFormats.Rtf);
                      }
-                     // A new TextChanged handler is added on every property change, so the
-                     // handlers build up over time.
-                     richTextBox.TextChanged += delegate
+                     // The TextChanged handler is replaced on every property change, so only
+                     // one is attached at a time.
+                     var previousHandler = (TextChangedEventHandler)richTextBox.GetValue(TextChangedHandlerProperty);
+                     if (previousHandler != null)
+                         richTextBox.TextChanged -= previousHandler;
+                     TextChangedEventHandler handler = delegate
                      {
                          // This ignores edits after the Document has been replaced, since doc is
                          // the instance captured at subscription.
@@ -55,8 +58,16 @@ namespace Jaldania.ITSMPortal.Console.UI
                                  RichTextBoxHelper.SetDocumentRtf(richTextBox, Encoding.UTF8.GetString(xamlMemoryStream.ToArray()));
                          }
                      };
+                     richTextBox.TextChanged += handler;
+                     richTextBox.SetValue(TextChangedHandlerProperty, handler);
                  }
              });
+
+        private static readonly DependencyProperty TextChangedHandlerProperty =
+             DependencyProperty.RegisterAttached(
+             "TextChangedHandler",
+             typeof(TextChangedEventHandler),
+             typeof(RichTextBoxHelper));
 
         public static String GetDocumentRtf(DependencyObject obj)
         {
