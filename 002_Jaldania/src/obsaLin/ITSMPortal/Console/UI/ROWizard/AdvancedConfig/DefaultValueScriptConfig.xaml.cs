@@ -151,7 +151,7 @@ namespace obsaLin.ITSMPortal.Console.UI.ROWizard.AdvancedConfig
             return true;
         }
 
-        private void butAddNewScript_Click(object sender, RoutedEventArgs e)
+        private async void butAddNewScript_Click(object sender, RoutedEventArgs e)
         {
             NavigationModelNodeBase CreatedNode;
             NavigationModelNodeTask nextNode = NavigationTasksHelper.CreateNewInstanceLink(ConsoleContextHelper.Instance.GetClassType(Constants.Class_obsaLin_ITSMPortal_DefaultValueScript));
@@ -189,7 +189,7 @@ namespace obsaLin.ITSMPortal.Console.UI.ROWizard.AdvancedConfig
             //Wait for monitor form to be completed.
             while (state != null && state.IsCompleted == false)
             {
-                System.Threading.Thread.Sleep(100);
+                await System.Threading.Tasks.Task.Delay(100);
             }
         }
 
