@@ -59,7 +59,7 @@ namespace obsaLin.ITSMPortal.Shared.EMO
         if (x[propertyToCompare] is EMObjectData) 
         {
           a = method.Invoke(null, new object[] { ((EMObjectData)x[propertyToCompare]).Value });
-          MethodInfo method2 = a.GetType().GetMethod("CompareTo");
+          MethodInfo method2 = a.GetType().GetMethod("CompareTo", new Type[] { typeof(object) });
           if (method2 == null)
           {
             throw new ArgumentException(String.Format("Unable to find method CompareTo for property {0} of type {1}", propertyToCompare, a.GetType()));
@@ -69,7 +69,7 @@ namespace obsaLin.ITSMPortal.Shared.EMO
         }
         else
         {
-          a = method.Invoke(null, new object[] { x[propertyToCompare] });
+          a = x[propertyToCompare] == null ? null : method.Invoke(null, new object[] { x[propertyToCompare] });
           // A null in x compares as equal to any y.
           if (a != null)
           {
