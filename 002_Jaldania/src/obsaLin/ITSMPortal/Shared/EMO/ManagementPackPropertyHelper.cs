@@ -21,7 +21,7 @@ namespace obsaLin.ITSMPortal.Shared.EMO
         CaseSensitive = property.CaseSensitive,
         DefaultValue = property.DefaultValue,
         EnumTypeId = property.EnumType != null ? property.EnumType.Id : Guid.Empty,
-        Key = property.AutoIncrement,
+        Key = property.Key,
         MaxLength = property.MaxLength,
         MaxValue = property.MaxValue,
         MinLength = property.MinLength,
