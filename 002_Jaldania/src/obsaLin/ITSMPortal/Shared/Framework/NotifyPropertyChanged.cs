@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -84,8 +85,8 @@ namespace obsaLin.ITSMPortal.Shared.Framework
     }
 
     /// <summary>
-    /// Adding through Items skips the per-item notifications of ObservableCollection. Only Count
-    /// and Item[] are announced, once, after the loop.
+    /// Adding through Items skips the per-item notifications of ObservableCollection. Count, Item[]
+    /// and a single collection Reset are announced, once, after the loop.
     /// </summary>
     public void AddRange(IEnumerable<T> range)
     {
@@ -96,6 +97,7 @@ namespace obsaLin.ITSMPortal.Shared.Framework
 
       this.OnPropertyChanged(new PropertyChangedEventArgs("Count"));
       this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+      this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
     }
 
     /// <summary>
