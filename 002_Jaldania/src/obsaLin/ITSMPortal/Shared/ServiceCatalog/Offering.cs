@@ -280,6 +280,8 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog
             {
                 // Maps the stored enumeration by Id. Any enumeration other than Published or Draft
                 // reads as Unknown.
+                if (this.emoOffering.Object[null, "Status"].Value == null)
+                    return OfferingStatusEnum.Unknown;
                 if (((ManagementPackEnumeration)this.emoOffering.Object[null, "Status"].Value).Id == Constants.Enum_System_Offering_StatusEnum_Published)
                     return OfferingStatusEnum.Published;
                 if (((ManagementPackEnumeration)this.emoOffering.Object[null, "Status"].Value).Id == Constants.Enum_System_Offering_StatusEnum_Draft)
