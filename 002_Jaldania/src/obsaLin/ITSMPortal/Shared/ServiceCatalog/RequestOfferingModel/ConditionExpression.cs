@@ -27,7 +27,7 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
         /// <summary>
         /// A list for sub expressions
         /// </summary>
-        public List<IConditionExpression> Expressions;
+        public List<IConditionExpression> Expressions = new List<IConditionExpression>();
 
         #region TestMethodes
         /// <summary>
