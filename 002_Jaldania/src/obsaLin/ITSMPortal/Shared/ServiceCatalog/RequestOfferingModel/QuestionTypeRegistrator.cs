@@ -58,7 +58,7 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
             }
             catch (Exception ex)
             {
-                new Exception(string.Format("Unable to create instance of class {0} for control type {1}", questonType.FullName, controlType), ex);
+                throw new Exception(string.Format("Unable to create instance of class {0} for control type {1}", questonType.FullName, controlType), ex);
             }
 
             return question;
