@@ -420,9 +420,11 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
                         try
                         {
                             ManagementPack tpMpAct = ManagementGroup.ManagementPacks.GetManagementPack(Constants.MP_ServiceManager_ActivityManagement_Library);
-                            // The retry is recursive; if the library pack also raises a management
-                            // pack exception, this branch runs again with the same pack.
-                            return GetPathElement(path, tpMpAct);
+                            // The retry parses once against the library pack; an exception there
+                            // is reported by the catch below.
+                            SeedPathElement seedPathAct = null;
+                            SeedPathElement.TryParse(path, tpMpAct, this.ManagementGroup, out seedPathAct);
+                            return seedPathAct;
                         }
                         catch (Exception exc)
                         {
