@@ -236,7 +236,7 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
             result += $"<UsePaging>{UsePaging}</UsePaging>";
             // A null list is written as an empty element, which Init reads back as an empty string
             // rather than null.
-            result += $"<RefreshOnChangeList>{RefreshOnChangeList}</RefreshOnChangeList>";
+            result += $"<RefreshOnChangeList>{System.Security.SecurityElement.Escape(RefreshOnChangeList)}</RefreshOnChangeList>";
             result += $"<AutoAddWithOneInstance>{AutoAddWithOneInstance}</AutoAddWithOneInstance>";
 
             var columnsString = "<Columns>";
@@ -244,7 +244,7 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
             {
                 // Writes the same attribute names that the InsancePickerColumn constructor reads,
                 // so a column survives a save and reload.
-                columnsString += $"<Column DisplayName=\"{column.PropertyDisplayName}\" Name=\"{column.PropertyName}\" Type=\"{column.PropertyType}\" Visible=\"{column.PropertyVisible}\" AddToUserInput=\"{column.PropertyAddToUserInput}\" AddToSummary=\"{column.PropertyAddToSummary}\" />";
+                columnsString += $"<Column DisplayName=\"{System.Security.SecurityElement.Escape(column.PropertyDisplayName)}\" Name=\"{System.Security.SecurityElement.Escape(column.PropertyName)}\" Type=\"{System.Security.SecurityElement.Escape(column.PropertyType)}\" Visible=\"{column.PropertyVisible}\" AddToUserInput=\"{column.PropertyAddToUserInput}\" AddToSummary=\"{column.PropertyAddToSummary}\" />";
             }
             columnsString += "</Columns>";
 
@@ -761,7 +761,7 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
                     result += $"<SQLConfiguration>\r\n<SQLConnectionString><![CDATA[{SQLConnectionString}]]></SQLConnectionString>\r\n<SQLQuery><![CDATA[{SQLQuery}]]></SQLQuery>\r\n<SQLIsUseUserAccount>{SQLIsUseUserAccount}</SQLIsUseUserAccount>\r\n{sqlOrderByString}\r\n</SQLConfiguration>";
                     break;
                 case QueryTypeEnum.CSV:
-                    result += $"<CSVConfiguration>\r\n<CSVPath>{CSVPath}</CSVPath>\r\n<CSVDelimiter>{CSVDelimiter}</CSVDelimiter>\r\n<CSVHasHeaders>{CSVHasHeaders}</CSVHasHeaders>\r\n</CSVConfiguration>";
+                    result += $"<CSVConfiguration>\r\n<CSVPath>{System.Security.SecurityElement.Escape(CSVPath)}</CSVPath>\r\n<CSVDelimiter>{CSVDelimiter}</CSVDelimiter>\r\n<CSVHasHeaders>{CSVHasHeaders}</CSVHasHeaders>\r\n</CSVConfiguration>";
                     break;
             }
 
