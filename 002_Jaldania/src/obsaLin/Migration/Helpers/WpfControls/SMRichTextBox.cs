@@ -1,5 +1,6 @@
 namespace obsaLin.Migration.Helpers.WpfControls
 {
+    using System;
     using System.ComponentModel;
     using System.Windows;
     using System.Windows.Controls;
@@ -29,11 +30,11 @@ namespace obsaLin.Migration.Helpers.WpfControls
         /// </summary>
         public int RTFContentLength
         {
-            // Stores the value on the inner control under the wrapper's own property key, so
-            // getter and setter both read and write the inner control's store.
-            get { return (int)this.realSMRichTextBox.GetValue(RTFContentLengthProperty); }
-            // Writes to the inner control's value store, not to this wrapper.
-            set { this.realSMRichTextBox.SetValue(RTFContentLengthProperty, value); }
+            // Stores the value on this wrapper under its own property key, so
+            // getter and setter both read and write the wrapper's store.
+            get { return (int)this.GetValue(RTFContentLengthProperty); }
+            // Writes to this wrapper's value store.
+            set { this.SetValue(RTFContentLengthProperty, value); }
         }
 
         /// <summary>
@@ -134,22 +135,52 @@ namespace obsaLin.Migration.Helpers.WpfControls
             // register for internal microsoft RichTextBox's property changes
             DependencyPropertyDescriptor dpdContentLenth = DependencyPropertyDescriptor.FromProperty(
                 Microsoft.EnterpriseManagement.UI.WpfControls.SMRichTextBox.RTFContentLengthProperty, typeof(Microsoft.EnterpriseManagement.UI.WpfControls.SMRichTextBox));
+            EventHandler contentLengthChanged = delegate { this.RTFContentLength = this.realSMRichTextBox.RTFContentLength; };
             // Mirrors length changes made inside the inner box only when a descriptor was found.
             if (dpdContentLenth != null)
             {
                 // Copies the inner box's content length out to this wrapper.
-                dpdContentLenth.AddValueChanged(this.realSMRichTextBox, delegate { this.RTFContentLength = this.realSMRichTextBox.RTFContentLength; });
+                dpdContentLenth.AddValueChanged(this.realSMRichTextBox, contentLengthChanged);
             }
 
             // Second hook, so text typed in the inner box reaches TextProxy.
             DependencyPropertyDescriptor dpdTextProxy = DependencyPropertyDescriptor.FromProperty(
                 Microsoft.EnterpriseManagement.UI.WpfControls.SMRichTextBox.TextProxyProperty, typeof(Microsoft.EnterpriseManagement.UI.WpfControls.SMRichTextBox));
+            EventHandler textProxyChanged = delegate { this.TextProxy = this.realSMRichTextBox.TextProxy; };
             // Skipped quietly when no descriptor is available.
             if (dpdTextProxy != null)
             {
                 // Mirrors inner text edits back to the bound TextProxy.
-                dpdTextProxy.AddValueChanged(this.realSMRichTextBox, delegate { this.TextProxy = this.realSMRichTextBox.TextProxy; });
+                dpdTextProxy.AddValueChanged(this.realSMRichTextBox, textProxyChanged);
             }
+
+            // Detach the hooks while unloaded and attach them again when loaded.
+            this.Unloaded += delegate
+            {
+                if (dpdContentLenth != null)
+                {
+                    dpdContentLenth.RemoveValueChanged(this.realSMRichTextBox, contentLengthChanged);
+                }
+
+                if (dpdTextProxy != null)
+                {
+                    dpdTextProxy.RemoveValueChanged(this.realSMRichTextBox, textProxyChanged);
+                }
+            };
+            this.Loaded += delegate
+            {
+                if (dpdContentLenth != null)
+                {
+                    dpdContentLenth.RemoveValueChanged(this.realSMRichTextBox, contentLengthChanged);
+                    dpdContentLenth.AddValueChanged(this.realSMRichTextBox, contentLengthChanged);
+                }
+
+                if (dpdTextProxy != null)
+                {
+                    dpdTextProxy.RemoveValueChanged(this.realSMRichTextBox, textProxyChanged);
+                    dpdTextProxy.AddValueChanged(this.realSMRichTextBox, textProxyChanged);
+                }
+            };
         }
 
         // Dependendy Property definitions
