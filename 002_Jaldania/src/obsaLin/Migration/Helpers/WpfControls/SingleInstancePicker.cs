@@ -76,7 +76,9 @@ namespace obsaLin.Migration.Helpers.WpfControls
             {
                 // Copies the instance chosen in the console picker back to this wrapper for
                 // bindings.
-                dpdInstanceChanged.AddValueChanged(this.instancePicker, delegate { this.Instance = this.instancePicker.Instance; });
+                EventHandler instanceHandler = delegate { this.Instance = this.instancePicker.Instance; };
+                this.Loaded += delegate { dpdInstanceChanged.RemoveValueChanged(this.instancePicker, instanceHandler); dpdInstanceChanged.AddValueChanged(this.instancePicker, instanceHandler); };
+                this.Unloaded += delegate { dpdInstanceChanged.RemoveValueChanged(this.instancePicker, instanceHandler); };
             }
 
             // Second hook, so BaseClassId follows changes made inside the inner picker.
@@ -86,7 +88,9 @@ namespace obsaLin.Migration.Helpers.WpfControls
             {
                 // Mirrors the inner base class back to this wrapper. An equal value ends the round
                 // trip.
-                dpdBaseClassIdChanged.AddValueChanged(this.instancePicker, delegate { this.BaseClassId = this.instancePicker.BaseClassId; });
+                EventHandler baseClassIdHandler = delegate { this.BaseClassId = this.instancePicker.BaseClassId; };
+                this.Loaded += delegate { dpdBaseClassIdChanged.RemoveValueChanged(this.instancePicker, baseClassIdHandler); dpdBaseClassIdChanged.AddValueChanged(this.instancePicker, baseClassIdHandler); };
+                this.Unloaded += delegate { dpdBaseClassIdChanged.RemoveValueChanged(this.instancePicker, baseClassIdHandler); };
             }
         }
 
