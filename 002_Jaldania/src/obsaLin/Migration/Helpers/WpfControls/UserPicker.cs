@@ -18,6 +18,12 @@ namespace obsaLin.Migration.Helpers.WpfControls
 
         private Microsoft.EnterpriseManagement.UI.WpfControls.UserPicker realUserPicker;
 
+        private DependencyPropertyDescriptor userDescriptor;
+
+        private EventHandler userValueChanged;
+
+        private bool userValueChangedAttached;
+
         #endregion
 
         // Public properties
@@ -83,9 +89,29 @@ namespace obsaLin.Migration.Helpers.WpfControls
             {
                 // Mirrors the user chosen in the console picker back to this wrapper so that
                 // bindings update.
-                dpdUser.AddValueChanged(
-                    this.realUserPicker, 
-                    delegate(object o, EventArgs e) { this.User = this.realUserPicker.User; });
+                this.userDescriptor = dpdUser;
+                this.userValueChanged = delegate(object o, EventArgs e) { this.User = this.realUserPicker.User; };
+                this.AttachUserValueChanged();
+                this.Loaded += delegate { this.AttachUserValueChanged(); };
+                this.Unloaded += delegate { this.DetachUserValueChanged(); };
+            }
+        }
+
+        private void AttachUserValueChanged()
+        {
+            if (!this.userValueChangedAttached)
+            {
+                this.userDescriptor.AddValueChanged(this.realUserPicker, this.userValueChanged);
+                this.userValueChangedAttached = true;
+            }
+        }
+
+        private void DetachUserValueChanged()
+        {
+            if (this.userValueChangedAttached)
+            {
+                this.userDescriptor.RemoveValueChanged(this.realUserPicker, this.userValueChanged);
+                this.userValueChangedAttached = false;
             }
         }
 
