@@ -1480,6 +1480,10 @@ namespace obsaLin.ITSMPortal.Models.SDK {
                 throw new Exception($"DateFromClientToUTC: CultureInfo not found");
             }
             var retVal = DateTime.Parse(clientDateValue, cIfno);
+            // A known time zone wins, as in DateFromUTCToClient, so the round trip keeps daylight saving.
+            if (this.CacheHelper.UserTimeZoneInfo != null) {
+                return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(retVal, DateTimeKind.Unspecified), this.CacheHelper.UserTimeZoneInfo);
+            }
             //User canjendar control always provide date in local time
             retVal = retVal.AddMinutes(this.CacheHelper.UserTimeZoneOffset /*This is a diff for UTC and local time*/);
             return retVal;
