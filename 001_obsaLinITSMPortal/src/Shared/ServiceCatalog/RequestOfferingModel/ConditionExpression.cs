@@ -37,8 +37,7 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
         public string ToStringCondition()
         {
             // Builds a nested text form such as "{And:[child1,child2]}", recursing into each
-            // child's own ToStringCondition. Expressions must be set before calling, because a
-            // null list throws here.
+            // child's own ToStringCondition.
             string result = $"{{{ConditionExpressionType}:[";
             // An empty Expressions list gives "{Or:[]}", with nothing between the brackets.
             result += string.Join(",", Expressions.Select(ex => ex.ToStringCondition()).ToArray());
@@ -49,7 +48,7 @@ namespace obsaLin.ITSMPortal.Shared.ServiceCatalog.RequestOfferingModel
         /// <summary>
         /// The expressions to evaluate
         /// </summary>
-        public List<IConditionExpression> Expressions;
+        public List<IConditionExpression> Expressions = new List<IConditionExpression>();
 
         /// <summary>
         /// Posible expression Types

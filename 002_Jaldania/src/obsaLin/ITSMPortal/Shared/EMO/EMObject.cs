@@ -80,6 +80,10 @@ namespace obsaLin.ITSMPortal.Shared.EMO
                 return default(T);
               }
             }
+            else
+            {
+              return default(T);
+            }
           }
         }
         else
@@ -153,6 +157,10 @@ namespace obsaLin.ITSMPortal.Shared.EMO
                 if ((oo as EMObjectData).EnumId.HasValue)
                   return (oo as EMObjectData).EnumId.Value;
               }
+            }
+            else
+            {
+              return Guid.Empty;
             }
           }
         }
