@@ -98,9 +98,8 @@ namespace obsaLin.ITSMPortal.Helpers.MVC
         }
 
         /// <summary>
-        /// Reads the file named by the id in "D" format (hyphenated hex). The returned stream's
-        /// position is left at its end, so callers must rewind before reading. A missing file
-        /// throws from OpenRead.
+        /// Reads the file named by the id in "D" format (hyphenated hex). The returned stream is
+        /// rewound to its start. A missing file throws from OpenRead.
         /// </summary>
         public MemoryStream GetUploadedFileContent(Guid emoId)
         {
@@ -113,6 +112,7 @@ namespace obsaLin.ITSMPortal.Helpers.MVC
                 {
                     MemoryStream memoryStream = new MemoryStream();
                     fileStream.CopyTo(memoryStream);
+                    memoryStream.Position = 0;
                     return memoryStream;
                 }
             }
