@@ -317,7 +317,7 @@ namespace Jaldania.ITSMPortal.Console.UI
     /// Opens the create form for a new external data script. When that form is submitted, the new
     /// item becomes the picker's selection.
     /// </summary>
-    private void butAddNewScript_Click(object sender, RoutedEventArgs e)
+    private async void butAddNewScript_Click(object sender, RoutedEventArgs e)
     {
       NavigationModelNodeBase eventObject;
       NavigationModelNodeTask navigationLinkTask = NavigationTasksHelper.CreateNewInstanceLink(ConsoleContextHelper.Instance.GetClassType(Constants.Class_obsaLin_ITSMPortal_ExternalDataScript));
@@ -337,9 +337,10 @@ namespace Jaldania.ITSMPortal.Console.UI
       });
       // A timeout of -1 waits without limit, and true means the callback runs only once.
       ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, callBack, (object) state, -1, true);
-      // This call does not return until the create navigation has completed, polling every 100 ms.
+      // This call does not complete until the create navigation has completed, polling every 100 ms
+      // without blocking the UI thread.
       while (result != null && !result.IsCompleted)
-        Thread.Sleep(100);
+        await System.Threading.Tasks.Task.Delay(100);
     }
 
     private void SingleInstancePicker_MouseDoubleClick(object sender, MouseButtonEventArgs e)

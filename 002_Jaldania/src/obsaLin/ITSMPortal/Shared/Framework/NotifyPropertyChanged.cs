@@ -116,6 +116,7 @@ namespace obsaLin.ITSMPortal.Shared.Framework
 
       this.OnPropertyChanged(new PropertyChangedEventArgs("Count"));
       this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+      this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
     }
 
     public void Reset(IEnumerable<T> range)

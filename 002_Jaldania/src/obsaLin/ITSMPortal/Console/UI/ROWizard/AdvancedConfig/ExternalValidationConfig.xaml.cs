@@ -106,7 +106,7 @@ namespace obsaLin.ITSMPortal.Console.UI.ROWizard.AdvancedConfig
         /// Opens the console's new-instance form for a validation script. Once that form is
         /// submitted, the new script becomes the selection.
         /// </summary>
-        private void butAddNewScript_Click(object sender, RoutedEventArgs e)
+        private async void butAddNewScript_Click(object sender, RoutedEventArgs e)
         {
             var selectedClass = ConsoleContextHelper.Instance.GetClassType(Constants.Class_obsaLin_ITSMPortal_ValidationScript);
             NavigationModelNodeTask newInstanceTask = NavigationTasksHelper.CreateNewInstanceLink(selectedClass);
@@ -137,10 +137,10 @@ namespace obsaLin.ITSMPortal.Console.UI.ROWizard.AdvancedConfig
             // -1 means no timeout, and true makes the callback run once.
             ThreadPool.RegisterWaitForSingleObject(monitorCreatedFormResult.AsyncWaitHandle, @do, cb, -1, true);
 
-            // The handler returns only after the creation task reports completion, checking every
-            // 100 ms.
+            // The handler completes only after the creation task reports completion, checking every
+            // 100 ms without blocking the UI thread.
             while (monitorCreatedFormResult != null && !monitorCreatedFormResult.IsCompleted)
-                Thread.Sleep(100);
+                await System.Threading.Tasks.Task.Delay(100);
         }
 
         /// <summary>
