@@ -12,7 +12,7 @@ using Xunit;
 namespace ITSMPortal.Tests.Portal
 {
     /// <summary>
-    /// Issue 16: administration through the real Startup as an SCSM administrator; publishing console folders and
+    /// Administration through the real Startup as an SCSM administrator; publishing console folders and
     /// views with their parents, the settings update's required server, the analyst form settings, the SMAdmins policy
     /// refusing a non-admin. The settings files the portal writes are the build output's, so each test that writes one
     /// puts it back.

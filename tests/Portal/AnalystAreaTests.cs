@@ -17,7 +17,7 @@ using Xunit;
 namespace ITSMPortal.Tests.Portal
 {
     /// <summary>
-    /// Issue 14, J2, J5 and J6: the Analyst area's start page, grid settings and work item forms, through their
+    /// The Analyst area's start page, grid settings and work item forms, through their
     /// code behind the licence gate (AnalystArea), signed in as the analyst.
     /// </summary>
     public class AnalystAreaTests : IClassFixture<PortalHost>

@@ -13,7 +13,7 @@ using Xunit;
 namespace ITSMPortal.Tests.Portal
 {
     /// <summary>
-    /// Issue 14, J3 and J4: the analyst's navigation tree, favourites and view data through the real Startup,
+    /// The analyst's navigation tree, favourites and view data through the real Startup,
     /// the view page through its code behind the licence gate (AnalystArea).
     /// </summary>
     public class AnalystNavigationAndViewTests : IClassFixture<PortalHost>

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace ITSMPortal.Tests.Portal
 {
-    /// <summary>Issue 13 (J12): the signed-in user's announcements by priority, and their dismissal.</summary>
+    /// <summary>The signed-in user's announcements by priority, and their dismissal.</summary>
     public class AnnouncementsTests
     {
         [Fact]

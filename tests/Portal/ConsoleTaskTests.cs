@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ITSMPortal.Tests.Portal
 {
-    /// <summary>Issue 15, J14: the command-line console tasks of an object; the $Context/...$ paths of their arguments.</summary>
+    /// <summary>The command-line console tasks of an object; the $Context/...$ paths of their arguments.</summary>
     public class ConsoleTaskTests : IClassFixture<PortalHost>
     {
         private readonly PortalHost portal;

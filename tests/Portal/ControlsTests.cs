@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ITSMPortal.Tests.Portal
 {
-    /// <summary>Issue 15 (J19): Controls/Get/{controlType} answers the control's partial view, with no model.</summary>
+    /// <summary>Controls/Get/{controlType} answers the control's partial view, with no model.</summary>
     public class ControlsTests : IClassFixture<PortalHost>
     {
         private readonly PortalHost portal;

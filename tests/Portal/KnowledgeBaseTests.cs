@@ -12,7 +12,7 @@ using Xunit;
 
 namespace ITSMPortal.Tests.Portal
 {
-    /// <summary>Issue 13 (J13): the knowledge base of an end user: tree, lists, article, rating, views and search.</summary>
+    /// <summary>The knowledge base of an end user: tree, lists, article, rating, views and search.</summary>
     public class KnowledgeBaseTests
     {
         /// <summary>Published, not pending delete, of no language or of the user's (English).</summary>

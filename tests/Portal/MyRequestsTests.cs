@@ -14,7 +14,7 @@ using Xunit;
 namespace ITSMPortal.Tests.Portal
 {
     /// <summary>
-    /// Issue 12: the end user's requests (J11), acting on them (J11), saving them (J7) and their attachments (J8),
+    /// The end user's requests, acting on them, saving them and their attachments,
     /// on the work items of the data set, each change read back through the form context.
     /// </summary>
     public class MyRequestsTests : IClassFixture<PortalHost>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ITSMPortal.Tests.Portal
 {
-    /// <summary>Issue 8: the portal started as the README says answers its shells, its error pages and its scripts.</summary>
+    /// <summary>The portal started as the README says answers its shells, its error pages and its scripts.</summary>
     public class PortalStartTests : IClassFixture<PortalHost>
     {
         private readonly PortalHost portal;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ITSMPortal.Tests.Portal
 {
-    /// <summary>Issue 15, J15: PowerPrint lists the notification templates of an instance and prints them; the template's placeholders resolved per instance and language.</summary>
+    /// <summary>PowerPrint lists the notification templates of an instance and prints them; the template's placeholders resolved per instance and language.</summary>
     public class PowerPrintTests : IClassFixture<PortalHost>
     {
         private readonly PortalHost portal;

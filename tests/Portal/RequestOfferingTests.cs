@@ -28,7 +28,7 @@ using Xunit;
 
 namespace ITSMPortal.Tests.Portal
 {
-    /// <summary>Issue 11: an end user opens a request offering, answers it, submits it and reads the new work item back.</summary>
+    /// <summary>An end user opens a request offering, answers it, submits it and reads the new work item back.</summary>
     public class RequestOfferingTests : IClassFixture<PortalHost>
     {
         // "Report a printer problem" (catalog.instances.json): an incident offering with string, list, inline list,

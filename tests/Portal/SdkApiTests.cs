@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ITSMPortal.Tests.Portal
 {
-    /// <summary>Issue 15, J17: the generic SDK API; the enumeration trees and class families it answers from the packs.</summary>
+    /// <summary>The generic SDK API; the enumeration trees and class families it answers from the packs.</summary>
     public class SdkApiTests : IClassFixture<PortalHost>
     {
         private readonly PortalHost portal;

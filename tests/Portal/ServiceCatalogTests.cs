@@ -8,7 +8,7 @@ using Xunit;
 namespace ITSMPortal.Tests.Portal
 {
     /// <summary>
-    /// Issue 10: an end user browses the service catalogue of the data set (ScsmData/Instances/catalog.instances.json);
+    /// An end user browses the service catalogue of the data set (ScsmData/Instances/catalog.instances.json);
     /// the rules it rests on: published offerings only, the user's language, the favourite toggle.
     /// </summary>
     public class ServiceCatalogTests : IClassFixture<PortalHost>

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ITSMPortal.Tests.Portal
 {
-    /// <summary>Issue 9: sign in through the real Startup and read the current user; the logon results the sign-in answers.</summary>
+    /// <summary>Sign in through the real Startup and read the current user; the logon results the sign-in answers.</summary>
     public class SignInTests : IClassFixture<PortalHost>
     {
         private readonly PortalHost portal;
