@@ -255,30 +255,30 @@ namespace obsaLin.ITSMPortal
                     name: "default",
                     template: "{area=EndUser}/{controller=Home}/{action=Index}/{id?}",
                     defaults: null,
-                    constraints: new { aTwk3cau2 = new AngularRouteConstraint(withArea: true, sdkService: sdkService) });
+                    constraints: new { angularRequest = new AngularRouteConstraint(checkIfPresent: true, sdkService: sdkService) });
 
                 routes.MapRoute(
                     name: "defaultNoArea",
                     template: "{controller=Home}/{action=Index}/{id?}",
                     defaults: null,
-                    constraints: new { aTwk3cau2 = new AngularRouteConstraint(withArea: true, sdkService: sdkService) });
+                    constraints: new { angularRequest = new AngularRouteConstraint(checkIfPresent: true, sdkService: sdkService) });
 
                 // Fallbacks only take requests that no earlier route matched and that have no file
                 // extension. Each constraint picks the end-user, analyst or admin layout.
                 routes.MapSpaFallbackRoute(
                     name: "defaultEndUserSpa",
                     defaults: new { area = "EndUser", controller = "Layout", action = "Index" },
-                    constraints: new { CHwadFcaw = new EnduserUrlConstraint(sdkService) });
+                    constraints: new { spaLayout = new EnduserUrlConstraint(sdkService) });
 
                 routes.MapSpaFallbackRoute(
                    name: "defaultAnlystSpa",
                    defaults: new { area = "Analyst", controller = "Analyst", action = "Layout" },
-                   constraints: new { CHwadFcaw = new AnalystUrlConstraint(sdkService) });
+                   constraints: new { spaLayout = new AnalystUrlConstraint(sdkService) });
 
                 routes.MapSpaFallbackRoute(
                     name: "defaultOtherSpa",
                     defaults: new { area = "Admin", controller = "Layout", action = "Index" },
-                    constraints: new { CHwadFcaw = new AngularRouteConstraint(withArea: false, sdkService: sdkService) });
+                    constraints: new { spaLayout = new AngularRouteConstraint(checkIfPresent: false, sdkService: sdkService) });
             });
 
             // Added after UseMvc, so it runs only for requests that no route handled.

@@ -21,10 +21,9 @@ namespace obsaLin.ITSMPortal.Helpers.MVC
         private bool checkIfPresent;
         protected ISdkService sdlService;
 
-        // withArea: the routes with an area take the AngularJS calls, so it is checkIfPresent.
-        public AngularRouteConstraint(bool withArea, ISdkService sdkService)
+        public AngularRouteConstraint(bool checkIfPresent, ISdkService sdkService)
         {
-            this.checkIfPresent = withArea;
+            this.checkIfPresent = checkIfPresent;
             this.sdlService = sdkService;
         }
 
