@@ -52,6 +52,32 @@ namespace ITSMPortal.Tests.Portal
             Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/SDK/KeepAlive")).StatusCode);
         }
 
+        [Fact]
+        public async Task AnonymousVisitorRunsAsTheSitesAnonymousAccountWithOrWithoutItsDomain()
+        {
+            // The IIS configuration stand-in reads the file beside its assembly, here the tests' output.
+            var config = Path.Combine(Path.GetDirectoryName(typeof(SignInTests).Assembly.Location), "applicationHost.config");
+            var original = File.ReadAllText(config);
+            try
+            {
+                using (var anonymous = new PortalHost("--ITSMPortalSettings:EndUserPortalSettings:EnableAnonymousAccess=true"))
+                {
+                    foreach (var account in new[] { @"CONTOSO\portalanon", "portalanon" })
+                    {
+                        File.WriteAllText(config, original.Replace(@"CONTOSO\portalanon", account));
+
+                        var user = JObject.Parse(await anonymous.Client().GetStringAsync("api/SDK/GetCurrentUser"));
+
+                        Assert.Equal("portalanon", (string)user["UserName"]["Value"]);
+                    }
+                }
+            }
+            finally
+            {
+                File.WriteAllText(config, original);
+            }
+        }
+
         private static string English(string key) =>
             (string)XDocument.Load(Path.Combine(PortalHost.Output, "Resources", "GlobalStrings.en.resx")).Root
                 .Elements("data").Single(d => (string)d.Attribute("name") == key).Element("value");

@@ -70,7 +70,8 @@ namespace obsaLin.ITSMPortal.Helpers.Security
                                 string osUser = (string)anonymousAuthenticationSection["userName"];
                                 if (!string.IsNullOrEmpty(osUser) && osUser != "IUSR")
                                 {
-                                    string[] domainUser = osUser.Split('\\');
+                                    // A name without a domain is a local account, "." to LogonUser, as at sign-in.
+                                    string[] domainUser = osUser.Contains(@"\") ? osUser.Split('\\') : new[] { ".", osUser };
                                     IntPtr token = IntPtr.Zero;
                                     var result = ActiveDirectoryHelper.LogonUser(domainUser[1], domainUser[0], (string)anonymousAuthenticationSection["password"], ref token);
                                     tracer.WriteTrace(LogTraceLevel.Debug, "Result", result);
