@@ -389,7 +389,7 @@ namespace obsaLin.ITSMPortal.Controllers.Shared
         /// <param name="id">GUID of the Workitem to use as base</param>
         /// <param name="targetClassId">GUID of the Class to be used for Targeting</param>
         /// <returns>new EmoObject</returns>
-        [HttpGet]
+        [HttpPost]
         public EMObject GetFormNewContextFromWiCopy(
             [FromQuery]Guid id, 
             [FromQuery]Guid targetClassId)
@@ -398,9 +398,8 @@ namespace obsaLin.ITSMPortal.Controllers.Shared
             ManagementPackTypeProjection projCrit;
             // The copy helper also returns the projection that wrapping needs, through projCrit.
             var newEmo = emoCopyHelper.CopyWiEmo(id, targetClassId, out projCrit);
-            // This commit is called directly, without RunImpersonated, unlike the other write
-            // actions in this controller.
-            newEmo.Commit();
+            // Committed as the signed-in user, like the other write actions in this controller.
+            _sdkService.RunImpersonated(() => newEmo.Commit());
             var emowrp = new EMOWraperPortal(_sdkService, true, false);
             return (emowrp.WrapObject(newEmo, projCrit)); 
 
