@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using obsaLin.ITSMPortal.Shared.Helpers;
@@ -54,6 +55,21 @@ namespace ITSMPortal.Tests.Portal
             var client = await portal.SignInAsync("analyst", "Analyst1");
 
             Assert.Equal(inFamily, bool.Parse(await client.GetStringAsync($"api/SDK/IsClassInFamily?targetClassNameOrId={targetClass}&classNameOrId={family}")));
+        }
+
+        [Fact]
+        public async Task ANewProjectionRelatesTheObjectOfANestedPathUnderItsParentComponent()
+        {
+            var client = await portal.SignInAsync("analyst", "Analyst1");
+            var reviewer = JArray.Parse(await client.GetStringAsync($"api/SDK/GetObjects?classId={Constants.Class_System_Reviewer}"))[0]["$Id$"]["Value"];
+            var user = JArray.Parse(await client.GetStringAsync($"api/SDK/GetObjects?classId={Constants.Class_System_Domain_User}&searchString=Ann"))[0]["$Id$"]["Value"];
+            var body = new JObject { ["Title"] = "Review", ["Reviewers"] = reviewer, ["Reviewers.User"] = user };
+
+            var response = await client.PostAsync("api/SDK/CreateNewProjectionObject?typeProjectionName=Jaldania.ITSMPortalSupporting.Objects.ReviewActivity.ProjectionType",
+                new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+
+            var created = JObject.Parse(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
+            Assert.Equal("Anna Analyst", (string)created["Reviewers"][0]["User"]["$DisplayName$"]["Value"]);
         }
 
         [Fact]

@@ -212,7 +212,7 @@ namespace obsaLin.ITSMPortal.Controllers.API
                         if (top > 0)
                         {
                             // Only the first top objects are wrapped.
-                            return wraper.WrapEmoReader(emor.GetRange(0, top));
+                            return wraper.WrapEmoReader(emor.GetRange(0, emor.Count > top ? top : emor.Count));
                         }
 
                         return wraper.WrapEmoReader(emor);
@@ -499,9 +499,9 @@ namespace obsaLin.ITSMPortal.Controllers.API
                         ITypeProjectionComponent currentlevelProjection = mptp;
                         IComposableProjection currentlevelObject = emop;
                         for (int i=0; i < subpaths.Length; i++){
-                            // A segment is looked up as a component on the type projection itself.
-                            // If it is not found, it is treated as a simple property.
-                            if (mptp[subpaths[i]] != null)
+                            // A segment is looked up as a component on the level the path has
+                            // reached. If it is not found, it is treated as a simple property.
+                            if (currentlevelProjection[subpaths[i]] != null)
                             {
                                 //it's a projection
                                 if (currentlevelObject == null)
@@ -544,6 +544,7 @@ namespace obsaLin.ITSMPortal.Controllers.API
                                 {
                                     //it's a projection with sub paths
                                     currentlevelObject = currentlevelObject[currentlevelProjection[subpaths[i]].TargetEndpoint].FirstOrDefault();
+                                    currentlevelProjection = currentlevelProjection[subpaths[i]];
                                 }
 
                             }
