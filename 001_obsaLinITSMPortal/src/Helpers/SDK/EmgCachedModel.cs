@@ -88,10 +88,12 @@ namespace obsaLin.ITSMPortal.Helpers.SDK
                         }
 
                         tracer.WriteTrace($"Init user roles for '{windowsIdentityName}'");
-                        _smUserRoles = _connectionManager
-                            .ConnectAsPool()
-                            .Security
-                            .GetUserRolesForOperationAndUser(Constants.Operation_Object__Get, windowsIdentityName).ToArray();
+                        using (var poolEmg = _connectionManager.ConnectAsPool())
+                        {
+                            _smUserRoles = poolEmg
+                                .Security
+                                .GetUserRolesForOperationAndUser(Constants.Operation_Object__Get, windowsIdentityName).ToArray();
+                        }
                     }
                     finally
                     {

@@ -1739,12 +1739,13 @@ namespace obsaLin.ITSMPortal.Models.SDK {
                 if (!IsAnonymous) {
                     // Lists the roles through the pool account connection, not the user's
                     // connection.
-                    var mg = _emgConnectionManager.ConnectAsPool();
-                    retVal = mg.Security.GetUserRoles().Select((role) => new UserRoleModel() {
-                        Id = role.Id.ToString("N"),
-                        DisplayName = role.DisplayName,
-                        Description = role.Description
-                    }).ToList();
+                    using (var mg = _emgConnectionManager.ConnectAsPool()) {
+                        retVal = mg.Security.GetUserRoles().Select((role) => new UserRoleModel() {
+                            Id = role.Id.ToString("N"),
+                            DisplayName = role.DisplayName,
+                            Description = role.Description
+                        }).ToList();
+                    }
                 }
                 return retVal;
             }
