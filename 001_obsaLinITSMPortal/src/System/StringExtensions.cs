@@ -6,8 +6,8 @@ namespace System
     {
         public static string ToJsSafe(this string s)
         {
-            // Escapes single quotes only; other characters pass through unchanged.
-            return s.Replace("'", @"\'");
+            // Escapes backslashes first, then single quotes; other characters pass through unchanged.
+            return s.Replace(@"\", @"\\").Replace("'", @"\'");
         }
     }
 }
