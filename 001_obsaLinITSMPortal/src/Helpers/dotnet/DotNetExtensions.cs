@@ -127,10 +127,12 @@ namespace obsaLin.ITSMPortal.Helpers.dotnet
                         // settings are never written anywhere.
                         IEnumerable<JsonConfigurationProvider> jsonProviders = (from p in ((ConfigurationRootWithProviders)configRoot).Providers where p is JsonConfigurationProvider && File.Exists((p as JsonConfigurationProvider).Source.Path) select p).Cast<JsonConfigurationProvider>();
 
-                        // A key is written to the first provider that changes or adds it and then
-                        // skipped for later providers, so one setting never lands in two files.
+                        // Providers are visited last first, because a later file overrides an
+                        // earlier one. A key is written to the first of them that changes it, or,
+                        // when no file holds it, added to the last file, and then skipped for the
+                        // others, so one setting never lands in two files.
                         List<string> handledKeys = new List<string>();
-                        foreach (JsonConfigurationProvider jsonProvider in jsonProviders)
+                        foreach (JsonConfigurationProvider jsonProvider in jsonProviders.Reverse())
                         {
                             bool jsonUpdated = false;
                             JObject jSonContent = null;
@@ -164,7 +166,7 @@ namespace obsaLin.ITSMPortal.Helpers.dotnet
                                                 (jsonKeyValue as JValue).Value = properties[key];
                                             }
                                         }
-                                        else
+                                        else if (!jsonProviders.Any(p => p.TryGet(key, out string _)))
                                         {
                                             // The provider is updated in memory as well so that
                                             // the running configuration sees the new key before
@@ -219,8 +221,8 @@ namespace obsaLin.ITSMPortal.Helpers.dotnet
         }
 
         /// <summary>
-        /// Flattens public instance properties into "Type:Property" keys, nesting a property's type
-        /// name for complex values, e.g. Settings.Mail.Host gives "Settings:MailSettings:Host".
+        /// Flattens public instance properties into "Type:Property" keys, nesting a property's
+        /// name for complex values, e.g. Settings.Mail.Host gives "Settings:Mail:Host".
         /// </summary>
         private static Dictionary<string, string> GetConfigurationProperties(object obj, string prefix)
         {
@@ -232,8 +234,8 @@ namespace obsaLin.ITSMPortal.Helpers.dotnet
 
                 Type objType = obj.GetType();
                 tracer.WriteTrace(LogTraceLevel.Debug, "Process object of type {0}", objType.FullName);
-                // we built a prefix with class names for nested configuration settings
-                prefix = !string.IsNullOrEmpty(prefix) ? prefix + objType.Name + ":" : objType.Name + ":";
+                // we built a prefix with the root class name and the property names for nested configuration settings
+                prefix = !string.IsNullOrEmpty(prefix) ? prefix + ":" : objType.Name + ":";
                 tracer.WriteTrace(LogTraceLevel.Debug, "prefix: {0}", prefix);
                 Dictionary<string, string> properties = new Dictionary<string, string>();
                 // loop through all properties of the type
@@ -241,18 +243,18 @@ namespace obsaLin.ITSMPortal.Helpers.dotnet
                 {
                     tracer.WriteTrace(LogTraceLevel.Debug, "Process property {0} of type {1}", pInfo.Name, pInfo.PropertyType.FullName);
                     // if the type is a value convert the value to a string and add to the properties list
-                    if (pInfo.PropertyType.IsPrimitive || pInfo.PropertyType.IsEnum || pInfo.PropertyType.Equals(typeof(string)) || pInfo.PropertyType.Equals(typeof(decimal)) || pInfo.PropertyType.Equals(typeof(Guid)))
+                    if (pInfo.PropertyType.IsPrimitive || pInfo.PropertyType.IsEnum || pInfo.PropertyType.Equals(typeof(string)) || pInfo.PropertyType.Equals(typeof(decimal)) || pInfo.PropertyType.Equals(typeof(Guid)) || pInfo.PropertyType.Equals(typeof(DateTime)))
                     {
                         object value = pInfo.GetValue(obj);
                         // A null string value is stored as a null entry, not skipped.
                         properties.Add(prefix + pInfo.Name, value != null ? value.ToString() : null);
                     }
-                    else if (!pInfo.PropertyType.IsArray) // if not an array - multi-value settings are not yet supported, go deeper for nested objects but with a prefix with the class name
+                    else if (!typeof(IEnumerable).IsAssignableFrom(pInfo.PropertyType)) // if not an array or list - multi-value settings are not yet supported, go deeper for nested objects but with a prefix with the property name
                     {
                         object value = pInfo.GetValue(obj);
                         if(value != null)
                         {
-                            foreach (KeyValuePair<string, string> p in GetConfigurationProperties(pInfo.GetValue(obj), prefix))
+                            foreach (KeyValuePair<string, string> p in GetConfigurationProperties(pInfo.GetValue(obj), prefix + pInfo.Name))
                             {
                                 properties.Add(p.Key, p.Value);
                             }
