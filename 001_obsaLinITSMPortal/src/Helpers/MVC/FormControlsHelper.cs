@@ -64,12 +64,12 @@ namespace obsaLin.ITSMPortal.Helpers.MVC
                     throw new ArgumentNullException("View", $"Unable to find view '{viewName}'");
                 }
 
-                // Shares the calling view's ViewData and TempData, so the partial sees the same
-                // model. Output goes to sw.
+                // Hands the partial a copy of the calling view's ViewData, so it sees the same
+                // model, with the property name and read-only flag added. Output goes to sw.
                 var viewContext = new ViewContext(
                     newActionContext,
                     viewEngineResult.View,
-                    htmlHelper.ViewContext.ViewData,
+                    new ViewDataDictionary(htmlHelper.ViewContext.ViewData) { ["PropertyName"] = propertyName, ["IsReadOnly"] = isReadOnly },
                     htmlHelper.ViewContext.TempData,
                     sw,
                     new HtmlHelperOptions()
@@ -95,7 +95,7 @@ namespace obsaLin.ITSMPortal.Helpers.MVC
                     span.Attributes.Add("class", "formcontrol " + contolType.ToLower() + "control");
                 }
 
-                span.InnerHtml.Append(sw.GetStringBuilder().ToString());
+                span.InnerHtml.AppendHtml(sw.GetStringBuilder().ToString());
 
                 using (StringWriter tagWriter = new StringWriter())
                 {

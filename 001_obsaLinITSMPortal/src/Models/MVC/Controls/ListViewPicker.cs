@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using System;
+using System.IO;
+using System.Text.Encodings.Web;
 
 namespace obsaLin.ITSMPortal.Models.MVC.Controls
 {
@@ -22,7 +24,11 @@ namespace obsaLin.ITSMPortal.Models.MVC.Controls
             // give "collection: vm().Items".
             tag.MergeAttribute("data-bind", String.Format("listViewPicker: {{ collection: {0}().{1} }}", KOContext, CollectionName));
 
-            return tag.ToString();
+            using (var writer = new StringWriter())
+            {
+                tag.WriteTo(writer, HtmlEncoder.Default);
+                return writer.ToString();
+            }
         }
     }
 }

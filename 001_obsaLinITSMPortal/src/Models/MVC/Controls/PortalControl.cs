@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Encodings.Web;
 
 namespace obsaLin.ITSMPortal.Models.MVC.Controls
 {
@@ -26,7 +27,11 @@ namespace obsaLin.ITSMPortal.Models.MVC.Controls
             var tag = this.RenderView();
             tag.TagRenderMode = TagRenderMode.Normal;
 
-            return tag.ToString();
+            using (var writer = new StringWriter())
+            {
+                tag.WriteTo(writer, HtmlEncoder.Default);
+                return writer.ToString();
+            }
         }
 
         /// <summary>
@@ -48,19 +53,19 @@ namespace obsaLin.ITSMPortal.Models.MVC.Controls
             using (var sw = new StringWriter())
             {
                 var httpContext = HtmlHelper.ViewContext.HttpContext;
-                var routeData = HtmlHelper.ViewContext.RouteData;
+                var routeData = new RouteData(HtmlHelper.ViewContext.RouteData);
                 var controller = typeof(ControlsController).Name;
-                // Points the route at the Controls controller so view lookup searches its folder;
-                // this changes the shared route data of the current view.
+                // Points a copy of the route at the Controls controller so view lookup searches its
+                // folder; the route data of the current view stays as it is.
                 routeData.Values["controller"] = controller.Remove(controller.LastIndexOf("Controller"));
                 var actionContext = new ActionContext(httpContext, routeData, HtmlHelper.ViewContext.ActionDescriptor);
                 var compositeViewEngine = httpContext.RequestServices.GetService(typeof(ICompositeViewEngine)) as CompositeViewEngine;
 
                 ViewEngineResult viewResult = compositeViewEngine.FindView(actionContext, viewName, false);
 
-                // Overwrites the model of the calling view's ViewData, which is shared with the
-                // rendered view, so the outer page sees this control as its model afterwards.
-                HtmlHelper.ViewContext.ViewData.Model = model;
+                // The rendered view gets a copy of the calling view's ViewData with this control as
+                // its model, so the outer page keeps its own model.
+                var viewData = new ViewDataDictionary<object>(HtmlHelper.ViewContext.ViewData, model);
 
                 if (viewResult.View == null)
                     throw new ArgumentNullException(
@@ -74,7 +79,7 @@ namespace obsaLin.ITSMPortal.Models.MVC.Controls
                 var viewContext = new ViewContext(
                                  actionContext,
                                  viewResult.View,
-                                 HtmlHelper.ViewContext.ViewData,
+                                 viewData,
                                  HtmlHelper.ViewContext.TempData,
                                  sw,
                                  new HtmlHelperOptions());
@@ -87,7 +92,7 @@ namespace obsaLin.ITSMPortal.Models.MVC.Controls
                 // The same attributes are merged onto this div, and FormFieldControl merges them
                 // again on the returned tag.
                 tag.MergeAttributes(this.HtmlAttributes);
-                tag.InnerHtml.Append(sw.GetStringBuilder().ToString());
+                tag.InnerHtml.AppendHtml(sw.GetStringBuilder().ToString());
 
                 return tag;
             }
