@@ -4,6 +4,7 @@ using Microsoft.EnterpriseManagement.ServiceManager.Applications.ServiceCatalog;
 using Microsoft.EnterpriseManagement.ServiceManager.Applications.ServiceCatalog.Tasks;
 using Microsoft.EnterpriseManagement.ServiceManager.UI.Administration.Common;
 using Microsoft.EnterpriseManagement.ServiceManager.UI.Authoring.Template;
+using Microsoft.EnterpriseManagement.UI.Core.Connection;
 using Microsoft.EnterpriseManagement.UI.Core.Shared;
 using Microsoft.EnterpriseManagement.UI.DataModel;
 using Microsoft.EnterpriseManagement.UI.Extensions.Shared;
@@ -19,6 +20,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel.Design;
 using System.Globalization;
 using System.IO;
 using System.Windows;
@@ -242,7 +244,9 @@ namespace Jaldania.ITSMPortal.Console.UI.ROWizard
 
 					if (this.wizardData.Template != null)
 					{
-						Guid templateMpId = (Guid)this.wizardData.Template["Id"];
+						// The template's own pack is read through the console's management group.
+						IManagementGroupSession mgSession = (IManagementGroupSession)((IServiceContainer)FrameworkServices.GetService(typeof(IServiceContainer))).GetService(typeof(IManagementGroupSession));
+						Guid templateMpId = mgSession.ManagementGroup.Templates.GetObjectTemplate((Guid)this.wizardData.Template["Id"]).GetManagementPack().Id;
 						Guid selectedMpId = Guid.Empty;
 						if (this.selectManagementPack != null && this.selectManagementPack.ManagementPackItem != null)
 						{
