@@ -2,8 +2,6 @@ using obsaLin.ITSMPortal.Shared.EMO;
 using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using System;
-using System.IO;
-using System.Text.Encodings.Web;
 
 namespace obsaLin.ITSMPortal.Models.MVC.Controls
 {
@@ -56,11 +54,7 @@ namespace obsaLin.ITSMPortal.Models.MVC.Controls
             {
                 tag.Attributes.Add("class", "formcontrol " + ControlType.ToLower() + "control");
             }
-            using (var writer = new StringWriter())
-            {
-                tag.WriteTo(writer, HtmlEncoder.Default);
-                return writer.ToString();
-            }
+            return ToMarkup(tag);
         }
     }
 }

@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using System;
-using System.IO;
-using System.Text.Encodings.Web;
 
 namespace obsaLin.ITSMPortal.Models.MVC.Controls
 {
@@ -24,11 +22,7 @@ namespace obsaLin.ITSMPortal.Models.MVC.Controls
             // give "collection: vm().Items".
             tag.MergeAttribute("data-bind", String.Format("listViewPicker: {{ collection: {0}().{1} }}", KOContext, CollectionName));
 
-            using (var writer = new StringWriter())
-            {
-                tag.WriteTo(writer, HtmlEncoder.Default);
-                return writer.ToString();
-            }
+            return ToMarkup(tag);
         }
     }
 }

@@ -27,6 +27,14 @@ namespace obsaLin.ITSMPortal.Models.MVC.Controls
             var tag = this.RenderView();
             tag.TagRenderMode = TagRenderMode.Normal;
 
+            return ToMarkup(tag);
+        }
+
+        /// <summary>
+        /// The tag's markup; TagBuilder.ToString gives only its type name.
+        /// </summary>
+        protected static string ToMarkup(TagBuilder tag)
+        {
             using (var writer = new StringWriter())
             {
                 tag.WriteTo(writer, HtmlEncoder.Default);
